@@ -1,0 +1,10 @@
+namespace ObleNor.Modules.ModelOperations.Domain.ApprovalWorkflow;
+
+public enum ApprovalStatus
+{
+    Draft,
+    Proposed,
+    Approved,
+    Active,
+    Rejected
+}

@@ -1,0 +1,7 @@
+using ObleNor.BuildingBlocks.Domain;
+namespace ObleNor.Modules.ModelOperations.Domain;
+
+/// <summary>
+/// One stress-test outcome per scenario, kept alongside the module's alert records.
+/// </summary>
+public sealed record SimpleStressResult(string Scenario, decimal PortfolioLossPercent, decimal StressedVAR);

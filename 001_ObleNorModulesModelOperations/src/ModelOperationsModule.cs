@@ -1,0 +1,27 @@
+using ObleNor.Modules.ModelOperations.Application;
+using ObleNor.Modules.ModelOperations.Infrastructure;
+using ObleNor.Modules.ModelOperations.ShadowRun;
+using ObleNor.Modules.ModelOperations.ShadowRun.Services;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace ObleNor.Modules.ModelOperations
+{
+    public static class ModelOperationsModule
+    {
+        public static IServiceCollection AddModelOperationsModule(this IServiceCollection services)
+        {
+            // Readers, repositories and the request service are scoped, giving one instance per
+            // scope.
+            services.AddScoped<IApprovedModelContextReader, DapperApprovedModelContextReader>();
+            services.AddScoped<IModelScheduleRepository, DapperModelScheduleRepository>();
+            services.AddScoped<IModelOperationRequestRepository, DapperModelOperationRequestRepository>();
+            services.AddScoped<IModelOperationRequestService, ModelOperationRequestService>();
+            // Singleton so every scope and shadow run share one market calendar instance; it must
+            // not depend on the scoped services registered above, or resolving it would capture a
+            // scoped instance.
+            services.AddSingleton<IMarketCalendarService, MarketCalendarService>();
+            // Returns the same collection so registrations can be chained.
+            return services;
+        }
+    }
+}

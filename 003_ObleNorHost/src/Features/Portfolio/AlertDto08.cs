@@ -1,0 +1,11 @@
+namespace ObleNor.Host.Features.Portfolio;
+
+/// <summary>
+/// Risk alert for a metric measured against a threshold.
+/// </summary>
+public record AlertDto08(
+    Guid AlertId,
+    string Threshold,
+    decimal CurrentValue,
+    string Severity,
+    string Message);

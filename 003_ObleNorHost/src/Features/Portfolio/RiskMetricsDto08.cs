@@ -1,0 +1,12 @@
+namespace ObleNor.Host.Features.Portfolio;
+
+/// <summary>
+/// Risk metrics of a portfolio.
+/// </summary>
+public record RiskMetricsDto08(
+    decimal VAR95,
+    decimal SharpeRatio,
+    decimal SortinoRatio,
+    decimal VolatilityPercent,
+    decimal TopFivePercent,
+    decimal MaxPositionPercent);

@@ -1,0 +1,83 @@
+using FastEndpoints;
+using Microsoft.AspNetCore.Authorization;
+using System.Text.Json;
+
+namespace ObleNor.Host.Features.Portfolio;
+
+// Request DTO for Feature 06.02 — Schedule Stress Test
+public sealed class TriggerStressTestRequest
+{
+    public string ScenarioId { get; set; } = "bear"; // Scenario ID: bear, bull, crash
+}
+
+// Response DTO (202 Accepted for async queuing)
+public sealed class StressTestResponse
+{
+    public Guid StressTestId { get; set; }
+    public string Status { get; set; } = "Queued";
+    public string ScenarioId { get; set; } = "";
+    public string CorrelationId { get; set; } = "";
+    public DateTime QueuedAt { get; set; }
+}
+
+// Response DTO for Feature 06.04 — Get Stress Result
+public sealed class GetStressResultResponse
+{
+    public Guid StressTestId { get; set; }
+    public string ScenarioId { get; set; } = "";
+    public decimal PortfolioLoss { get; set; }
+    public decimal PortfolioLossPercent { get; set; }
+    public decimal BaselineVAR { get; set; }
+    public decimal StressedVAR { get; set; }
+    public DateTime CompletedAt { get; set; }
+}
+
+// Feature 06.02 — Endpoint: Schedule Stress Test
+public sealed class TriggerStressTestEndpoint : Endpoint<TriggerStressTestRequest, StressTestResponse>
+{
+    private readonly IStressTestService _stressService;
+
+    public TriggerStressTestEndpoint(IStressTestService stressService)
+    {
+        _stressService = stressService;
+    }
+
+    public override void Configure()
+    {
+        Post("/api/portfolio/{portfolioId}/stress");
+        Roles("RiskAnalyst");
+    }
+
+    public override async Task HandleAsync(TriggerStressTestRequest req, CancellationToken ct)
+    {
+        var portfolioIdStr = Route<string>("portfolioId")!;
+        if (!Guid.TryParse(portfolioIdStr, out var portfolioId))
+        {
+            ThrowError("Invalid portfolio ID");
+            return;
+        }
+
+        var correlationId = HttpContext.TraceIdentifier;
+
+        // Queue stress test to Hangfire (Feature 06.02 — Queued)
+        var stressTest = await _stressService.ScheduleStressTestAsync(
+            portfolioId,
+            req.ScenarioId,
+            correlationId,
+            ct);
+
+        // Return 202 Accepted with test ID
+        HttpContext.Response.StatusCode = 202; // Accepted
+        HttpContext.Response.ContentType = "application/json";
+
+        await HttpContext.Response.WriteAsync(
+            JsonSerializer.Serialize(new StressTestResponse
+            {
+                StressTestId = stressTest,
+                Status = "Queued",
+                ScenarioId = req.ScenarioId,
+                CorrelationId = correlationId,
+                QueuedAt = DateTime.UtcNow
+            }), ct);
+    }
+}
