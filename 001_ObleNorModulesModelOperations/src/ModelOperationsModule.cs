@@ -3,9 +3,19 @@ using ObleNor.Modules.ModelOperations.Infrastructure;
 using ObleNor.Modules.ModelOperations.ShadowRun;
 using ObleNor.Modules.ModelOperations.ShadowRun.Services;
 using Microsoft.Extensions.DependencyInjection;
+using ObleNor.BuildingBlocks.Observability;
+using ObleNor.Modules.ModelOperations.Observability;
 
 namespace ObleNor.Modules.ModelOperations
 {
+    /// <summary>
+    /// Service keys of the module's PostgreSQL registrations.
+    /// </summary>
+    public static class ModelOperationsPostgresRegistration
+    {
+        public const string ShadowRunRoleKey = "model-operations-shadow-run";
+    }
+
     public static class ModelOperationsModule
     {
         public static IServiceCollection AddModelOperationsModule(this IServiceCollection services)
@@ -20,6 +30,8 @@ namespace ObleNor.Modules.ModelOperations
             // not depend on the scoped services registered above, or resolving it would capture a
             // scoped instance.
             services.AddSingleton<IMarketCalendarService, MarketCalendarService>();
+            services.AddSingleton<MetricsSql>();
+            services.AddSingleton<IObservabilityService, ObservabilityService>();
             // Returns the same collection so registrations can be chained.
             return services;
         }

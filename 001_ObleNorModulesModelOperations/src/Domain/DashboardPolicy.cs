@@ -1,4 +1,3 @@
-using ObleNor.Modules.ModelOperations.DTOs;
 
 namespace ObleNor.Modules.ModelOperations.Domain;
 

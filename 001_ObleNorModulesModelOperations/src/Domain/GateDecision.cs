@@ -8,5 +8,7 @@ public enum GateDecision
     Pass,
     Warn,
     Hold,
-    Fail
+    Fail,
+    PromotionReady,
+    EvidenceBlocked
 }

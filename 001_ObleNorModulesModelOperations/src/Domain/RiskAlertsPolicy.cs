@@ -28,12 +28,12 @@ namespace ObleNor.Modules.ModelOperations.Domain
             // Deviation is clamped so that values at or below the threshold report 0, not a
             // negative amount.
             return new AlertEvaluationResult(
-                IsBreached: isBreached,
+                ThresholdBreached: isBreached,
                 ThresholdType: threshold.ThresholdType,
                 ThresholdName: threshold.ThresholdName,
                 CurrentValue: currentValue,
-                ThresholdValue: threshold.ThresholdValue,
-                DeviationAmount: Math.Max(0, deviation),
+                Threshold: threshold.ThresholdValue,
+                Deviation: Math.Max(0, deviation),
                 Message: message);
         }
 
@@ -274,12 +274,12 @@ namespace ObleNor.Modules.ModelOperations.Domain
                     if (!currentMetrics.TryGetValue(t.ThresholdType, out var currentValue))
                     {
                         return new AlertEvaluationResult(
-                            IsBreached: false,
+                            ThresholdBreached: false,
                             ThresholdType: t.ThresholdType,
                             ThresholdName: t.ThresholdName,
                             CurrentValue: 0,
-                            ThresholdValue: t.ThresholdValue,
-                            DeviationAmount: 0,
+                            Threshold: t.ThresholdValue,
+                            Deviation: 0,
                             Message: "Metric not available");
                     }
 

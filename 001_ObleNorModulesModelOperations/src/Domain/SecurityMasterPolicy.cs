@@ -17,7 +17,7 @@ namespace ObleNor.Modules.ModelOperations.Domain
                 // Success stays true here, and ErrorMessage carries an informational note rather
                 // than a failure.
                 return new SyncResult(
-                    Success: true,
+                    IsSuccess: true,
                     NewVersion: state.LocalVersion,
                     AppliedRules: new(),
                     Conflicts: new(),
@@ -29,7 +29,7 @@ namespace ObleNor.Modules.ModelOperations.Domain
             if (state.LocalVersion == state.RemoteVersion)
             {
                 return new SyncResult(
-                    Success: true,
+                    IsSuccess: true,
                     NewVersion: state.LocalVersion,
                     AppliedRules: new(),
                     Conflicts: new(),
@@ -78,7 +78,7 @@ namespace ObleNor.Modules.ModelOperations.Domain
 
             // NewVersion advances to the remote version even when nothing was applied.
             return new SyncResult(
-                Success: true,
+                IsSuccess: true,
                 NewVersion: state.RemoteVersion,
                 AppliedRules: applied,
                 Conflicts: conflicts,

@@ -1,4 +1,3 @@
-using ObleNor.BuildingBlocks.Domain;
 namespace ObleNor.Modules.ModelOperations.Domain;
 
 /// <summary>

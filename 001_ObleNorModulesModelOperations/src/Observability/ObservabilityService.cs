@@ -37,7 +37,7 @@ public sealed class ObservabilityService : IObservabilityService
             } : null,
             DataQuality = dataQuality.HasValue ? new DataQualityMetrics
             {
-                QuarantineCount = dataQuality.Value.Item1,
+                QuarantineCount = dataQuality.Value.Item2,
                 AgeMinutes = 0,
                 TopFailureReasons = dataQuality.Value.Item3
             } : null,

@@ -120,13 +120,13 @@ public class ReconcileTradeHandler
 
         // Create OutboxMessage
         var outboxMessage = new OutboxMessage(
-            id: Guid.NewGuid(),
-            messageType: eventType,
-            schemaVersion: 1,
-            payload: jsonPayload,
-            correlationId: correlationId.ToString(),
-            occurredAtUtc: _clock.UtcNow,
-            contentHash: contentHash);
+            MessageId: Guid.NewGuid(),
+            EventType: eventType,
+            SchemaVersion: 1,
+            PayloadJson: jsonPayload,
+            CorrelationId: correlationId.ToString(),
+            OccurredAt: _clock.UtcNow,
+            PayloadHash: contentHash);
 
         // Add to outbox (atomic with transaction)
         await _outboxWriter.AddAsync(

@@ -1,5 +1,4 @@
 using Hangfire;
-using ObleNor.Modules.ModelOperations.BackgroundJobs;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace ObleNor.Modules.ModelOperations.Scheduling;

@@ -7,7 +7,7 @@ namespace ObleNor.Modules.ModelOperations.SellDecision;
 /// </summary>
 public class DsrValidator : IDsrValidator
 {
-    public (bool Valid, string Comments) ValidateDsrMetric(decimal? metric, decimal threshold)
+    public (bool isValid, string? errorMessage) ValidateDsrMetric(decimal? metric, decimal threshold)
     {
         // Missing DSR metric fails validation
         if (metric is null)

@@ -8,8 +8,8 @@ namespace ObleNor.Modules.ModelOperations.SellDecision;
 /// </summary>
 public class OosValidator : IOosValidator
 {
-    public (bool Valid, string Comments) ValidateOosPerformance(
-        string oosPerformanceJson,
+    public (bool isValid, string? errorMessage) ValidateOosPerformance(
+        string? oosPerformanceJson,
         decimal? baselineReturn)
     {
         if (string.IsNullOrEmpty(oosPerformanceJson))

@@ -7,7 +7,7 @@ namespace ObleNor.Modules.ModelOperations.SellDecision;
 /// </summary>
 public class PboValidator : IPboValidator
 {
-    public (bool Valid, string Comments) ValidatePboScore(decimal? score, decimal threshold)
+    public (bool isValid, string? errorMessage) ValidatePboScore(decimal? score, decimal threshold)
     {
         // Missing PBO score fails validation
         if (score is null)

@@ -1,4 +1,4 @@
-using ReplayEngine;
+using static ObleNor.Modules.ModelOperations.ShadowRun.ReplayEngine;
 
 namespace ObleNor.Modules.ModelOperations.ShadowRun;
 

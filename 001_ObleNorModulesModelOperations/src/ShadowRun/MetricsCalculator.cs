@@ -52,12 +52,12 @@ public sealed class MetricsCalculator
         var metrics = new ShadowRunMetrics(
             TotalReturn: totalReturn,
             SharpeRatio: sharpeRatio,
-            CalmarRatio: calmarRatio,
-            MaxDrawdown: maxDrawdown,
+            CalmurRatio: calmarRatio,
+            MaximumDrawdown: maxDrawdown,
             WinRate: winRate,
             ProbOfBacktestOverfit: pbo,
             DailySharePercentile: dsr,
-            DaysProcessed: returns.Count);
+            TradingDays: returns.Count);
 
         _logger.LogInformation(
             "Metrics calculated: Return={Return:P}, Sharpe={Sharpe:F2}, PBO={Pbo:P}, DSR={Dsr:P}",

@@ -1,6 +1,5 @@
 namespace ObleNor.Modules.ModelOperations.ShadowRun;
 
-using ObleNor.BuildingBlocks.Enums;
 
 public sealed class RegimeClassifier
 {

@@ -1,5 +1,4 @@
 using Dapper;
-using ObleNor.Data;
 using System.Data.Common;
 using System.Text.Json;
 

@@ -109,9 +109,9 @@ public class KisTradeExecutionService : IKisTradeExecutionService
 
     /// <summary>
     /// Query order status from KIS.
-    /// Returns (status, filledQuantity, price, response).
+    /// Returns (status, filledQuantity, filledPrice, response).
     /// </summary>
-    public async Task<(string status, int executedQuantity, decimal price, JsonElement kisResponse)>
+    public async Task<(string status, int filledQuantity, decimal filledPrice, JsonElement kisResponse)>
         GetOrderStatusAsync(
             string kisOrderId,
             Guid correlationId,

@@ -56,7 +56,7 @@ public class Trade
         ExecutedQuantity = executedQty;
         UnitPrice = unitPrice;
         TotalAmount = executedQty * unitPrice;
-        Status = executedQty >= Quantity ? TradeStatus.Filled : TradeStatus.PartiallyFilled;
+        Status = executedQty >= Quantity ? TradeStatus.FullyFilled : TradeStatus.PartiallyFilled;
         ExecutionTimestamp = now;
         KisResponse = response.ToString();
         Revision++;

@@ -33,13 +33,13 @@ internal static class TradeOutboxPublisher
         // match.
         var payloadJson = JsonSerializer.Serialize(@event);
         var message = new OutboxMessage(
-            id: Guid.NewGuid(),
-            messageType: eventType,
-            schemaVersion: 1,
-            payloadJson: payloadJson,
-            correlationId: correlationId.ToString(),
-            publishedAt: clock.UtcNow,
-            contentHash: ContentHasher.Sha256(payloadJson));
+            MessageId: Guid.NewGuid(),
+            EventType: eventType,
+            SchemaVersion: 1,
+            PayloadJson: payloadJson,
+            CorrelationId: correlationId.ToString(),
+            OccurredAt: clock.UtcNow,
+            PayloadHash: ContentHasher.Sha256(payloadJson));
 
         await using var connection = await connectionFactory.OpenAsync(ct);
         await using var transaction = await connection.BeginTransactionAsync(ct);

@@ -15,9 +15,9 @@ public sealed class TradeStatusPollingJob
     /// </summary>
     private static readonly TradeStatus[] PollableStatuses =
     [
-        TradeStatus.SUBMITTED,
-        TradeStatus.PENDING,
-        TradeStatus.PARTIAL_FILL
+        TradeStatus.Submitted,
+        TradeStatus.Pending,
+        TradeStatus.PartiallyFilled
     ];
 
     private readonly ITradeSql _sql;
@@ -113,7 +113,7 @@ public sealed class TradeStatusPollingJob
         // Runs after polling, so trades that the polling pass has just moved to FULLY_FILLED can
         // be settled in the same run.
         var settledTrades = await _sql.GetTradesByStatusAsync(
-            TradeStatus.FULLY_FILLED,
+            TradeStatus.FullyFilled,
             Guid.NewGuid(),
             ct);
 

@@ -1,4 +1,3 @@
-using ObleNor.Modules.Intake.Domain.Enums;
 
 namespace ObleNor.Modules.SignalEngine.Domain;
 

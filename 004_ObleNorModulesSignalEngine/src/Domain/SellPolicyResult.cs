@@ -1,12 +1,5 @@
 namespace ObleNor.Modules.SignalEngine.Domain;
 
-public enum PolicyDisposition
-{
-    NotApplicable,
-    Blocked,
-    Applied,
-}
-
 /// <summary>
 /// One trace row per policy evaluation; the applied ratio is zero unless the disposition is
 /// Applied.

@@ -75,7 +75,7 @@ public class GetApprovalByIdEndpoint : EndpointWithoutRequest<ApprovalDetailResp
         await Send.OkAsync(new ApprovalDetailResponse(
             proposal.Id, proposal.ModelId, proposal.Status.ToString(),
             proposal.CreatedBy, proposal.CreatedAt,
-            proposal.Justification, proposal.EffectiveAt,
+            proposal.Justification, new DateTimeOffset(proposal.EffectiveAt.ToDateTime(TimeOnly.MinValue), TimeSpan.Zero),
             proposal.ApprovedBy, proposal.ApprovedAt, proposal.ApprovalNotes,
             proposal.ActivatedBy, proposal.ActivatedAt,
             Evidence: evidence), ct);

@@ -4,8 +4,6 @@ using ObleNor.Modules.ModelOperations.Domain.ApprovalWorkflow;
 
 namespace ObleNor.Modules.ModelOperations.Features.ApprovalWorkflow;
 
-public record EvidenceDto(string Type, string Url, string Comment);
-
 public record ApproveApprovalResponse(Guid Id, string Status, DateTime ApprovedAt);
 
 public class ApproveApprovalEndpoint : Endpoint<ApproveApprovalRequest, ApproveApprovalResponse>
@@ -38,7 +36,7 @@ public class ApproveApprovalEndpoint : Endpoint<ApproveApprovalRequest, ApproveA
 
         // Convert evidence DTOs to tuples
         var evidenceList = req.Evidence
-            .Select(e => (Type: e.Type, Url: e.Url, Comment: e.Comment))
+            .Select(e => (Type: e.EvidenceType, Url: e.EvidenceUrl, Comment: e.Comment))
             .ToList();
 
         await _handler.Handle(proposalId, userEmail, userRole, req.ApprovalNotes, evidenceList, Guid.NewGuid(), ct);

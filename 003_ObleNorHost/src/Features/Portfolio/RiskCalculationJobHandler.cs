@@ -48,7 +48,7 @@ public class RiskCalculationJobHandler : IRiskCalculationJob
             var (topFive, hirschman, maxPosition) = RiskMetricsPolicy.CalculateConcentration(weights);
 
             // Step 6: Assess data quality
-            var (qualityScore, _, _) = RiskMetricsPolicy.AssessDataQuality(returns);
+            var (qualityScore, _) = RiskMetricsPolicy.AssessDataQuality(returns);
 
             // Step 7: Write metrics to database
             await InsertMetricsAsync(portfolioId, calculationDate, var95, sharpe, sortino, volatility,

@@ -1,6 +1,5 @@
 using FastEndpoints;
 using FluentValidation;
-using ObleNor.Modules.Intake.Domain.Enums;
 using ObleNor.Modules.SignalEngine.Domain;
 
 namespace ObleNor.Modules.SignalEngine.Features.EvaluateResearchSellPolicy;

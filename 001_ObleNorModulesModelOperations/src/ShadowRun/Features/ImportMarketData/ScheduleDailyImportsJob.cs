@@ -78,11 +78,11 @@ public sealed class ScheduleDailyImportsJob
         try
         {
             var command = new ImportMarketDataCommand(
-                ApiName: apiName,
-                ImportDate: importDate,
-                RequestParams: new Dictionary<string, string>(),
-                IdempotencyKey: Guid.NewGuid(),
-                CorrelationId: correlationId);
+                apiName: apiName,
+                importDate: importDate,
+                parameters: new Dictionary<string, string>(),
+                idempotencyKey: Guid.NewGuid(),
+                correlationId: correlationId);
 
             var result = await _handler.HandleAsync(command, cancellationToken);
             _logger.LogInformation(

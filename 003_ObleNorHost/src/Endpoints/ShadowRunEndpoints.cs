@@ -1,0 +1,42 @@
+using FastEndpoints;
+using ObleNor.BuildingBlocks.Time;
+using ObleNor.Host.Features.ShadowRun;
+using ObleNor.Modules.ModelOperations.ShadowRun;
+
+namespace ObleNor.Host.Endpoints;
+
+/// <summary>
+/// GET /api/shadow-runs/latest?modelId= — the latest shadow run of a model.
+/// </summary>
+public sealed class GetLatestShadowRunEndpoint(ShadowRunQueries queries, IClock clock)
+    : EndpointWithoutRequest<GetShadowRunResponse>
+{
+    public override void Configure()
+    {
+        Get("/api/shadow-runs/latest");
+        Roles("Quant", "Risk", "Operations", "Administrator");
+    }
+
+    public override async Task HandleAsync(CancellationToken ct)
+    {
+        var run = await queries.GetLatestShadowRunAsync(Query<Guid>("modelId"), clock.UtcNow, ct);
+        if (run is null)
+        {
+            await Send.NotFoundAsync(ct);
+            return;
+        }
+
+        var complete = run.Status == ShadowRunStatus.EvaluationComplete;
+        var m = run.Metrics;
+        var g = run.ValidationGates;
+        await Send.OkAsync(new GetShadowRunResponse(
+            run.RunId,
+            run.ModelId,
+            run.Status.ToString(),
+            run.CreatedAt,
+            null,
+            complete ? new ShadowRunMetricsDto(m.TotalReturn, m.SharpeRatio, m.CalmurRatio, m.MaximumDrawdown, m.WinRate, m.ProbOfBacktestOverfit, m.DailySharePercentile, m.TradingDays) : null,
+            complete ? new ValidationGatesDto(g.PboUnder20, g.DsrAbove95, g.CostTwoXPositive, g.AllGatesPassed) : null,
+            run.ErrorMessage), ct);
+    }
+}

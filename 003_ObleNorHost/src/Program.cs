@@ -1,0 +1,74 @@
+using System.Security.Claims;
+using System.Text;
+using FastEndpoints;
+using Hangfire;
+using Hangfire.PostgreSql;
+using Microsoft.AspNetCore.Authentication.JwtBearer;
+using Microsoft.IdentityModel.Tokens;
+using Npgsql;
+using ObleNor.BuildingBlocks.Data;
+using ObleNor.BuildingBlocks.Reliability;
+using ObleNor.BuildingBlocks.Time;
+using ObleNor.Modules.ModelOperations;
+
+var builder = WebApplication.CreateBuilder(args);
+
+var connectionString = Environment.GetEnvironmentVariable("OBLENOR_POSTGRES")
+    ?? throw new InvalidOperationException("OBLENOR_POSTGRES is not set");
+var jwtKey = Environment.GetEnvironmentVariable("OBLENOR_JWT_KEY")
+    ?? throw new InvalidOperationException("OBLENOR_JWT_KEY is not set");
+
+var services = builder.Services;
+services.AddSingleton(NpgsqlDataSource.Create(connectionString));
+services.AddSingleton<IDbConnectionFactory, NpgsqlConnectionFactory>();
+services.AddKeyedSingleton<IDbConnectionFactory, NpgsqlConnectionFactory>(ModelOperationsPostgresRegistration.ShadowRunRoleKey);
+services.AddSingleton<IClock, SystemClock>();
+services.AddSingleton<IOutboxWriter, DapperOutboxWriter>();
+services.AddMemoryCache();
+services.AddModelOperationsModule();
+
+// Endpoints read the raw "email" and "role" claims, and the caller's id as NameIdentifier.
+services.AddAuthentication(JwtBearerDefaults.AuthenticationScheme).AddJwtBearer(o =>
+{
+    o.MapInboundClaims = false;
+    o.TokenValidationParameters = new TokenValidationParameters
+    {
+        ValidateIssuer = false,
+        ValidateAudience = false,
+        IssuerSigningKey = new SymmetricSecurityKey(Encoding.UTF8.GetBytes(jwtKey)),
+        NameClaimType = "email",
+        RoleClaimType = "role",
+    };
+    o.Events = new JwtBearerEvents
+    {
+        OnTokenValidated = context =>
+        {
+            var identity = (ClaimsIdentity)context.Principal!.Identity!;
+            if (identity.FindFirst("sub") is { } subject)
+                identity.AddClaim(new Claim(ClaimTypes.NameIdentifier, subject.Value));
+            return Task.CompletedTask;
+        },
+    };
+});
+services.AddAuthorization();
+services.AddFastEndpoints(o => o.Filter = t => EnabledAreas.Any(a => t.Namespace!.StartsWith(a)));
+
+services.AddHangfire(c => c.UsePostgreSqlStorage(o => o.UseNpgsqlConnection(connectionString)));
+services.AddHangfireServer(o => o.Queues =
+    ["default", "q-control", "q-evaluation", "q-customer-sla", "q-research", "q-backfill", "q-market-data"]);
+
+var app = builder.Build();
+app.UseAuthentication();
+app.UseAuthorization();
+app.UseFastEndpoints();
+app.Run();
+
+public partial class Program
+{
+    // TEMPORARY while the areas are joined one by one.
+    static readonly string[] EnabledAreas =
+    [
+        "ObleNor.Modules.ModelOperations.Features.GetModel",
+        "ObleNor.Modules.ModelOperations.Features.GetObservabilityMetrics",
+    ];
+}
