@@ -58,3 +58,78 @@ CREATE TABLE IF NOT EXISTS compliance.operation_audit_trail (
     -- a redelivered outbox event repeats all of these
     UNIQUE (event_type, entity_id, correlation_id, detected_at)
 );
+
+-- Model operations: approved contexts, schedules and operation requests
+CREATE SCHEMA IF NOT EXISTS governance;
+CREATE SCHEMA IF NOT EXISTS evaluation;
+
+CREATE TABLE IF NOT EXISTS governance.model_version_registry (
+    scope_key         text NOT NULL,
+    model_version     text NOT NULL,
+    config_version    text NOT NULL,
+    code_sha          text NOT NULL,
+    contract_version  text NOT NULL,
+    lifecycle_state   text NOT NULL,
+    effective_at      timestamptz NOT NULL,
+    PRIMARY KEY (scope_key, model_version)
+);
+
+CREATE TABLE IF NOT EXISTS evaluation.dataset_manifest (
+    dataset_id    text PRIMARY KEY,
+    scope_key     text NOT NULL,
+    content_hash  text NOT NULL,
+    status        text NOT NULL,
+    frozen_at     timestamptz NOT NULL
+);
+
+CREATE TABLE IF NOT EXISTS evaluation.model_operation_schedule (
+    schedule_id             uuid PRIMARY KEY,
+    operation_code          text NOT NULL,
+    scope_key               text NOT NULL,
+    cadence                 text NOT NULL,
+    automation_mode         text NOT NULL,
+    queue_name              text NOT NULL,
+    schedule_version        int4 NOT NULL DEFAULT 1,
+    catch_up_policy         text NOT NULL,
+    max_catch_up            int4 NOT NULL DEFAULT 0,
+    enabled                 boolean NOT NULL DEFAULT true,
+    next_due_at             timestamptz NOT NULL,
+    lease_owner             text,
+    lease_until             timestamptz,
+    dispatch_revision       int8 NOT NULL DEFAULT 0,
+    last_dispatched_at      timestamptz,
+    last_background_job_id  text,
+    last_error_code         text,
+    updated_at              timestamptz NOT NULL DEFAULT now()
+);
+
+CREATE TABLE IF NOT EXISTS evaluation.model_operation_request (
+    request_id        uuid PRIMARY KEY,
+    schedule_id       uuid NOT NULL,
+    operation_code    text NOT NULL,
+    scope_key         text NOT NULL,
+    automation_mode   text NOT NULL,
+    idempotency_key   text NOT NULL UNIQUE,
+    dataset_id        text NOT NULL,
+    data_hash         text NOT NULL,
+    model_version     text NOT NULL,
+    config_version    text NOT NULL,
+    code_sha          text NOT NULL,
+    contract_version  text NOT NULL,
+    lifecycle_state   text NOT NULL,
+    correlation_id    text NOT NULL,
+    status            text NOT NULL,
+    requested_at      timestamptz NOT NULL
+);
+
+CREATE TABLE IF NOT EXISTS evaluation.model_operation_status_event (
+    event_id        uuid PRIMARY KEY,
+    request_id      uuid NOT NULL REFERENCES evaluation.model_operation_request (request_id),
+    from_status     text,
+    to_status       text NOT NULL,
+    reason_code     text,
+    payload_hash    text NOT NULL,
+    actor_type      text NOT NULL,
+    correlation_id  text NOT NULL,
+    occurred_at     timestamptz NOT NULL
+);

@@ -10,6 +10,7 @@ using ObleNor.BuildingBlocks.Data;
 using ObleNor.BuildingBlocks.Reliability;
 using ObleNor.BuildingBlocks.Time;
 using ObleNor.Modules.ModelOperations;
+using ObleNor.Modules.ModelOperations.Scheduling;
 
 var builder = WebApplication.CreateBuilder(args);
 
@@ -61,6 +62,11 @@ var app = builder.Build();
 app.UseAuthentication();
 app.UseAuthorization();
 app.UseFastEndpoints();
+
+var settings = app.Configuration.GetSection("ModelOperations");
+app.Services.RegisterModelOperationsSchedules(
+    settings.GetValue<bool>("DispatcherEnabled"),
+    settings["DispatcherCron"] ?? "");
 app.Run();
 
 public partial class Program

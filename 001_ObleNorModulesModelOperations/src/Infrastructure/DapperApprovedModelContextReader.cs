@@ -52,5 +52,5 @@ limit 1;
         return row is null ? null : new ApprovedModelContext(row.ScopeKey, new VersionSet(row.DatasetId, row.DataHash, row.ModelVersion, row.ConfigVersion, row.CodeSha, row.ContractVersion), row.LifecycleState, row.EffectiveAt);
     }
 
-    private sealed record Row(string ScopeKey, string DatasetId, string DataHash, string ModelVersion, string ConfigVersion, string CodeSha, string ContractVersion, string LifecycleState, DateTimeOffset EffectiveAt);
+    private sealed record Row(string ScopeKey, string ModelVersion, string ConfigVersion, string CodeSha, string ContractVersion, string LifecycleState, DateTimeOffset EffectiveAt, string DatasetId, string DataHash);
 }
