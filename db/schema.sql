@@ -133,3 +133,46 @@ CREATE TABLE IF NOT EXISTS evaluation.model_operation_status_event (
     correlation_id  text NOT NULL,
     occurred_at     timestamptz NOT NULL
 );
+
+-- Approval workflow
+CREATE SCHEMA IF NOT EXISTS model_operations;
+
+CREATE TABLE IF NOT EXISTS model_operations.approval_proposals (
+    id              uuid PRIMARY KEY,
+    model_id        uuid NOT NULL,
+    status          text NOT NULL,
+    created_by      text NOT NULL,
+    created_at      timestamptz NOT NULL,
+    justification   text NOT NULL,
+    effective_at    date NOT NULL,
+    proposed_at     timestamptz,
+    approved_by     text,
+    approved_at     timestamptz,
+    approval_notes  text,
+    activated_by    text,
+    activated_at    timestamptz,
+    published_at    timestamptz NOT NULL,
+    revision        int4 NOT NULL,
+    correlation_id  uuid NOT NULL
+);
+
+CREATE TABLE IF NOT EXISTS model_operations.approval_evidence (
+    id                    uuid PRIMARY KEY,
+    approval_proposal_id  uuid NOT NULL REFERENCES model_operations.approval_proposals (id),
+    evidence_type         text NOT NULL,
+    evidence_url          text NOT NULL,
+    reviewer_comment      text,
+    published_at          timestamptz NOT NULL,
+    correlation_id        uuid NOT NULL
+);
+
+CREATE TABLE IF NOT EXISTS model_operations.approval_events (
+    id                    uuid PRIMARY KEY,
+    approval_proposal_id  uuid NOT NULL REFERENCES model_operations.approval_proposals (id),
+    event_type            text NOT NULL,
+    actor_email           text NOT NULL,
+    event_at              timestamptz NOT NULL,
+    details               jsonb NOT NULL,
+    published_at          timestamptz NOT NULL,
+    correlation_id        uuid NOT NULL
+);

@@ -1,4 +1,5 @@
 using ObleNor.Modules.ModelOperations.Application;
+using ObleNor.Modules.ModelOperations.Features.ApprovalWorkflow;
 using ObleNor.Modules.ModelOperations.Infrastructure;
 using ObleNor.Modules.ModelOperations.ShadowRun;
 using ObleNor.Modules.ModelOperations.ShadowRun.Services;
@@ -31,6 +32,12 @@ namespace ObleNor.Modules.ModelOperations
             // scoped instance.
             services.AddSingleton<IMarketCalendarService, MarketCalendarService>();
             services.AddSingleton<MetricsSql>();
+            // The approval workflow opens its own connections from the program's connection string.
+            services.AddSingleton(_ => new ApprovalWorkflowSql(Environment.GetEnvironmentVariable("OBLENOR_POSTGRES")!));
+            services.AddScoped<CreateApprovalProposalHandler>();
+            services.AddScoped<ProposeForReviewHandler>();
+            services.AddScoped<ApproveApprovalHandler>();
+            services.AddScoped<ActivateModelHandler>();
             services.AddSingleton<IObservabilityService, ObservabilityService>();
             // Returns the same collection so registrations can be chained.
             return services;

@@ -76,5 +76,6 @@ public partial class Program
     [
         "ObleNor.Modules.ModelOperations.Features.GetModel",
         "ObleNor.Modules.ModelOperations.Features.GetObservabilityMetrics",
+        "ObleNor.Modules.ModelOperations.Features.ApprovalWorkflow",
     ];
 }

@@ -134,6 +134,20 @@ WHERE id = @proposalId";
     }
 
     /// <summary>
+    /// Record when the proposal was submitted for review.
+    /// </summary>
+    public async Task MarkProposedAsync(Guid proposalId, DateTime proposedAt, CancellationToken ct = default)
+    {
+        using var conn = new NpgsqlConnection(_connectionString);
+
+        const string sql = @"UPDATE model_operations.approval_proposals
+SET proposed_at = @proposedAt
+WHERE id = @proposalId";
+
+        await conn.ExecuteAsync(sql, new { proposalId, proposedAt });
+    }
+
+    /// <summary>
     /// Activate an approved proposal.
     /// </summary>
     public async Task ActivateProposalAsync(Guid proposalId, string activatedBy, CancellationToken ct = default)

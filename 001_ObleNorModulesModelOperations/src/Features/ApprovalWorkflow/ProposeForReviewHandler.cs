@@ -54,6 +54,7 @@ public class ProposeForReviewHandler
 
         // Create event
         var now = _clock.UtcNow.UtcDateTime;
+        await _sql.MarkProposedAsync(proposalId, now, ct);
         var evt = ApprovalWorkflowPolicy.CreateStateChangeEvent(
             proposalId,
             ApprovalStatus.Proposed,
