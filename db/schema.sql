@@ -176,3 +176,68 @@ CREATE TABLE IF NOT EXISTS model_operations.approval_events (
     published_at          timestamptz NOT NULL,
     correlation_id        uuid NOT NULL
 );
+
+-- Trades and sell decisions
+CREATE TABLE IF NOT EXISTS model_operations.trades (
+    id                    uuid PRIMARY KEY,
+    sell_decision_id      uuid NOT NULL,
+    kis_order_id          text,
+    status                text NOT NULL,
+    quantity              int4 NOT NULL,
+    executed_quantity     int4,
+    unit_price            numeric,
+    total_amount          numeric,
+    commission            numeric,
+    net_proceeds          numeric,
+    error_message         text,
+    kis_response          jsonb,
+    execution_timestamp   timestamptz,
+    settlement_timestamp  timestamptz,
+    published_at          timestamptz NOT NULL,
+    correlation_id        uuid NOT NULL,
+    revision              int4 NOT NULL
+);
+
+CREATE TABLE IF NOT EXISTS model_operations.trade_status_history (
+    id               uuid PRIMARY KEY,
+    trade_id         uuid NOT NULL REFERENCES model_operations.trades (id),
+    old_status       text,
+    new_status       text NOT NULL,
+    transitioned_at  timestamptz NOT NULL,
+    kis_response     jsonb,
+    error_message    text,
+    published_at     timestamptz NOT NULL,
+    correlation_id   uuid NOT NULL
+);
+
+CREATE TABLE IF NOT EXISTS model_operations.sell_decisions (
+    id                     uuid PRIMARY KEY,
+    model_id               uuid NOT NULL,
+    status                 text NOT NULL,
+    pbo_score              numeric,
+    dsr_metric             numeric,
+    oos_performance        jsonb,
+    sell_priority          int4,
+    target_quantity        int4,
+    target_price           numeric,
+    approval_id            uuid,
+    execution_id           uuid,
+    created_at             timestamptz NOT NULL,
+    created_by             text NOT NULL,
+    created_justification  text NOT NULL,
+    published_at           timestamptz NOT NULL,
+    correlation_id         uuid NOT NULL,
+    revision               int4 NOT NULL
+);
+
+CREATE TABLE IF NOT EXISTS model_operations.sell_decision_evidence (
+    id               uuid PRIMARY KEY,
+    decision_id      uuid NOT NULL REFERENCES model_operations.sell_decisions (id),
+    evidence_type    text NOT NULL,
+    evidence_url     text NOT NULL,
+    validated_at     timestamptz,
+    validator_email  text NOT NULL,
+    comments         text NOT NULL,
+    published_at     timestamptz NOT NULL,
+    correlation_id   uuid NOT NULL
+);

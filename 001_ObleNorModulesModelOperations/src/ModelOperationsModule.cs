@@ -1,5 +1,7 @@
 using ObleNor.Modules.ModelOperations.Application;
 using ObleNor.Modules.ModelOperations.Features.ApprovalWorkflow;
+using ObleNor.Modules.ModelOperations.SellDecision;
+using ObleNor.Modules.ModelOperations.TradeExecution;
 using ObleNor.Modules.ModelOperations.Infrastructure;
 using ObleNor.Modules.ModelOperations.ShadowRun;
 using ObleNor.Modules.ModelOperations.ShadowRun.Services;
@@ -38,6 +40,20 @@ namespace ObleNor.Modules.ModelOperations
             services.AddScoped<ProposeForReviewHandler>();
             services.AddScoped<ApproveApprovalHandler>();
             services.AddScoped<ActivateModelHandler>();
+            // Trades: every KIS call is refused by KisTradingHardOff.
+            services.AddSingleton<ITradeSql, TradeSql>();
+            services.AddHttpClient<IKisTradeExecutionService, KisTradeExecutionService>();
+            services.AddScoped<SubmitTradeHandler>();
+            services.AddScoped<PollTradeStatusHandler>();
+            services.AddScoped<ConfirmSettlementHandler>();
+            // Sell decisions
+            services.AddSingleton<ISellDecisionSql, SellDecisionSql>();
+            services.AddSingleton<IPboValidator, PboValidator>();
+            services.AddSingleton<IDsrValidator, DsrValidator>();
+            services.AddSingleton<IOosValidator, OosValidator>();
+            services.AddSingleton<ISellPriorityRanker, SellPriorityRanker>();
+            services.AddScoped<IGenerateSellDecisionHandler>(sp => ActivatorUtilities.CreateInstance<GenerateSellDecisionHandler>(
+                sp, Environment.GetEnvironmentVariable("OBLENOR_POSTGRES")!));
             services.AddSingleton<IObservabilityService, ObservabilityService>();
             // Returns the same collection so registrations can be chained.
             return services;

@@ -9,6 +9,7 @@ using Npgsql;
 using ObleNor.BuildingBlocks.Data;
 using ObleNor.BuildingBlocks.Reliability;
 using ObleNor.BuildingBlocks.Time;
+using ObleNor.Host.Jobs;
 using ObleNor.Modules.ModelOperations;
 using ObleNor.Modules.ModelOperations.Scheduling;
 
@@ -67,6 +68,8 @@ var settings = app.Configuration.GetSection("ModelOperations");
 app.Services.RegisterModelOperationsSchedules(
     settings.GetValue<bool>("DispatcherEnabled"),
     settings["DispatcherCron"] ?? "");
+var recurringJobs = app.Services.GetRequiredService<IRecurringJobManager>();
+recurringJobs.AddOrUpdate<TradeStatusPollingJob>("trade-status-polling", job => job.ExecuteAsync(CancellationToken.None), Cron.Minutely());
 app.Run();
 
 public partial class Program
@@ -77,5 +80,7 @@ public partial class Program
         "ObleNor.Modules.ModelOperations.Features.GetModel",
         "ObleNor.Modules.ModelOperations.Features.GetObservabilityMetrics",
         "ObleNor.Modules.ModelOperations.Features.ApprovalWorkflow",
+        "ObleNor.Modules.ModelOperations.TradeExecution",
+        "ObleNor.Modules.ModelOperations.SellDecision",
     ];
 }

@@ -1,5 +1,6 @@
 using FastEndpoints;
 using ObleNor.BuildingBlocks.Time;
+using ObleNor.Modules.ModelOperations.TradeExecution;
 
 namespace ObleNor.Modules.ModelOperations.SellDecision;
 
@@ -100,12 +101,14 @@ public class ListSellDecisionsEndpoint : EndpointWithoutRequest<ListSellDecision
 
 public class ExecuteSellDecisionEndpoint : Endpoint<ExecuteSellDecisionRequest, ExecuteSellDecisionResponse>
 {
-    private readonly ISellDecisionSql _sql;
+    private readonly SubmitTradeHandler _submitTrade;
+    private readonly ITradeSql _trades;
     private readonly IClock _clock;
 
-    public ExecuteSellDecisionEndpoint(ISellDecisionSql sql, IClock clock)
+    public ExecuteSellDecisionEndpoint(SubmitTradeHandler submitTrade, ITradeSql trades, IClock clock)
     {
-        _sql = sql;
+        _submitTrade = submitTrade;
+        _trades = trades;
         _clock = clock;
     }
 
@@ -118,25 +121,27 @@ public class ExecuteSellDecisionEndpoint : Endpoint<ExecuteSellDecisionRequest, 
     public override async Task HandleAsync(ExecuteSellDecisionRequest req, CancellationToken ct)
     {
         var decisionId = Route<Guid>("id", true);
-        var connectionString = Environment.GetEnvironmentVariable("OBLENOR_POSTGRES");
+        var correlationId = Guid.NewGuid();
 
-        using var conn = new Npgsql.NpgsqlConnection(connectionString);
-        await conn.OpenAsync(ct);
-
-        var executionId = Guid.NewGuid();
-        var now = _clock.UtcNow;
-        // The order id is built from the current UTC time to the minute plus "001", so two
-        // executions in the same minute get the same id.
-        var kisOrderId = now.ToString("yyyyMMddHHmm") + "001"; // Mock KIS order ID
+        // The decision is sold through the trade path, so the KIS hard-off refuses it exactly as
+        // it refuses POST /trades, before any trade row is written.
+        var tradeId = await _submitTrade.HandleAsync(new SubmitTradeCommand
+        {
+            SellDecisionId = decisionId,
+            Quantity = req.Quantity,
+            LimitPrice = req.ExecutionPrice,
+            CorrelationId = correlationId
+        }, ct);
+        var trade = await _trades.GetTradeByIdAsync(tradeId, correlationId, ct);
 
         var response = new ExecuteSellDecisionResponse
         {
             DecisionId = decisionId,
-            ExecutionId = executionId,
-            Status = SellDecisionStatus.Executed.ToString(),
-            KisOrderId = kisOrderId,
-            SubmittedAt = now.UtcDateTime,
-            CorrelationId = Guid.NewGuid()
+            ExecutionId = tradeId,
+            Status = trade!.Status.ToString(),
+            KisOrderId = trade.KisOrderId,
+            SubmittedAt = _clock.UtcNow.UtcDateTime,
+            CorrelationId = correlationId
         };
 
         await Send.ResponseAsync(response, 202, ct);
