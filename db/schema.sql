@@ -241,3 +241,35 @@ CREATE TABLE IF NOT EXISTS model_operations.sell_decision_evidence (
     published_at     timestamptz NOT NULL,
     correlation_id   uuid NOT NULL
 );
+
+-- Portfolio reconciliation
+CREATE SCHEMA IF NOT EXISTS portfolio_management;
+
+CREATE TABLE IF NOT EXISTS portfolio_management.holdings (
+    id                    uuid PRIMARY KEY,
+    security_id           uuid NOT NULL,
+    quantity              int4 NOT NULL,
+    weighted_avg_cost     numeric NOT NULL,
+    total_cost_basis      numeric NOT NULL,
+    market_value          numeric,
+    unrealized_gain_loss  numeric,
+    updated_at            timestamptz NOT NULL,
+    published_at          timestamptz NOT NULL,
+    correlation_id        uuid NOT NULL,
+    revision              int4 NOT NULL
+);
+
+CREATE TABLE IF NOT EXISTS portfolio_management.reconciliation_logs (
+    id                          uuid PRIMARY KEY,
+    trade_id                    uuid NOT NULL,
+    holding_id                  uuid NOT NULL,
+    quantity_before             int4 NOT NULL,
+    quantity_after              int4 NOT NULL,
+    cost_basis_delta            numeric NOT NULL,
+    unrealized_gain_loss_delta  numeric NOT NULL,
+    mismatch_detected           boolean NOT NULL,
+    mismatch_reason             text,
+    reconciled_at               timestamptz NOT NULL,
+    published_at                timestamptz NOT NULL,
+    correlation_id              uuid NOT NULL
+);

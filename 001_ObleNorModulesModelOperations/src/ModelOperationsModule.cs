@@ -1,11 +1,14 @@
 using ObleNor.Modules.ModelOperations.Application;
 using ObleNor.Modules.ModelOperations.Features.ApprovalWorkflow;
+using ObleNor.Modules.ModelOperations.PortfolioReconciliation;
 using ObleNor.Modules.ModelOperations.SellDecision;
 using ObleNor.Modules.ModelOperations.TradeExecution;
 using ObleNor.Modules.ModelOperations.Infrastructure;
 using ObleNor.Modules.ModelOperations.ShadowRun;
 using ObleNor.Modules.ModelOperations.ShadowRun.Services;
+using System.Data;
 using Microsoft.Extensions.DependencyInjection;
+using Npgsql;
 using ObleNor.BuildingBlocks.Observability;
 using ObleNor.Modules.ModelOperations.Observability;
 
@@ -46,6 +49,15 @@ namespace ObleNor.Modules.ModelOperations
             services.AddScoped<SubmitTradeHandler>();
             services.AddScoped<PollTradeStatusHandler>();
             services.AddScoped<ConfirmSettlementHandler>();
+            // One opened connection per scope, shared by a handler's transaction and the
+            // repositories that write through it.
+            services.AddScoped<IDbConnection>(sp => sp.GetRequiredService<NpgsqlDataSource>().OpenConnection());
+            // Portfolio reconciliation
+            services.AddScoped<CostBasisCalculator>();
+            services.AddScoped<MismatchDetector>();
+            services.AddScoped<IReconciliationRepository, ReconciliationSql>();
+            services.AddScoped<ReconciliationEngine>();
+            services.AddScoped<ReconcileTradeHandler>();
             // Sell decisions
             services.AddSingleton<ISellDecisionSql, SellDecisionSql>();
             services.AddSingleton<IPboValidator, PboValidator>();

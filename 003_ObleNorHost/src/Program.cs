@@ -82,5 +82,6 @@ public partial class Program
         "ObleNor.Modules.ModelOperations.Features.ApprovalWorkflow",
         "ObleNor.Modules.ModelOperations.TradeExecution",
         "ObleNor.Modules.ModelOperations.SellDecision",
+        "ObleNor.Modules.ModelOperations.PortfolioReconciliation",
     ];
 }

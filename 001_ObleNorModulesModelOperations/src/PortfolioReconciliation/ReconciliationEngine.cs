@@ -103,6 +103,9 @@ public class ReconciliationEngine
             holding.PublishedAt = now;
 
             // ===== STEP 3: Detect Mismatches =====
+            // The ledger expects the basis before the trade plus the bought cost, or less the sold
+            // quantity at the average cost.
+            var ledgerCostBasis = costBasisBefore + executedQuantity * (executedQuantity > 0 ? executedPrice : holding.WeightedAvgCost);
             var mismatches = _mismatchDetector.DetectMismatches(
                 approvedQuantity,
                 executedQuantity,
@@ -111,7 +114,7 @@ public class ReconciliationEngine
                 tradeDate,
                 expectedSettlementDate,
                 actualSettlementDate,
-                costBasisBefore,
+                ledgerCostBasis,
                 holding.TotalCostBasis,
                 now);
 

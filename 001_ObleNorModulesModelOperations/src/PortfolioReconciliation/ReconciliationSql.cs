@@ -79,12 +79,24 @@ public class ReconciliationSql : IReconciliationRepository
               unrealized_gain_loss = @unrealized_gain_loss,
               updated_at = @updated_at,
               published_at = @published_at,
-              revision = revision + 1
+              revision = portfolio_management.holdings.revision + 1
             """;
 
-        // The holding itself is the parameter object, so Dapper binds @security_id and the other
-        // snake_case names only if Holding exposes members with those exact names.
-        await _connection.ExecuteAsync(sql, holding, transaction);
+        // Each member is bound under the snake_case name the SQL uses.
+        await _connection.ExecuteAsync(sql, new
+        {
+            id = holding.Id,
+            security_id = holding.SecurityId,
+            quantity = holding.Quantity,
+            weighted_avg_cost = holding.WeightedAvgCost,
+            total_cost_basis = holding.TotalCostBasis,
+            market_value = holding.MarketValue,
+            unrealized_gain_loss = holding.UnrealizedGainLoss,
+            updated_at = holding.UpdatedAt,
+            published_at = holding.PublishedAt,
+            correlation_id = holding.CorrelationId,
+            revision = holding.Revision
+        }, transaction);
     }
 
     /// <summary>
