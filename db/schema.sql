@@ -273,3 +273,36 @@ CREATE TABLE IF NOT EXISTS portfolio_management.reconciliation_logs (
     published_at                timestamptz NOT NULL,
     correlation_id              uuid NOT NULL
 );
+
+-- Compliance: audit events and GDPR retention
+CREATE TABLE IF NOT EXISTS compliance.audit_events (
+    id              uuid PRIMARY KEY,
+    event_type      text NOT NULL,
+    entity_type     text NOT NULL,
+    entity_id       uuid NOT NULL,
+    actor_email     text NOT NULL,
+    actor_role      text,
+    event_at        timestamptz NOT NULL,
+    result          text NOT NULL,
+    error_message   text,
+    details         jsonb,
+    evidence_links  text[],
+    ip_address      inet,
+    user_agent      text,
+    published_at    timestamptz NOT NULL,
+    correlation_id  uuid NOT NULL,
+    revision        int4 NOT NULL
+);
+
+CREATE TABLE IF NOT EXISTS compliance.gdpr_retention (
+    id                 uuid PRIMARY KEY,
+    event_id           uuid NOT NULL REFERENCES compliance.audit_events (id),
+    customer_id        uuid,
+    data_categories    text[] NOT NULL,
+    retention_ends_at  timestamptz NOT NULL,
+    purge_status       text NOT NULL,
+    purged_at          timestamptz,
+    exception_reason   text,
+    published_at       timestamptz NOT NULL,
+    revision           int4 NOT NULL
+);

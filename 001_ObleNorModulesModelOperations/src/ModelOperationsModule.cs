@@ -1,4 +1,5 @@
 using ObleNor.Modules.ModelOperations.Application;
+using ObleNor.Modules.ModelOperations.Compliance;
 using ObleNor.Modules.ModelOperations.Features.ApprovalWorkflow;
 using ObleNor.Modules.ModelOperations.PortfolioReconciliation;
 using ObleNor.Modules.ModelOperations.SellDecision;
@@ -58,6 +59,11 @@ namespace ObleNor.Modules.ModelOperations
             services.AddScoped<IReconciliationRepository, ReconciliationSql>();
             services.AddScoped<ReconciliationEngine>();
             services.AddScoped<ReconcileTradeHandler>();
+            // Compliance
+            services.AddSingleton<AuditSql>();
+            services.AddScoped<LogAuditEventCommandHandler>();
+            services.AddScoped<ProcessGdprRequestHandler>();
+            services.AddScoped<GdprRedactionJob>();
             // Sell decisions
             services.AddSingleton<ISellDecisionSql, SellDecisionSql>();
             services.AddSingleton<IPboValidator, PboValidator>();

@@ -9,6 +9,7 @@ using Npgsql;
 using ObleNor.BuildingBlocks.Data;
 using ObleNor.BuildingBlocks.Reliability;
 using ObleNor.BuildingBlocks.Time;
+using ObleNor.Host.Consumers;
 using ObleNor.Host.Jobs;
 using ObleNor.Modules.ModelOperations;
 using ObleNor.Modules.ModelOperations.Scheduling;
@@ -28,6 +29,9 @@ services.AddSingleton<IClock, SystemClock>();
 services.AddSingleton<IOutboxWriter, DapperOutboxWriter>();
 services.AddMemoryCache();
 services.AddModelOperationsModule();
+services.AddSingleton<DapperOutboxMessageReader>();
+services.AddSingleton<IInboxStore, DapperInboxStore>();
+services.AddSingleton<IOutboxEventConsumer, AuditTrailConsumer>();
 
 // Endpoints read the raw "email" and "role" claims, and the caller's id as NameIdentifier.
 services.AddAuthentication(JwtBearerDefaults.AuthenticationScheme).AddJwtBearer(o =>
@@ -69,6 +73,7 @@ app.Services.RegisterModelOperationsSchedules(
     settings.GetValue<bool>("DispatcherEnabled"),
     settings["DispatcherCron"] ?? "");
 var recurringJobs = app.Services.GetRequiredService<IRecurringJobManager>();
+recurringJobs.AddOrUpdate<OutboxRelayJob>("outbox-relay", job => job.ExecuteAsync(CancellationToken.None), Cron.Minutely());
 recurringJobs.AddOrUpdate<TradeStatusPollingJob>("trade-status-polling", job => job.ExecuteAsync(CancellationToken.None), Cron.Minutely());
 app.Run();
 
@@ -83,5 +88,6 @@ public partial class Program
         "ObleNor.Modules.ModelOperations.TradeExecution",
         "ObleNor.Modules.ModelOperations.SellDecision",
         "ObleNor.Modules.ModelOperations.PortfolioReconciliation",
+        "ObleNor.Modules.ModelOperations.Compliance",
     ];
 }

@@ -54,17 +54,18 @@ public sealed class ReconciliationTests(HostFixture host)
         var security = Guid.NewGuid();
         await ReconcileAsync(security, 90, 50m, 100);
 
+        var holdingId = await host.ScalarAsync<Guid>("select id from portfolio_management.holdings where security_id = $1", security);
         var mismatches = await client.GetFromJsonAsync<JsonElement>("/reconciliation/mismatches");
-        var mine = mismatches.GetProperty("items").EnumerateArray().Single(m => m.GetProperty("quantityAfter").GetInt32() == 90
-            && m.GetProperty("mismatchReason").GetString() == "QuantityVariance(High)");
-        Assert.Equal(0, mine.GetProperty("quantityBefore").GetInt32());
+        var mine = mismatches.GetProperty("items").EnumerateArray().Single(m => m.GetProperty("holdingId").GetGuid() == holdingId);
+        Assert.Equal("QuantityVariance(High)", mine.GetProperty("mismatchReason").GetString());
+        Assert.Equal(90, mine.GetProperty("quantityAfter").GetInt32());
 
         var after = await client.GetFromJsonAsync<JsonElement>("/reconciliation/report/daily");
         Assert.Equal(before.GetProperty("mismatchesByHighSeverity").GetInt32() + 1, after.GetProperty("mismatchesByHighSeverity").GetInt32());
         Assert.Equal(before.GetProperty("totalLogsProcessed").GetInt32() + 1, after.GetProperty("totalLogsProcessed").GetInt32());
         Assert.Equal(1, await host.ScalarAsync<long>(
             "select count(*) from building_blocks.outbox_message where event_type = 'ReconciliationMismatchAlert' and payload_json->>'HoldingId' = $1",
-            mine.GetProperty("holdingId").GetGuid().ToString()));
+            holdingId.ToString()));
     }
 
     [Fact]

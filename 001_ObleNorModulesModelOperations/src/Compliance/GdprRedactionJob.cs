@@ -18,9 +18,6 @@ public class GdprRedactionJob(
                 customerId,
                 gdprTrackingId);
 
-            // Mark retention records as purged
-            await sql.MarkGdprPurgedAsync(db, customerId, ct);
-
             // Fetch pending retention items for this customer
             var pendingRetentions = await sql.GetPendingGdprRetentionsAsync(db, ct);
             var customerRetentions = pendingRetentions
@@ -32,6 +29,9 @@ public class GdprRedactionJob(
             {
                 await sql.RedactAuditEventDetailsAsync(db, retention.EventId, ct);
             }
+
+            // Mark retention records as purged once their audit details are redacted
+            await sql.MarkGdprPurgedAsync(db, customerId, ct);
 
             logger.LogInformation(
                 "GDPR redaction completed for customer {CustomerId}: {RedactedRecords} audit events anonymized",
