@@ -306,3 +306,60 @@ CREATE TABLE IF NOT EXISTS compliance.gdpr_retention (
     published_at       timestamptz NOT NULL,
     revision           int4 NOT NULL
 );
+
+-- Signal engine
+CREATE SCHEMA IF NOT EXISTS signal_engine;
+
+-- One row of sell-decision facts per lot and as-of time; quality_status 'APPROVED' marks a
+-- context the engine may decide on.
+CREATE TABLE IF NOT EXISTS signal_engine.sell_decision_context (
+    context_id                         uuid PRIMARY KEY,
+    position_lot_id                    uuid NOT NULL,
+    cycle_id                           uuid NOT NULL,
+    evidence_id                        text NOT NULL,
+    dataset_id                         text NOT NULL,
+    model_version                      text NOT NULL,
+    config_version                     text NOT NULL,
+    code_sha                           text NOT NULL,
+    as_of                              timestamptz NOT NULL,
+    published_at_cutoff                timestamptz NOT NULL,
+    current_security_portfolio_weight  numeric NOT NULL,
+    current_lot_portfolio_weight       numeric NOT NULL,
+    strategic_core_floor_weight        numeric NOT NULL,
+    hard_impairment_approved           boolean NOT NULL,
+    capital_floor_breached             boolean NOT NULL,
+    survival_sell_ratio_of_lot         numeric NOT NULL,
+    gap_below_floor_atr                numeric NOT NULL,
+    consecutive_close_breaches         int4 NOT NULL,
+    cooldown_satisfied                 boolean NOT NULL,
+    concentration_sell_ratio_of_lot    numeric NOT NULL,
+    opportunity_edge_lower_bound       numeric NOT NULL,
+    opportunity_sell_ratio_of_lot      numeric NOT NULL,
+    quality_status                     text NOT NULL,
+    content_hash                       text NOT NULL
+);
+
+CREATE TABLE IF NOT EXISTS signal_engine.signal_decision (
+    decision_id                             uuid PRIMARY KEY,
+    position_lot_id                         uuid NOT NULL,
+    cycle_id                                uuid NOT NULL,
+    action                                  text NOT NULL,
+    sell_ratio_of_lot                       numeric NOT NULL,
+    target_security_portfolio_weight_after  numeric NOT NULL,
+    policy_id                               text NOT NULL,
+    priority                                int4 NOT NULL,
+    reason_code                             text NOT NULL,
+    evidence_id                             text NOT NULL,
+    dataset_id                              text NOT NULL,
+    model_version                           text NOT NULL,
+    config_version                          text NOT NULL,
+    code_sha                                text NOT NULL,
+    decision_contract_version               text NOT NULL,
+    policy_trace_schema_version             int4 NOT NULL,
+    reentry_eligible                        boolean NOT NULL,
+    policy_trace_json                       jsonb NOT NULL,
+    idempotency_key                         text NOT NULL UNIQUE,
+    correlation_id                          text,
+    created_at                              timestamptz NOT NULL,
+    decision_hash                           text NOT NULL
+);

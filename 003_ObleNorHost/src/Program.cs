@@ -13,6 +13,10 @@ using ObleNor.Host.Consumers;
 using ObleNor.Host.Jobs;
 using ObleNor.Modules.ModelOperations;
 using ObleNor.Modules.ModelOperations.Scheduling;
+using ObleNor.Modules.SignalEngine.Application;
+using ObleNor.Modules.SignalEngine.Domain;
+using ObleNor.Modules.SignalEngine.Domain.Policies;
+using ObleNor.Modules.SignalEngine.Infrastructure;
 
 var builder = WebApplication.CreateBuilder(args);
 
@@ -32,6 +36,17 @@ services.AddModelOperationsModule();
 services.AddSingleton<DapperOutboxMessageReader>();
 services.AddSingleton<IInboxStore, DapperInboxStore>();
 services.AddSingleton<IOutboxEventConsumer, AuditTrailConsumer>();
+
+// Signal engine: the six sell policies, evaluated by the chain in priority order.
+services.AddSingleton<ISellPolicy, HardImpairmentPolicy>();
+services.AddSingleton<ISellPolicy, PortfolioSurvivalPolicy>();
+services.AddSingleton<ISellPolicy, GapFloorBreachPolicy>();
+services.AddSingleton<ISellPolicy, TwoCloseFloorBreachPolicy>();
+services.AddSingleton<ISellPolicy, ConcentrationLiquidityPolicy>();
+services.AddSingleton<ISellPolicy, OpportunityCostPolicy>();
+services.AddSingleton<SellPolicyChain>();
+services.AddSingleton<ISellDecisionContextReader, DapperSellDecisionContextReader>();
+services.AddSingleton<ISellDecisionService, SellDecisionService>();
 
 // Endpoints read the raw "email" and "role" claims, and the caller's id as NameIdentifier.
 services.AddAuthentication(JwtBearerDefaults.AuthenticationScheme).AddJwtBearer(o =>
@@ -89,5 +104,6 @@ public partial class Program
         "ObleNor.Modules.ModelOperations.SellDecision",
         "ObleNor.Modules.ModelOperations.PortfolioReconciliation",
         "ObleNor.Modules.ModelOperations.Compliance",
+        "ObleNor.Modules.SignalEngine",
     ];
 }

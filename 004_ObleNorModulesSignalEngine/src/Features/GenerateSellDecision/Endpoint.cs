@@ -1,3 +1,6 @@
+using FastEndpoints;
+using ObleNor.Modules.SignalEngine.Application;
+
 namespace ObleNor.Modules.SignalEngine.Features.GenerateSellDecision;
 
 /// <summary>
@@ -9,3 +12,38 @@ public sealed record Request(
     DateTimeOffset AsOf,
     string IdempotencyKey,
     string? CorrelationId);
+
+/// <summary>
+/// Evaluates the sell-policy chain on the lot's newest approved context and stores the decision
+/// once per idempotency key; a lot without an approved context answers 404.
+/// </summary>
+public sealed class Endpoint : Endpoint<Request, GeneratedSellDecision>
+{
+    private readonly ISellDecisionService _service;
+
+    public Endpoint(ISellDecisionService service)
+    {
+        _service = service;
+    }
+
+    public override void Configure()
+    {
+        Post("/internal/v1/sell-decisions");
+        Roles("Quant", "System");
+        Tags("SignalEngine");
+    }
+
+    public override async Task HandleAsync(Request req, CancellationToken ct)
+    {
+        var decision = await _service.GenerateAsync(
+            new GenerateSellDecisionCommand(req.PositionLotId, req.AsOf, req.IdempotencyKey, req.CorrelationId),
+            ct);
+        if (decision is null)
+        {
+            await Send.NotFoundAsync(ct);
+            return;
+        }
+
+        await Send.OkAsync(decision, ct);
+    }
+}
