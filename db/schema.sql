@@ -363,3 +363,21 @@ CREATE TABLE IF NOT EXISTS signal_engine.signal_decision (
     created_at                              timestamptz NOT NULL,
     decision_hash                           text NOT NULL
 );
+
+-- Market data imports
+CREATE SCHEMA IF NOT EXISTS market_data;
+
+CREATE TABLE IF NOT EXISTS market_data.krx_imports (
+    id              uuid PRIMARY KEY,
+    import_at       date NOT NULL,
+    row_count       int4 NOT NULL,
+    checksum        text NOT NULL,
+    status          text NOT NULL,
+    error_message   text,
+    published_at    timestamptz NOT NULL,
+    correlation_id  uuid NOT NULL,
+    revision        int4 NOT NULL
+);
+
+CREATE TABLE IF NOT EXISTS market_data.opendart_imports (LIKE market_data.krx_imports INCLUDING ALL);
+CREATE TABLE IF NOT EXISTS market_data.kis_imports (LIKE market_data.krx_imports INCLUDING ALL);

@@ -6,6 +6,7 @@ using ObleNor.Modules.ModelOperations.SellDecision;
 using ObleNor.Modules.ModelOperations.TradeExecution;
 using ObleNor.Modules.ModelOperations.Infrastructure;
 using ObleNor.Modules.ModelOperations.ShadowRun;
+using ObleNor.Modules.ModelOperations.ShadowRun.Features.ImportMarketData;
 using ObleNor.Modules.ModelOperations.ShadowRun.Services;
 using System.Data;
 using Microsoft.Extensions.DependencyInjection;
@@ -37,6 +38,13 @@ namespace ObleNor.Modules.ModelOperations
             // not depend on the scoped services registered above, or resolving it would capture a
             // scoped instance.
             services.AddSingleton<IMarketCalendarService, MarketCalendarService>();
+            // Market data from KRX, OpenDART and KIS, and the daily import job.
+            services.AddHttpClient<IKrxDataService, KrxDataService>();
+            services.AddHttpClient<IOpenDartDataService, OpenDartDataService>();
+            services.AddHttpClient<IKisDataService, KisDataService>();
+            services.AddScoped(sp => ActivatorUtilities.CreateInstance<ImportMarketDataHandler>(
+                sp, Environment.GetEnvironmentVariable("OBLENOR_POSTGRES")!));
+            services.AddScoped<ScheduleDailyImportsJob>();
             services.AddSingleton<MetricsSql>();
             // The approval workflow opens its own connections from the program's connection string.
             services.AddSingleton(_ => new ApprovalWorkflowSql(Environment.GetEnvironmentVariable("OBLENOR_POSTGRES")!));

@@ -13,6 +13,7 @@ using ObleNor.Host.Consumers;
 using ObleNor.Host.Jobs;
 using ObleNor.Modules.ModelOperations;
 using ObleNor.Modules.ModelOperations.Scheduling;
+using ObleNor.Modules.ModelOperations.ShadowRun.Features.ImportMarketData;
 using ObleNor.Modules.SignalEngine.Application;
 using ObleNor.Modules.SignalEngine.Domain;
 using ObleNor.Modules.SignalEngine.Domain.Policies;
@@ -89,6 +90,7 @@ app.Services.RegisterModelOperationsSchedules(
     settings["DispatcherCron"] ?? "");
 var recurringJobs = app.Services.GetRequiredService<IRecurringJobManager>();
 recurringJobs.AddOrUpdate<OutboxRelayJob>("outbox-relay", job => job.ExecuteAsync(CancellationToken.None), Cron.Minutely());
+recurringJobs.AddOrUpdate<ScheduleDailyImportsJob>("daily-market-data-imports", job => job.ExecuteAsync(CancellationToken.None), Cron.Daily(7));
 recurringJobs.AddOrUpdate<TradeStatusPollingJob>("trade-status-polling", job => job.ExecuteAsync(CancellationToken.None), Cron.Minutely());
 app.Run();
 

@@ -23,15 +23,16 @@ public sealed class KisDataService(
     private const int MaxRetries = 3;
     private const int InitialBackoffMs = 300;
     private const int MaxBackoffMs = 90000;
-    // API base URL (virtual trading)
-    private const string KisApiBaseUrl = "https://openapivts.kish.com";
+    // API base URL (virtual trading); KIS_API_URL points the service at another host, such as a
+    // stand-in.
+    private static readonly string KisApiBaseUrl = Environment.GetEnvironmentVariable("KIS_API_URL") ?? "https://openapivts.kish.com";
     private static readonly Action<ILogger, string, Exception?> LogFetchingOrders =
         LoggerMessage.Define<string>(
             LogLevel.Information,
             new EventId(20, nameof(LogFetchingOrders)),
             "Fetching KIS trading orders for {AccountNumber}");
-    private static readonly Action<ILogger, string, int, Exception?> LogFetchedOrders =
-        LoggerMessage.Define<string, int>(
+    private static readonly Action<ILogger, int, string, Exception?> LogFetchedOrders =
+        LoggerMessage.Define<int, string>(
             LogLevel.Information,
             new EventId(21, nameof(LogFetchedOrders)),
             "Fetched {OrderCount} orders for {AccountNumber}");
@@ -112,7 +113,7 @@ public sealed class KisDataService(
                 cacheKey,
                 orders.AsReadOnly(),
                 cacheExpiry);
-            LogFetchedOrders(_logger, accountNumber, orders.Count, null);
+            LogFetchedOrders(_logger, orders.Count, accountNumber, null);
             return orders.AsReadOnly();
         }
         catch (Exception ex)

@@ -32,7 +32,8 @@ public sealed class KrxDataService : IKrxDataService
     private const int InitialBackoffMs = 100;
     private const int MaxBackoffMs = 30000; // 30 seconds
 
-    private const string KrxApiBaseUrl = "https://data.krx.co.kr";
+    // KRX_OPENAPI_URL points the service at another host, such as a stand-in.
+    private static readonly string KrxApiBaseUrl = Environment.GetEnvironmentVariable("KRX_OPENAPI_URL") ?? "https://data.krx.co.kr";
     private const string KrxApiEndpoint = "/svc/sample/apis/idx/krx_dd_trd";
 
     public KrxDataService(
@@ -105,7 +106,7 @@ public sealed class KrxDataService : IKrxDataService
         // fallback answer is served for 24 hours under this key.
         _cache.Set(cacheKey, result, cacheOptions);
 
-        LogFetchedOhlcv(_logger, ticker, result.Count, null);
+        LogFetchedOhlcv(_logger, result.Count, ticker, null);
         return result;
     }
 
@@ -237,25 +238,24 @@ public sealed class KrxDataService : IKrxDataService
             }
         }
 
-        // Combine all responses (KRX returns array of items)
-        return "[" + string.Join(",", results.Select(r => ExtractPriceItems(r))) + "]";
+        // Combine all responses into one array of the days' items
+        return JsonSerializer.Serialize(results.SelectMany(ExtractPriceItems));
     }
 
     /// <summary>
     /// Extract price items from KRX response
     /// </summary>
-    private string ExtractPriceItems(string krxResponse)
+    private List<PriceItem> ExtractPriceItems(string krxResponse)
     {
         try
         {
             var response = JsonSerializer.Deserialize<KrxPriceResponse>(krxResponse);
-            var items = response?.Response?.Body?.Items ?? new List<PriceItem>();
-            return JsonSerializer.Serialize(items);
+            return response?.Response?.Body?.Items ?? new List<PriceItem>();
         }
         catch
         {
-            // Any malformed day body becomes an empty array instead of failing the whole range.
-            return "[]";
+            // Any malformed day body adds no items instead of failing the whole range.
+            return new List<PriceItem>();
         }
     }
 
@@ -284,6 +284,9 @@ public sealed class KrxDataService : IKrxDataService
                         continue;
                     // ParseExact uses the current culture; a value not matching yyyyMMdd throws
                     // and drops only this element.
+                    // A day's answer holds every instrument; only the asked one's items are kept.
+                    if (element.TryGetProperty("IsuSrtCd", out var codeProp) && codeProp.GetString() != ticker)
+                        continue;
                     var date = DateOnly.ParseExact(bassDtProp.GetString()!, "yyyyMMdd");
                     var bar = new OhlcvBar(
                         date,
@@ -332,8 +335,8 @@ public sealed class KrxDataService : IKrxDataService
             new EventId(1, nameof(LogFetchingOhlcv)),
             "Fetching OHLCV: {Ticker} ({Start:yyyy-MM-dd} to {End:yyyy-MM-dd})");
 
-    private static readonly Action<ILogger, string, int, Exception?> LogFetchedOhlcv =
-        LoggerMessage.Define<string, int>(
+    private static readonly Action<ILogger, int, string, Exception?> LogFetchedOhlcv =
+        LoggerMessage.Define<int, string>(
             LogLevel.Information,
             new EventId(2, nameof(LogFetchedOhlcv)),
             "Fetched {BarCount} OHLCV bars for {Ticker}");

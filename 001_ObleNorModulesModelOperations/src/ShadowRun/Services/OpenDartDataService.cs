@@ -17,7 +17,8 @@ public sealed class OpenDartDataService : IOpenDartDataService
     private const int InitialBackoffMs = 200;
     private const int MaxBackoffMs = 60000;
 
-    private const string OpenDartApiBaseUrl = "https://opendart.fss.or.kr/api";
+    // OPENDART_API_URL points the service at another host, such as a stand-in.
+    private static readonly string OpenDartApiBaseUrl = Environment.GetEnvironmentVariable("OPENDART_API_URL") ?? "https://opendart.fss.or.kr/api";
 
     public OpenDartDataService(
         HttpClient httpClient,
@@ -72,7 +73,7 @@ public sealed class OpenDartDataService : IOpenDartDataService
                 // or remove from the stored list.
                 _cache.Set(cacheKey, (IReadOnlyList<DisclosureItem>)disclosures.AsReadOnly(), cacheOptions);
 
-                LogFetchedDisclosure(_logger, corpCode, disclosures.Count, null!);
+                LogFetchedDisclosure(_logger, disclosures.Count, corpCode, null!);
                 return disclosures;
             }
             catch (HttpRequestException ex) when (IsTransientError(ex))
@@ -273,12 +274,8 @@ public sealed class OpenDartDataService : IOpenDartDataService
         LoggerMessage.Define<string>(LogLevel.Information, new EventId(10, nameof(LogFetchingDisclosure)),
             "Fetching OpenDart disclosures for {CorpCode}");
 
-    /// <summary>
-    /// Argument order is corp code then count, matching the call site, even though the template
-    /// names the count first.
-    /// </summary>
-    private static readonly Action<ILogger, string, int, Exception?> LogFetchedDisclosure =
-        LoggerMessage.Define<string, int>(LogLevel.Information, new EventId(11, nameof(LogFetchedDisclosure)),
+    private static readonly Action<ILogger, int, string, Exception?> LogFetchedDisclosure =
+        LoggerMessage.Define<int, string>(LogLevel.Information, new EventId(11, nameof(LogFetchedDisclosure)),
             "Fetched {ItemCount} disclosures for {CorpCode}");
 
     private static readonly Action<ILogger, string, Exception?> LogCacheHit =
