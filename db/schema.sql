@@ -381,3 +381,21 @@ CREATE TABLE IF NOT EXISTS market_data.krx_imports (
 
 CREATE TABLE IF NOT EXISTS market_data.opendart_imports (LIKE market_data.krx_imports INCLUDING ALL);
 CREATE TABLE IF NOT EXISTS market_data.kis_imports (LIKE market_data.krx_imports INCLUDING ALL);
+
+-- Shadow runs
+CREATE TABLE IF NOT EXISTS model_operations.shadow_run (
+    run_id                    uuid PRIMARY KEY,
+    model_id                  uuid NOT NULL,
+    window_start              date NOT NULL,
+    window_end                date NOT NULL,
+    status                    text NOT NULL,
+    metrics_json              jsonb,
+    phase_analysis_json       jsonb,
+    cost_analysis_json        jsonb,
+    false_exit_analysis_json  jsonb,
+    validation_gates_json     jsonb,
+    error_message             text,
+    created_at                timestamptz NOT NULL,
+    completed_at              timestamptz,
+    published_at              timestamptz
+);

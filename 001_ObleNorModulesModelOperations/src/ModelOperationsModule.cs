@@ -45,6 +45,10 @@ namespace ObleNor.Modules.ModelOperations
             services.AddScoped(sp => ActivatorUtilities.CreateInstance<ImportMarketDataHandler>(
                 sp, Environment.GetEnvironmentVariable("OBLENOR_POSTGRES")!));
             services.AddScoped<ScheduleDailyImportsJob>();
+            // Shadow runs
+            services.AddSingleton<ShadowRunQueries>();
+            services.AddSingleton<ReplayEngine>();
+            services.AddSingleton<MetricsCalculator>();
             services.AddSingleton<MetricsSql>();
             // The approval workflow opens its own connections from the program's connection string.
             services.AddSingleton(_ => new ApprovalWorkflowSql(Environment.GetEnvironmentVariable("OBLENOR_POSTGRES")!));

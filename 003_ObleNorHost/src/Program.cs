@@ -10,6 +10,7 @@ using ObleNor.BuildingBlocks.Data;
 using ObleNor.BuildingBlocks.Reliability;
 using ObleNor.BuildingBlocks.Time;
 using ObleNor.Host.Consumers;
+using ObleNor.Host.Features.ShadowRun;
 using ObleNor.Host.Jobs;
 using ObleNor.Modules.ModelOperations;
 using ObleNor.Modules.ModelOperations.Scheduling;
@@ -73,7 +74,12 @@ services.AddAuthentication(JwtBearerDefaults.AuthenticationScheme).AddJwtBearer(
     };
 });
 services.AddAuthorization();
-services.AddFastEndpoints(o => o.Filter = t => EnabledAreas.Any(a => t.Namespace!.StartsWith(a)));
+services.AddScoped<InitiateShadowRunHandler>();
+services.AddFastEndpoints(o =>
+{
+    o.IncludeAbstractValidators = true;
+    o.Filter = t => EnabledAreas.Any(a => t.Namespace!.StartsWith(a));
+});
 
 services.AddHangfire(c => c.UsePostgreSqlStorage(o => o.UseNpgsqlConnection(connectionString)));
 services.AddHangfireServer(o => o.Queues =
@@ -107,5 +113,7 @@ public partial class Program
         "ObleNor.Modules.ModelOperations.PortfolioReconciliation",
         "ObleNor.Modules.ModelOperations.Compliance",
         "ObleNor.Modules.SignalEngine",
+        "ObleNor.Host.Endpoints",
+        "ObleNor.Host.Features.ShadowRun",
     ];
 }

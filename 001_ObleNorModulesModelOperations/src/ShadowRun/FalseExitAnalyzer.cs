@@ -68,11 +68,13 @@ public sealed class FalseExitAnalyzer
             ? totalReentryDays / exitWithReentryCount
             : 0;
 
+        // Every exit followed by a re-entry signal is both a false exit and a re-entry, so the
+        // re-entry share of all exits is the false-exit rate.
         return new FalseExitMetrics(
-            totalExits,
-            exitWithReentryCount,
-            falseExitCount,
-            falseExitRate,
-            avgReentryDay);
+            FalseExitCount: falseExitCount,
+            ReentryCount: exitWithReentryCount,
+            ReentrySuccessCount: exitWithReentryCount,
+            ReentrySuccessRate: falseExitRate,
+            AverageDaysOutOfPosition: avgReentryDay);
     }
 }

@@ -14,8 +14,9 @@ public sealed class PhaseSegmentation
             return new PhaseBreakdownDto(EmptyMetrics(), EmptyMetrics(), EmptyMetrics(), EmptyMetrics());
         }
 
-        // Classify regime for each date
-        var regimeList = RegimeClassifier.Classify(dailyReturns.Select(dr => (dr.Date, 100m)).ToList());
+        // Classify regime on the window's price path, compounded from 100 by the daily returns
+        var level = 100m;
+        var regimeList = RegimeClassifier.Classify(dailyReturns.Select(dr => (dr.Date, level *= 1 + dr.DailyReturn)).ToList());
 
         var returnsByRegime = new Dictionary<MarketRegime, List<decimal>>();
         // Indexing by i relies on Classify returning one entry per input, in input order.

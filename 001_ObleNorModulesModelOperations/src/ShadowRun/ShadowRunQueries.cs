@@ -1,3 +1,4 @@
+using System.Data.Common;
 using System.Text.Json;
 using Dapper;
 using ObleNor.BuildingBlocks.Data;
@@ -64,6 +65,46 @@ public sealed class ShadowRunQueries
     }
 
     /// <summary>
+    /// Stores a run's result on its queued row and publishes it, inside the caller's transaction.
+    /// </summary>
+    public Task CompleteShadowRunAsync(
+        DbConnection connection,
+        DbTransaction transaction,
+        ShadowRunResult result,
+        DateTimeOffset completedAt,
+        CancellationToken cancellationToken)
+    {
+        return connection.ExecuteAsync(new CommandDefinition(
+            """
+            update model_operations.shadow_run
+            set status = @Status,
+                metrics_json = cast(@MetricsJson as jsonb),
+                phase_analysis_json = cast(@PhaseJson as jsonb),
+                cost_analysis_json = cast(@CostJson as jsonb),
+                false_exit_analysis_json = cast(@FalseExitJson as jsonb),
+                validation_gates_json = cast(@ValidationJson as jsonb),
+                error_message = @ErrorMessage,
+                completed_at = @CompletedAt,
+                published_at = @CompletedAt
+            where run_id = @RunId
+            """,
+            new
+            {
+                result.RunId,
+                Status = result.Status.ToString(),
+                MetricsJson = SerializeMetrics(result.Metrics),
+                PhaseJson = SerializePhaseBreakdown(result.PhaseAnalysis),
+                CostJson = SerializeCostAnalysis(result.CostAnalysis),
+                FalseExitJson = SerializeFalseExitAnalysis(result.FalseExitAnalysis),
+                ValidationJson = SerializeValidationGates(result.ValidationGates),
+                result.ErrorMessage,
+                CompletedAt = completedAt,
+            },
+            transaction,
+            cancellationToken: cancellationToken));
+    }
+
+    /// <summary>
     /// Inserts a queued shadow run record. Called by the API endpoint before enqueueing the Hangfire job.
     /// This ensures the run is immediately visible in the DB for status queries while the job waits to execute.
     /// </summary>
@@ -117,7 +158,10 @@ public sealed class ShadowRunQueries
                 window_end as WindowEndDate,
                 status as Status,
                 error_message as ErrorMessage,
-                created_at as CreatedAt
+                created_at as CreatedAt,
+                completed_at as CompletedAt,
+                metrics_json::text as MetricsJson,
+                validation_gates_json::text as ValidationGatesJson
             from model_operations.shadow_run
             where model_id = @ModelId
               and published_at <= @Cutoff
@@ -132,14 +176,17 @@ public sealed class ShadowRunQueries
         if (row == null)
             return null;
 
-        // Reconstruct a minimal ShadowRunResult (metrics would be loaded from JSONB if needed)
+        // Reconstruct a ShadowRunResult with its stored metrics and gates; the other analyses stay
+        // empty. PostgreSQL folds the unquoted aliases to lower case.
         return new ShadowRunResult(
-            RunId: (Guid)row.RunId,
-            ModelId: (Guid)row.ModelId,
-            WindowStartDate: (DateOnly)row.WindowStartDate,
-            WindowEndDate: (DateOnly)row.WindowEndDate,
-            Status: Enum.Parse<ShadowRunStatus>((string)row.Status),
-            Metrics: new ShadowRunMetrics(0, 0, 0, 0, 0, 0, 0, 0),
+            RunId: (Guid)row.runid,
+            ModelId: (Guid)row.modelid,
+            WindowStartDate: (DateOnly)row.windowstartdate,
+            WindowEndDate: (DateOnly)row.windowenddate,
+            Status: Enum.Parse<ShadowRunStatus>((string)row.status),
+            Metrics: row.metricsjson is string metricsJson
+                ? JsonSerializer.Deserialize<ShadowRunMetrics>(metricsJson)!
+                : new ShadowRunMetrics(0, 0, 0, 0, 0, 0, 0, 0),
             PhaseAnalysis: new PhaseBreakdown(
                 new PhaseMetrics(0, 0, 0, 0, 0),
                 new PhaseMetrics(0, 0, 0, 0, 0),
@@ -147,9 +194,12 @@ public sealed class ShadowRunQueries
                 new PhaseMetrics(0, 0, 0, 0, 0)),
             CostAnalysis: new CostAnalysis(0, 0, false),
             FalseExitAnalysis: new FalseExitAnalysis(0, 0, 0, 0),
-            ValidationGates: new ValidationGates(false, false, false, false),
-            ErrorMessage: (string?)row.ErrorMessage,
-            CreatedAt: (DateTimeOffset)row.CreatedAt);
+            ValidationGates: row.validationgatesjson is string gatesJson
+                ? JsonSerializer.Deserialize<ValidationGates>(gatesJson)!
+                : new ValidationGates(false, false, false, false),
+            ErrorMessage: (string?)row.errormessage,
+            CreatedAt: (DateTimeOffset)row.createdat,
+            CompletedAt: (DateTimeOffset?)row.completedat);
     }
 
     /// <summary>

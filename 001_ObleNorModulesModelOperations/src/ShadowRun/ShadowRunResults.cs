@@ -18,8 +18,8 @@ public sealed record ShadowRunCommand(
     MarketPhaseFilter PhaseFilter = MarketPhaseFilter.All
 )
 {
-    /// <summary>RunId được sinh ngay khi tạo command.</summary>
-    public Guid RunId { get; } = Guid.NewGuid();
+    /// <summary>RunId của bản ghi đã xếp hàng, do handler gán.</summary>
+    public Guid RunId { get; init; }
 }
 
 /// <summary>
@@ -49,7 +49,8 @@ public sealed record ShadowRunResult(
     FalseExitAnalysis FalseExitAnalysis,
     ValidationGates ValidationGates,
     string? ErrorMessage = null,
-    DateTimeOffset CreatedAt = default
+    DateTimeOffset CreatedAt = default,
+    DateTimeOffset? CompletedAt = null
 );
 
 /// <summary>

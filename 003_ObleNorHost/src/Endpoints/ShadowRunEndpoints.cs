@@ -6,6 +6,25 @@ using ObleNor.Modules.ModelOperations.ShadowRun;
 namespace ObleNor.Host.Endpoints;
 
 /// <summary>
+/// POST /api/shadow-runs — queue a shadow run of a model over a window.
+/// </summary>
+public sealed class InitiateShadowRunEndpoint(InitiateShadowRunHandler handler)
+    : Endpoint<InitiateShadowRunRequest, InitiateShadowRunResponse>
+{
+    public override void Configure()
+    {
+        Post("/api/shadow-runs");
+        Roles("Quant", "Administrator");
+    }
+
+    public override async Task HandleAsync(InitiateShadowRunRequest req, CancellationToken ct)
+    {
+        var response = await handler.HandleAsync(req, Guid.NewGuid(), ct);
+        await Send.ResponseAsync(response, 202, ct);
+    }
+}
+
+/// <summary>
 /// GET /api/shadow-runs/latest?modelId= — the latest shadow run of a model.
 /// </summary>
 public sealed class GetLatestShadowRunEndpoint(ShadowRunQueries queries, IClock clock)
@@ -34,7 +53,7 @@ public sealed class GetLatestShadowRunEndpoint(ShadowRunQueries queries, IClock 
             run.ModelId,
             run.Status.ToString(),
             run.CreatedAt,
-            null,
+            run.CompletedAt,
             complete ? new ShadowRunMetricsDto(m.TotalReturn, m.SharpeRatio, m.CalmurRatio, m.MaximumDrawdown, m.WinRate, m.ProbOfBacktestOverfit, m.DailySharePercentile, m.TradingDays) : null,
             complete ? new ValidationGatesDto(g.PboUnder20, g.DsrAbove95, g.CostTwoXPositive, g.AllGatesPassed) : null,
             run.ErrorMessage), ct);

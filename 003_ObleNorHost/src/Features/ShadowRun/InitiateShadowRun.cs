@@ -75,14 +75,14 @@ public sealed class InitiateShadowRunHandler(
             request.WindowStart,
             request.WindowEnd,
             ParsePhaseFilter(request.PhaseFilter)
-        );
+        ) { RunId = runId };
 
         LogInitiated(logger, runId, request.ModelId, request.WindowStart, request.WindowEnd, null);
 
         // One timestamp serves both the stored record and the response, so they always agree.
         var createdAt = clock.UtcNow;
         // The queued record is written before the job is scheduled.
-        await queries.InsertShadowRunQueuedAsync(runId, request.ModelId, request.WindowStart, request.WindowEnd, createdAt);
+        await queries.InsertShadowRunQueuedAsync(runId, request.ModelId, request.WindowStart, request.WindowEnd, createdAt, cancellationToken);
 
         // The request token is not passed in, so the job outlives the HTTP request; Hangfire
         // supplies its own token when it runs the job.
