@@ -399,3 +399,84 @@ CREATE TABLE IF NOT EXISTS model_operations.shadow_run (
     completed_at              timestamptz,
     published_at              timestamptz
 );
+
+-- Portfolio risk
+CREATE SCHEMA IF NOT EXISTS risk_management;
+
+-- A portfolio's positions: the dashboard, stress tests and risk calculation start from these.
+CREATE TABLE IF NOT EXISTS risk_management.portfolio_positions (
+    portfolio_id  uuid NOT NULL,
+    symbol        text NOT NULL,
+    asset_class   text NOT NULL,
+    quantity      numeric NOT NULL,
+    market_price  numeric NOT NULL,
+    PRIMARY KEY (portfolio_id, symbol)
+);
+
+CREATE TABLE IF NOT EXISTS risk_management.risk_alerts (
+    alert_id         uuid PRIMARY KEY,
+    portfolio_id     uuid NOT NULL,
+    threshold_type   text NOT NULL,
+    status           text NOT NULL,
+    current_value    numeric NOT NULL,
+    threshold_value  numeric NOT NULL,
+    message          text NOT NULL,
+    triggered_at     timestamptz NOT NULL,
+    warned_at        timestamptz,
+    critical_at      timestamptz,
+    resolved_at      timestamptz,
+    removed_at       timestamptz
+);
+
+CREATE TABLE IF NOT EXISTS risk_management.risk_metrics (
+    id                     bigserial PRIMARY KEY,
+    portfolio_id           uuid NOT NULL,
+    calculation_date       date NOT NULL,
+    var_95_amount          numeric NOT NULL,
+    var_95_percent         numeric NOT NULL,
+    sharpe_ratio           numeric NOT NULL,
+    sortino_ratio          numeric NOT NULL,
+    volatility_annualized  numeric NOT NULL,
+    top_five_percent       numeric NOT NULL,
+    hirschman_index        numeric NOT NULL,
+    max_single_position    numeric NOT NULL,
+    quality_score          int4 NOT NULL,
+    published_at           timestamptz NOT NULL
+);
+
+CREATE TABLE IF NOT EXISTS risk_management.risk_calculation_jobs (
+    portfolio_id      uuid NOT NULL,
+    calculation_date  date NOT NULL,
+    status            text NOT NULL,
+    completed_at      timestamptz,
+    duration_seconds  int4,
+    error_message     text,
+    updated_at        timestamptz NOT NULL DEFAULT now(),
+    PRIMARY KEY (portfolio_id, calculation_date)
+);
+
+CREATE TABLE IF NOT EXISTS risk_management.stress_test_results (
+    stress_test_id          uuid PRIMARY KEY,
+    portfolio_id            uuid NOT NULL,
+    scenario_id             text NOT NULL,
+    run_date                date NOT NULL,
+    correlation_id          text NOT NULL,
+    status                  text NOT NULL,
+    portfolio_loss          numeric,
+    portfolio_loss_percent  numeric,
+    baseline_var            numeric,
+    stressed_var            numeric,
+    completed_at            timestamptz
+);
+
+-- Events of the host's features, payload as the JSON text they insert
+CREATE SCHEMA IF NOT EXISTS shared;
+
+CREATE TABLE IF NOT EXISTS shared.outbox (
+    id              bigserial PRIMARY KEY,
+    aggregate_id    uuid NOT NULL,
+    event_type      text NOT NULL,
+    payload         text NOT NULL,
+    published_at    timestamptz NOT NULL,
+    correlation_id  text NOT NULL
+);

@@ -10,6 +10,7 @@ using ObleNor.BuildingBlocks.Data;
 using ObleNor.BuildingBlocks.Reliability;
 using ObleNor.BuildingBlocks.Time;
 using ObleNor.Host.Consumers;
+using ObleNor.Host.Features.Portfolio;
 using ObleNor.Host.Features.ShadowRun;
 using ObleNor.Host.Jobs;
 using ObleNor.Modules.ModelOperations;
@@ -75,6 +76,14 @@ services.AddAuthentication(JwtBearerDefaults.AuthenticationScheme).AddJwtBearer(
 });
 services.AddAuthorization();
 services.AddScoped<InitiateShadowRunHandler>();
+
+// Portfolio risk: alerts, dashboard, stress tests and the risk calculation.
+services.AddScoped<IAlertService, AlertService>();
+services.AddScoped<IAlertEscalationJob, AlertEscalationJobHandler>();
+services.AddScoped<IDashboardService, DashboardService>();
+services.AddScoped<IStressTestService, StressTestService>();
+services.AddScoped<IStressTestJob, StressTestJobHandler>();
+services.AddScoped<IRiskCalculationJob, RiskCalculationJobHandler>();
 services.AddFastEndpoints(o =>
 {
     o.IncludeAbstractValidators = true;
@@ -97,6 +106,7 @@ app.Services.RegisterModelOperationsSchedules(
 var recurringJobs = app.Services.GetRequiredService<IRecurringJobManager>();
 recurringJobs.AddOrUpdate<OutboxRelayJob>("outbox-relay", job => job.ExecuteAsync(CancellationToken.None), Cron.Minutely());
 recurringJobs.AddOrUpdate<ScheduleDailyImportsJob>("daily-market-data-imports", job => job.ExecuteAsync(CancellationToken.None), Cron.Daily(7));
+recurringJobs.AddOrUpdate<IAlertEscalationJob>("alert-escalation", job => job.ExecuteAsync(CancellationToken.None), Cron.Minutely());
 recurringJobs.AddOrUpdate<TradeStatusPollingJob>("trade-status-polling", job => job.ExecuteAsync(CancellationToken.None), Cron.Minutely());
 app.Run();
 
@@ -115,5 +125,6 @@ public partial class Program
         "ObleNor.Modules.SignalEngine",
         "ObleNor.Host.Endpoints",
         "ObleNor.Host.Features.ShadowRun",
+        "ObleNor.Host.Features.Portfolio",
     ];
 }

@@ -1,4 +1,6 @@
+using Dapper;
 using Hangfire;
+using ObleNor.Modules.ModelOperations.ShadowRun;
 using ObleNor.Modules.ModelOperations.Domain;
 using Npgsql;
 
@@ -8,10 +10,12 @@ namespace ObleNor.Host.Features.Portfolio;
 public class RiskCalculationJobHandler : IRiskCalculationJob
 {
     private readonly NpgsqlDataSource _dataSource;
+    private readonly IKrxDataService _prices;
 
-    public RiskCalculationJobHandler(NpgsqlDataSource dataSource)
+    public RiskCalculationJobHandler(NpgsqlDataSource dataSource, IKrxDataService prices)
     {
         _dataSource = dataSource;
+        _prices = prices;
     }
 
     public async Task ExecuteAsync(Guid portfolioId, DateOnly calculationDate, CancellationToken ct)
@@ -23,8 +27,13 @@ public class RiskCalculationJobHandler : IRiskCalculationJob
             // Step 1: Update job status to "Running"
             await UpdateJobStatusAsync(portfolioId, calculationDate, "Running", ct);
 
-            // Step 2: Fetch price history (simulated for MVP)
-            var priceHistory = await FetchPriceHistoryAsync(portfolioId, calculationDate, ct);
+            // Step 2: Value the positions and fetch their price history
+            await using var connection = await _dataSource.OpenConnectionAsync(ct);
+            var positions = (await connection.QueryAsync<(string Symbol, decimal Quantity, decimal MarketPrice)>(
+                "SELECT symbol, quantity, market_price FROM risk_management.portfolio_positions WHERE portfolio_id = @portfolioId",
+                new { portfolioId })).Select(p => new Position(p.Symbol, p.Quantity, p.MarketPrice)).ToList();
+            var snapshot = PortfolioPolicy.AggregatePortfolio(portfolioId, calculationDate, positions);
+            var priceHistory = await FetchPriceHistoryAsync(positions, calculationDate, ct);
 
             if (priceHistory.Count == 0)
             {
@@ -37,21 +46,21 @@ public class RiskCalculationJobHandler : IRiskCalculationJob
             var returns = RiskMetricsPolicy.CalculateReturns(priceHistory);
 
             // Step 4: Calculate all risk metrics
-            decimal portfolioValue = 100_000m;
+            decimal portfolioValue = snapshot.TotalMarketValue;
             var var95 = RiskMetricsPolicy.CalculateVAR95(returns, portfolioValue);
             var sharpe = RiskMetricsPolicy.CalculateSharpe(returns, 0.045m);
             var sortino = RiskMetricsPolicy.CalculateSortino(returns, 0.045m);
             var volatility = RiskMetricsPolicy.CalculateVolatility(returns);
 
             // Step 5: Calculate concentration
-            var weights = new List<WeightBreakdown>();
+            var weights = PortfolioPolicy.CalculateCurrentWeights(snapshot);
             var (topFive, hirschman, maxPosition) = RiskMetricsPolicy.CalculateConcentration(weights);
 
             // Step 6: Assess data quality
             var (qualityScore, _) = RiskMetricsPolicy.AssessDataQuality(returns);
 
             // Step 7: Write metrics to database
-            await InsertMetricsAsync(portfolioId, calculationDate, var95, sharpe, sortino, volatility,
+            await InsertMetricsAsync(portfolioId, calculationDate, portfolioValue, var95, sharpe, sortino, volatility,
                 topFive, hirschman, maxPosition, qualityScore, ct);
 
             // Step 8: Update job status to "Completed"
@@ -69,11 +78,23 @@ public class RiskCalculationJobHandler : IRiskCalculationJob
         }
     }
 
-    private async Task<List<decimal>> FetchPriceHistoryAsync(Guid portfolioId, DateOnly upToDate, CancellationToken ct)
+    /// <summary>
+    /// The positions' value on each session of the year up to the date, from the daily closes of
+    /// their instruments; a session lacking any instrument's close is left out.
+    /// </summary>
+    private async Task<List<decimal>> FetchPriceHistoryAsync(List<Position> positions, DateOnly upToDate, CancellationToken ct)
     {
-        // For MVP: Return empty list (no historical data available yet)
-        await Task.CompletedTask;
-        return new List<decimal>();
+        var values = new Dictionary<DateOnly, (int Count, decimal Value)>();
+        foreach (var position in positions)
+        {
+            foreach (var bar in await _prices.GetDailyOhlcvAsync(position.Symbol, upToDate.AddYears(-1), upToDate, ct))
+            {
+                var (count, value) = values.GetValueOrDefault(bar.Date);
+                values[bar.Date] = (count + 1, value + position.Quantity * bar.Close);
+            }
+        }
+
+        return values.Where(v => v.Value.Count == positions.Count).OrderBy(v => v.Key).Select(v => v.Value.Value).ToList();
     }
 
     private async Task UpdateJobStatusAsync(Guid portfolioId, DateOnly calculationDate, string status,
@@ -98,7 +119,7 @@ public class RiskCalculationJobHandler : IRiskCalculationJob
         await cmd.ExecuteNonQueryAsync(ct);
     }
 
-    private async Task InsertMetricsAsync(Guid portfolioId, DateOnly calculationDate, decimal var95,
+    private async Task InsertMetricsAsync(Guid portfolioId, DateOnly calculationDate, decimal portfolioValue, decimal var95,
         decimal sharpe, decimal sortino, decimal volatility, decimal topFive, decimal hirschman,
         decimal maxPosition, int qualityScore, CancellationToken ct)
     {
@@ -115,7 +136,7 @@ public class RiskCalculationJobHandler : IRiskCalculationJob
         cmd.Parameters.AddWithValue("@portfolioId", portfolioId);
         cmd.Parameters.AddWithValue("@date", calculationDate.ToDateTime(TimeOnly.MinValue));
         cmd.Parameters.AddWithValue("@var95", var95);
-        cmd.Parameters.AddWithValue("@var95Pct", (var95 / 100_000m) * 100m);
+        cmd.Parameters.AddWithValue("@var95Pct", var95 / portfolioValue * 100m);
         cmd.Parameters.AddWithValue("@sharpe", sharpe);
         cmd.Parameters.AddWithValue("@sortino", sortino);
         cmd.Parameters.AddWithValue("@vol", volatility);

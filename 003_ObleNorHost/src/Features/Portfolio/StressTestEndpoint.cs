@@ -81,3 +81,46 @@ public sealed class TriggerStressTestEndpoint : Endpoint<TriggerStressTestReques
             }), ct);
     }
 }
+
+// Feature 06.04 — Endpoint: Get Stress Result
+public sealed class GetStressResultEndpoint : EndpointWithoutRequest<GetStressResultResponse>
+{
+    private readonly Npgsql.NpgsqlDataSource _dataSource;
+
+    public GetStressResultEndpoint(Npgsql.NpgsqlDataSource dataSource)
+    {
+        _dataSource = dataSource;
+    }
+
+    public override void Configure()
+    {
+        Get("/api/portfolio/{portfolioId}/stress/{stressTestId}");
+        Roles("RiskAnalyst");
+    }
+
+    public override async Task HandleAsync(CancellationToken ct)
+    {
+        if (!Guid.TryParse(Route<string>("portfolioId"), out var portfolioId) ||
+            !Guid.TryParse(Route<string>("stressTestId"), out var stressTestId))
+        {
+            ThrowError("Invalid portfolio or stress test ID");
+            return;
+        }
+
+        await using var connection = await _dataSource.OpenConnectionAsync(ct);
+        var result = await Dapper.SqlMapper.QueryFirstOrDefaultAsync<GetStressResultResponse>(connection,
+            """
+            SELECT stress_test_id, scenario_id, portfolio_loss, portfolio_loss_percent,
+                   baseline_var AS "BaselineVAR", stressed_var AS "StressedVAR", completed_at
+            FROM risk_management.stress_test_results
+            WHERE portfolio_id = @portfolioId AND stress_test_id = @stressTestId AND status = 'Completed'
+            """, new { portfolioId, stressTestId });
+        if (result is null)
+        {
+            await Send.NotFoundAsync(ct);
+            return;
+        }
+
+        await Send.OkAsync(result, ct);
+    }
+}

@@ -1,5 +1,7 @@
+using Dapper;
 using Hangfire;
 using Npgsql;
+using ObleNor.Modules.ModelOperations.Domain;
 
 namespace ObleNor.Host.Features.Portfolio;
 
@@ -67,24 +69,47 @@ public class StressTestJobHandler : IStressTestJob
     {
         try
         {
-            // Step 1: Simulate position revaluation under scenario conditions
-            await Task.Delay(2000, ct); // Simulate calculation time
+            // Step 1: Revalue the positions under the scenario's shocks by asset class
+            var shocks = scenarioId switch
+            {
+                "bull" => StressTestingPolicy.GetBullScenario(),
+                "bear" => StressTestingPolicy.GetBearScenario(),
+                "rateShock" => StressTestingPolicy.GetRateShockScenario(),
+                "volSpike" => StressTestingPolicy.GetVolSpikeScenario(),
+                _ => throw new ArgumentOutOfRangeException(nameof(scenarioId), scenarioId, "Unknown stress scenario")
+            };
 
-            // Step 2: Calculate portfolio loss from scenario
-            var portfolioLoss = scenarioId == "bear" ? -20.0m : 0m; // Bear scenario: -20% loss
+            await using var connection = await _dataSource.OpenConnectionAsync(ct);
+            var positions = (await connection.QueryAsync<(string Symbol, string AssetClass, decimal Quantity, decimal MarketPrice)>(
+                "SELECT symbol, asset_class, quantity, market_price FROM risk_management.portfolio_positions WHERE portfolio_id = @portfolioId",
+                new { portfolioId })).ToList();
+            var assetClasses = positions.ToDictionary(p => p.Symbol, p => p.AssetClass);
+            var snapshot = PortfolioPolicy.AggregatePortfolio(portfolioId, DateOnly.FromDateTime(DateTime.UtcNow),
+                positions.Select(p => new Position(p.Symbol, p.Quantity, p.MarketPrice)).ToList());
+            var stressed = StressTestingPolicy.ApplyScenarioShock(
+                PortfolioPolicy.CalculateCurrentWeights(snapshot), shocks, symbol => assetClasses[symbol]);
+
+            // Step 2: Calculate portfolio loss against the latest VaR
+            var baselineVar = await connection.QueryFirstOrDefaultAsync<decimal?>(
+                "SELECT var_95_amount FROM risk_management.risk_metrics WHERE portfolio_id = @portfolioId ORDER BY calculation_date DESC, published_at DESC LIMIT 1",
+                new { portfolioId }) ?? 0m;
+            var result = StressTestingPolicy.CalculateStressResult(scenarioId, snapshot.TotalMarketValue, baselineVar, stressed);
 
             // Step 3: Update test record with results
-            await using var connection = await _dataSource.OpenConnectionAsync(ct);
             await using var cmd = connection.CreateCommand();
 
             cmd.CommandText = """
                 UPDATE risk_management.stress_test_results
-                SET status = 'Completed', portfolio_loss_percent = @loss, completed_at = CURRENT_TIMESTAMP
+                SET status = 'Completed', portfolio_loss = @lossAmount, portfolio_loss_percent = @loss,
+                    baseline_var = @baselineVar, stressed_var = @stressedVar, completed_at = CURRENT_TIMESTAMP
                 WHERE stress_test_id = @testId;
                 """;
 
             cmd.Parameters.AddWithValue("@testId", stressTestId);
-            cmd.Parameters.AddWithValue("@loss", portfolioLoss);
+            cmd.Parameters.AddWithValue("@lossAmount", result.PortfolioLoss);
+            cmd.Parameters.AddWithValue("@loss", result.PortfolioLossPercent);
+            cmd.Parameters.AddWithValue("@baselineVar", result.BaselineVAR);
+            cmd.Parameters.AddWithValue("@stressedVar", result.StressedVAR);
 
             await cmd.ExecuteNonQueryAsync(ct);
         }
