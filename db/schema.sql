@@ -480,3 +480,30 @@ CREATE TABLE IF NOT EXISTS shared.outbox (
     published_at    timestamptz NOT NULL,
     correlation_id  text NOT NULL
 );
+
+-- Security master: the synced rules, the version and time of the last sync, each sync's result
+CREATE SCHEMA IF NOT EXISTS security_master;
+
+CREATE TABLE IF NOT EXISTS security_master.rules (
+    rule_id         uuid PRIMARY KEY,
+    resource_name   text NOT NULL,
+    action          text NOT NULL,
+    version         int4 NOT NULL,
+    effective_at    timestamptz NOT NULL,
+    expires_at      timestamptz,
+    published_at    timestamptz NOT NULL,
+    correlation_id  text NOT NULL,
+    revision        int4 NOT NULL
+);
+
+CREATE TABLE IF NOT EXISTS security_master.sync_state (
+    id            int4 PRIMARY KEY,
+    version       int4 NOT NULL,
+    last_sync_at  timestamptz NOT NULL
+);
+
+CREATE TABLE IF NOT EXISTS security_master.sync_results (
+    idempotency_key  text PRIMARY KEY,
+    result_json      jsonb NOT NULL,
+    stored_at        timestamptz NOT NULL
+);

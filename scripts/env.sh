@@ -9,3 +9,5 @@ export OPENDART_API_URL="${OPENDART_API_URL:-$OBLENOR_STUBS_URL}"
 export OPENDART_API="${OPENDART_API:-dev-opendart-key}"
 export KIS_API_URL="${KIS_API_URL:-$OBLENOR_STUBS_URL}"
 export KIS_API_KEY="${KIS_API_KEY:-dev-kis-key}"
+# The remote Security Master: its stand-in.
+export SECURITY_MASTER_URL="${SECURITY_MASTER_URL:-$OBLENOR_STUBS_URL}"

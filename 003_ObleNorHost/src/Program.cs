@@ -11,6 +11,7 @@ using ObleNor.BuildingBlocks.Reliability;
 using ObleNor.BuildingBlocks.Time;
 using ObleNor.Host.Consumers;
 using ObleNor.Host.Features.Portfolio;
+using ObleNor.Host.Features.SecurityMaster;
 using ObleNor.Host.Features.ShadowRun;
 using ObleNor.Host.Jobs;
 using ObleNor.Modules.ModelOperations;
@@ -37,7 +38,7 @@ services.AddSingleton<IOutboxWriter, DapperOutboxWriter>();
 services.AddMemoryCache();
 services.AddModelOperationsModule();
 services.AddSingleton<DapperOutboxMessageReader>();
-services.AddSingleton<IInboxStore, DapperInboxStore>();
+services.AddSingleton<ObleNor.BuildingBlocks.Reliability.IInboxStore, DapperInboxStore>();
 services.AddSingleton<IOutboxEventConsumer, AuditTrailConsumer>();
 
 // Signal engine: the six sell policies, evaluated by the chain in priority order.
@@ -84,6 +85,7 @@ services.AddScoped<IDashboardService, DashboardService>();
 services.AddScoped<IStressTestService, StressTestService>();
 services.AddScoped<IStressTestJob, StressTestJobHandler>();
 services.AddScoped<IRiskCalculationJob, RiskCalculationJobHandler>();
+services.AddSecurityMasterJobs();
 services.AddFastEndpoints(o =>
 {
     o.IncludeAbstractValidators = true;
@@ -107,6 +109,8 @@ var recurringJobs = app.Services.GetRequiredService<IRecurringJobManager>();
 recurringJobs.AddOrUpdate<OutboxRelayJob>("outbox-relay", job => job.ExecuteAsync(CancellationToken.None), Cron.Minutely());
 recurringJobs.AddOrUpdate<ScheduleDailyImportsJob>("daily-market-data-imports", job => job.ExecuteAsync(CancellationToken.None), Cron.Daily(7));
 recurringJobs.AddOrUpdate<IAlertEscalationJob>("alert-escalation", job => job.ExecuteAsync(CancellationToken.None), Cron.Minutely());
+recurringJobs.AddOrUpdate<ISecurityMasterSyncJob>("security-master-sync", job => job.ExecuteAsync(CancellationToken.None), "*/2 * * * *");
+recurringJobs.AddOrUpdate<SecurityMasterEventDispatcher>("security-master-events", job => job.ExecuteAsync(CancellationToken.None), Cron.Minutely());
 recurringJobs.AddOrUpdate<TradeStatusPollingJob>("trade-status-polling", job => job.ExecuteAsync(CancellationToken.None), Cron.Minutely());
 app.Run();
 
@@ -126,5 +130,6 @@ public partial class Program
         "ObleNor.Host.Endpoints",
         "ObleNor.Host.Features.ShadowRun",
         "ObleNor.Host.Features.Portfolio",
+        "ObleNor.Host.Features.SecurityMaster",
     ];
 }

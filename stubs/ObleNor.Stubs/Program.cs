@@ -1,5 +1,6 @@
 // Stand-in for the outside services ObleNor calls, for development and tests on one machine: the
-// sign-in service (POST /token), KRX daily trading, OpenDART disclosures and KIS order inquiry.
+// sign-in service (POST /token), KRX daily trading, OpenDART disclosures, KIS order inquiry and
+// the remote Security Master.
 // Each answers from the data files in data/, filtered by what the request asks. It is no real
 // implementation of any of them.
 using System.Globalization;
@@ -101,6 +102,21 @@ app.MapGet("/uapi/domestic-stock/v1/trading/inquire-order", (HttpRequest request
         .ToList();
     return Results.Json(new { orders = list }, asWritten);
 });
+
+// Security Master: its current version and the rules published after the asked version.
+var rules = ReadCsv("security_rules.csv").Select(r => new
+{
+    ruleId = Guid.Parse(r[0]), resourceName = r[1], action = r[2], version = int.Parse(r[3], CultureInfo.InvariantCulture),
+    effectiveAt = DateTime.Parse(r[4], CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal),
+    expiresAt = r[5].Length == 0 ? (DateTime?)null : DateTime.Parse(r[5], CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal),
+    publishedAt = DateTime.Parse(r[6], CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal),
+    correlationId = r[7],
+}).ToList();
+app.MapGet("/rules", (int fromVersion) => Results.Ok(new
+{
+    version = rules.Max(r => r.version),
+    rules = rules.Where(r => r.version > fromVersion),
+}));
 
 app.Run();
 

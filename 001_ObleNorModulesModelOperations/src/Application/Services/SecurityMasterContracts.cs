@@ -1,3 +1,4 @@
+using System.Data.Common;
 using ObleNor.Modules.ModelOperations.Domain;
 
 namespace ObleNor.Modules.ModelOperations.Application.Services;
@@ -12,7 +13,11 @@ public interface ISecurityMasterRulesStore
 {
     Task<SecurityMasterState> GetCurrentStateAsync(CancellationToken cancellationToken);
     Task<SyncResult?> GetResultByIdempotencyKeyAsync(string idempotencyKey, CancellationToken cancellationToken);
-    Task StoreSyncResultAsync(string idempotencyKey, SyncResult result, CancellationToken cancellationToken);
+    /// <summary>
+    /// Stores the result and the version and time it reached, on the caller's connection so the
+    /// write joins the caller's transaction.
+    /// </summary>
+    Task StoreSyncResultAsync(DbConnection connection, string idempotencyKey, SyncResult result, CancellationToken cancellationToken);
 }
 
 public interface ISecurityMasterSyncHandler

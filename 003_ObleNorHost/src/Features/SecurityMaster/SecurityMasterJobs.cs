@@ -134,13 +134,41 @@ public class SecurityMasterCacheInvalidationConsumer : ISecurityMasterInboxConsu
 }
 
 /// <summary>
+/// Hands each event of shared.outbox to the inbox consumer registered for its event type; the
+/// consumer's inbox keeps an event from being handled twice.
+/// </summary>
+public class SecurityMasterEventDispatcher
+{
+    private readonly IEnumerable<ISecurityMasterInboxConsumer> _consumers;
+    private readonly NpgsqlDataSource _dataSource;
+
+    public SecurityMasterEventDispatcher(IEnumerable<ISecurityMasterInboxConsumer> consumers, NpgsqlDataSource dataSource)
+    {
+        _consumers = consumers;
+        _dataSource = dataSource;
+    }
+
+    public async Task ExecuteAsync(CancellationToken ct)
+    {
+        foreach (var consumer in _consumers)
+        {
+            await using var connection = await _dataSource.OpenConnectionAsync(ct);
+            var payloads = await Dapper.SqlMapper.QueryAsync<string>(connection,
+                "SELECT payload FROM shared.outbox WHERE event_type = @EventType ORDER BY id", new { consumer.EventType });
+            foreach (var payload in payloads)
+                await consumer.ConsumeAsync(payload, ct);
+        }
+    }
+}
+
+/// <summary>
 /// Dependency injection extension for Security Master jobs.
 /// </summary>
 public static class SecurityMasterJobsExtensions
 {
     /// <summary>
     /// All registrations are scoped, so each scope gets its own publisher, job, consumer,
-    /// invalidator and inbox store.
+    /// invalidator, inbox store, sync handler, rules store and dispatcher.
     /// </summary>
     public static void AddSecurityMasterJobs(this IServiceCollection services)
     {
@@ -149,5 +177,9 @@ public static class SecurityMasterJobsExtensions
         services.AddScoped<ISecurityMasterInboxConsumer, SecurityMasterCacheInvalidationConsumer>();
         services.AddScoped<IPermissionCacheInvalidator, PermissionCacheInvalidator>();
         services.AddScoped<IInboxStore, InboxStore>();
+        services.AddScoped<ISecurityMasterSyncHandler, SecurityMasterSyncHandler>();
+        services.AddScoped<ISecurityMasterRulesStore, DapperSecurityMasterRulesStore>();
+        services.AddHttpClient<IRemoteSecurityMasterClient, RemoteSecurityMasterClient>();
+        services.AddScoped<SecurityMasterEventDispatcher>();
     }
 }

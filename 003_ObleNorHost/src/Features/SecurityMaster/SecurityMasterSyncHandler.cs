@@ -83,7 +83,7 @@ public class SecurityMasterSyncHandler : ISecurityMasterSyncHandler
                 }
 
                 // Step 6: Store sync result for idempotency
-                await _store.StoreSyncResultAsync(idempotencyKey, result, cancellationToken);
+                await _store.StoreSyncResultAsync(connection, idempotencyKey, result, cancellationToken);
 
                 await transaction.CommitAsync(cancellationToken);
                 return result;
