@@ -76,6 +76,8 @@ services.AddAuthentication(JwtBearerDefaults.AuthenticationScheme).AddJwtBearer(
     };
 });
 services.AddAuthorization();
+
+// Shadow runs
 services.AddScoped<InitiateShadowRunHandler>();
 
 // Portfolio risk: alerts, dashboard, stress tests and the risk calculation.
@@ -86,11 +88,8 @@ services.AddScoped<IStressTestService, StressTestService>();
 services.AddScoped<IStressTestJob, StressTestJobHandler>();
 services.AddScoped<IRiskCalculationJob, RiskCalculationJobHandler>();
 services.AddSecurityMasterJobs();
-services.AddFastEndpoints(o =>
-{
-    o.IncludeAbstractValidators = true;
-    o.Filter = t => EnabledAreas.Any(a => t.Namespace!.StartsWith(a));
-});
+// The shadow-run validator is a plain FluentValidation AbstractValidator.
+services.AddFastEndpoints(o => o.IncludeAbstractValidators = true);
 
 services.AddHangfire(c => c.UsePostgreSqlStorage(o => o.UseNpgsqlConnection(connectionString)));
 services.AddHangfireServer(o => o.Queues =
@@ -114,22 +113,4 @@ recurringJobs.AddOrUpdate<SecurityMasterEventDispatcher>("security-master-events
 recurringJobs.AddOrUpdate<TradeStatusPollingJob>("trade-status-polling", job => job.ExecuteAsync(CancellationToken.None), Cron.Minutely());
 app.Run();
 
-public partial class Program
-{
-    // TEMPORARY while the areas are joined one by one.
-    static readonly string[] EnabledAreas =
-    [
-        "ObleNor.Modules.ModelOperations.Features.GetModel",
-        "ObleNor.Modules.ModelOperations.Features.GetObservabilityMetrics",
-        "ObleNor.Modules.ModelOperations.Features.ApprovalWorkflow",
-        "ObleNor.Modules.ModelOperations.TradeExecution",
-        "ObleNor.Modules.ModelOperations.SellDecision",
-        "ObleNor.Modules.ModelOperations.PortfolioReconciliation",
-        "ObleNor.Modules.ModelOperations.Compliance",
-        "ObleNor.Modules.SignalEngine",
-        "ObleNor.Host.Endpoints",
-        "ObleNor.Host.Features.ShadowRun",
-        "ObleNor.Host.Features.Portfolio",
-        "ObleNor.Host.Features.SecurityMaster",
-    ];
-}
+public partial class Program;
