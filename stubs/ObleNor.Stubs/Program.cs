@@ -86,14 +86,16 @@ app.MapGet("/list.json", (string? crtfc_key, string? corp_code, string? bgn_de, 
     return Results.Json(new { status = "000", message = "OK", list }, asWritten);
 });
 
-// KIS order inquiry: the orders of one account.
+// KIS order inquiry: the orders of one account executed within INQR_STRT_DT..INQR_END_DT.
 var orders = ReadCsv("kis_orders.csv");
-app.MapGet("/uapi/domestic-stock/v1/trading/inquire-order", (HttpRequest request, string? cano) =>
+app.MapGet("/uapi/domestic-stock/v1/trading/inquire-order", (HttpRequest request, string? cano, string? INQR_STRT_DT, string? INQR_END_DT) =>
 {
     if (string.IsNullOrEmpty(request.Headers["appKey"]))
         return Results.Unauthorized();
     var list = orders
-        .Where(o => o[0] == cano)
+        .Where(o => o[0] == cano
+            && string.CompareOrdinal(o[6], INQR_STRT_DT ?? "") >= 0
+            && string.CompareOrdinal(o[6], INQR_END_DT ?? "99999999") <= 0)
         .Select(o => new
         {
             order_id = o[1], ticker = o[2], side = o[3], quantity = int.Parse(o[4], CultureInfo.InvariantCulture),

@@ -9,13 +9,13 @@ namespace ObleNor.Tests;
 [Collection(HostCollection.Name)]
 public sealed class ComplianceTests(HostFixture host)
 {
-    private async Task<Guid> LogAsync(string actor, string eventType, DateTime at)
+    private async Task<Guid> LogAsync(string actor, string eventType, DateTime at, Guid? customerId = null)
     {
         var command = new LogAuditEventCommand
         {
             EventType = eventType, EntityType = "MODEL", EntityId = Guid.NewGuid(), ActorEmail = actor, ActorRole = "Maker",
             EventAt = at, Details = new() { ["actor_email"] = actor, ["note"] = "kept" }, EvidenceLinks = ["https://evidence.oblenor.test/1"],
-            IpAddress = "127.0.0.1", CorrelationId = Guid.NewGuid(),
+            IpAddress = "127.0.0.1", CorrelationId = Guid.NewGuid(), CustomerId = customerId,
         };
         using var scope = host.Services.CreateScope();
         await scope.ServiceProvider.GetRequiredService<LogAuditEventCommandHandler>().Handle(command, CancellationToken.None);
@@ -31,7 +31,8 @@ public sealed class ComplianceTests(HostFixture host)
         Assert.Equal(1, await host.ScalarAsync<long>("select count(*) from compliance.gdpr_retention where event_id = $1 and purge_status = 'PENDING'", id));
 
         var entityId = await host.ScalarAsync<Guid>("select entity_id from compliance.audit_events where id = $1", id);
-        var client = host.Factory.CreateClient();
+        Assert.Equal(System.Net.HttpStatusCode.Unauthorized, (await host.Factory.CreateClient().GetAsync($"/audit/events?EntityId={entityId}")).StatusCode);
+        var client = await host.ClientAsync("compliance@oblenor.test", "Compliance");
         async Task<List<Guid>> QueryAsync(string filter)
         {
             var answer = await client.GetFromJsonAsync<JsonElement>($"/audit/events?{filter}");
@@ -47,8 +48,8 @@ public sealed class ComplianceTests(HostFixture host)
 
     private async Task<Guid> EndedRetentionAsync(Guid customer)
     {
-        var id = await LogAsync($"{customer}@oblenor.test", AuditEventTypes.SellExecuted, DateTime.UtcNow);
-        await host.ExecAsync("update compliance.gdpr_retention set customer_id = $1, retention_ends_at = now() - interval '1 day' where event_id = $2", customer, id);
+        var id = await LogAsync($"{customer}@oblenor.test", AuditEventTypes.SellExecuted, DateTime.UtcNow, customer);
+        await host.ExecAsync("update compliance.gdpr_retention set retention_ends_at = now() - interval '1 day' where event_id = $1", id);
         return id;
     }
 
@@ -60,7 +61,10 @@ public sealed class ComplianceTests(HostFixture host)
         var mine = await EndedRetentionAsync(customer);
         var theirs = await EndedRetentionAsync(other);
 
-        var answer = await host.Factory.CreateClient().PostAsJsonAsync("/compliance/gdpr-request", new { customerId = customer });
+        var anonymous = await host.Factory.CreateClient().PostAsJsonAsync("/compliance/gdpr-request", new { customerId = customer });
+        Assert.Equal(System.Net.HttpStatusCode.Unauthorized, anonymous.StatusCode);
+        var compliance = await host.ClientAsync("compliance@oblenor.test", "Compliance");
+        var answer = await compliance.PostAsJsonAsync("/compliance/gdpr-request", new { customerId = customer });
         Assert.Equal(System.Net.HttpStatusCode.Accepted, answer.StatusCode);
         Assert.NotEqual(Guid.Empty, (await answer.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("gdprTrackingId").GetGuid());
 

@@ -24,6 +24,10 @@ public sealed class MarketDataTests(HostFixture host)
 
         var sessions = await Service<IMarketCalendarService>().GetTradingSessionsAsync(from, to, CancellationToken.None);
         Assert.Equal(sessions, bars.Select(b => b.Date).ToList());
+        Assert.Contains(new DateOnly(2025, 9, 5), sessions);
+        // Chuseok 2025 and its substitute holiday close the market from 6 to 8 October.
+        Assert.Equal([new DateOnly(2025, 10, 1), new DateOnly(2025, 10, 2), new DateOnly(2025, 10, 10)],
+            await Service<IMarketCalendarService>().GetTradingSessionsAsync(new DateOnly(2025, 10, 1), new DateOnly(2025, 10, 10), CancellationToken.None));
         Assert.All(bars, b => Assert.Equal("000660", b.Ticker));
         var closes = StubData.Rows("krx_daily.csv").Where(r => r[1] == "000660").ToDictionary(r => r[0], r => decimal.Parse(r[5]));
         Assert.All(bars, b => Assert.Equal(closes[b.Date.ToString("yyyyMMdd")], b.Close));
@@ -58,7 +62,37 @@ public sealed class MarketDataTests(HostFixture host)
             $"select row_count from market_data.{api}_imports where published_at >= $1 and status = 'SUCCESS' order by published_at desc limit 1", started);
         Assert.Equal(StubData.Rows("krx_daily.csv").Count(r => r[0] == "20261127" && r[1] == "005930"), await CountAsync("krx"));
         Assert.Equal(StubData.Rows("opendart_disclosures.csv").Count(r => r[0] == "005930" && string.CompareOrdinal(r[3], "20261027") >= 0 && string.CompareOrdinal(r[3], "20261127") <= 0), await CountAsync("opendart"));
-        Assert.Equal(StubData.Rows("kis_orders.csv").Count(r => r[0] == "test-account"), await CountAsync("kis"));
+        Assert.Equal(StubData.Rows("kis_orders.csv").Count(r => r[0] == "test-account" && string.CompareOrdinal(r[6], "20261028") >= 0 && string.CompareOrdinal(r[6], "20261127") <= 0), await CountAsync("kis"));
+
+        // A replay of an import already recorded for its correlation id and date is a duplicate.
+        var replay = new ImportMarketDataCommand("kis", day, correlationId: Guid.NewGuid());
+        Assert.False((await scope.ServiceProvider.GetRequiredService<ImportMarketDataHandler>().HandleAsync(replay, CancellationToken.None)).isDuplicate);
+        Assert.True((await scope.ServiceProvider.GetRequiredService<ImportMarketDataHandler>().HandleAsync(replay, CancellationToken.None)).isDuplicate);
+    }
+
+    private sealed class Outage(HttpResponseMessage? answer) : HttpMessageHandler
+    {
+        public HttpResponseMessage? Answer { get; set; } = answer;
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) =>
+            Answer is null ? throw new HttpRequestException("connection refused") : Task.FromResult(Answer);
+    }
+
+    [Fact]
+    public async Task An_outage_is_an_error_and_is_not_cached_as_data()
+    {
+        var krxLink = new Outage(new HttpResponseMessage(HttpStatusCode.InternalServerError));
+        var krx = new KrxDataService(new HttpClient(krxLink), new MemoryCache(new MemoryCacheOptions()), NullLogger<KrxDataService>.Instance);
+        var day = new DateOnly(2025, 3, 3);
+        await Assert.ThrowsAsync<HttpRequestException>(() => krx.GetDailyOhlcvAsync("005930", day, day, CancellationToken.None));
+        krxLink.Answer = new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(Day(Item("005930", "20250303", 100m))) };
+        Assert.Equal([100m], (await krx.GetDailyOhlcvAsync("005930", day, day, CancellationToken.None)).Select(b => b.Close).ToList());
+
+        var dart = new OpenDartDataService(new HttpClient(new Outage(null)), new MemoryCache(new MemoryCacheOptions()), NullLogger<OpenDartDataService>.Instance);
+        await Assert.ThrowsAsync<HttpRequestException>(() => dart.GetDisclosuresAsync("005930", day, day, CancellationToken.None));
+
+        var kis = new KisDataService(new HttpClient(new Outage(new HttpResponseMessage(HttpStatusCode.InternalServerError))),
+            new MemoryCache(new MemoryCacheOptions()), new FixedClock(DateTimeOffset.UtcNow), NullLogger<KisDataService>.Instance);
+        await Assert.ThrowsAsync<HttpRequestException>(() => kis.GetTradingOrdersAsync("test-account", day, day, CancellationToken.None));
     }
 
     private sealed class DayAnswers(Func<string, string> answer) : HttpMessageHandler

@@ -74,7 +74,8 @@ public sealed class PortfolioRiskTests(HostFixture host)
             values ($1, $2, 'bear', current_date, 'c', 'Completed', -22, 11000, now())
             """, Guid.NewGuid(), portfolio);
         await AlertAsync(portfolio, "Critical", TimeSpan.FromMinutes(10));
-        var client = host.Factory.CreateClient();
+        Assert.Equal(HttpStatusCode.Unauthorized, (await host.Factory.CreateClient().GetAsync($"/api/dashboard/risk?portfolioId={portfolio}")).StatusCode);
+        var client = await host.ClientAsync("risk@oblenor.test", "RiskAnalyst");
 
         var dashboard = await client.GetFromJsonAsync<JsonElement>($"/api/dashboard/risk?portfolioId={portfolio}");
         Assert.Equal(100000m, dashboard.GetProperty("Portfolio").GetProperty("TotalValue").GetDecimal());
@@ -153,6 +154,9 @@ public sealed class PortfolioRiskTests(HostFixture host)
         Assert.Equal(40, returns.SampleSize);
         Assert.True(RiskMetricsPolicy.CalculateVAR95(returns, 1_000_000m) > 0m);
         Assert.Equal(0m, RiskMetricsPolicy.CalculateVAR95(RiskMetricsPolicy.CalculateReturns(prices.Take(30).ToList()), 1_000_000m));
+        // Oldest first: only the latest 252 returns count, so a calm last year hides an early storm.
+        var stormThenCalm = Enumerable.Range(0, 400).Select(i => i < 140 && i % 2 == 1 ? 101m : 100m).ToList();
+        Assert.Equal(0m, RiskMetricsPolicy.CalculateVAR95(RiskMetricsPolicy.CalculateReturns(stormThenCalm), 1_000_000m));
         Assert.True(RiskMetricsPolicy.CalculateSharpe(RiskMetricsPolicy.CalculateReturns(Enumerable.Range(0, 60).Select(i => 100m + i).ToList())) > 0m);
     }
 }

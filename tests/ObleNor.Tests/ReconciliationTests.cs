@@ -12,7 +12,8 @@ public sealed class ReconciliationTests(HostFixture host)
     private async Task ReconcileAsync(Guid securityId, int executed, decimal price, int approved)
     {
         var day = DateTime.UtcNow.Date;
-        var answer = await client.PostAsJsonAsync("/reconciliation/reconcile-trade", new
+        var operations = await host.ClientAsync("ops@oblenor.test", "Operations");
+        var answer = await operations.PostAsJsonAsync("/reconciliation/reconcile-trade", new
         {
             tradeId = Guid.NewGuid(), securityId, executedQuantity = executed, executedPrice = price,
             approvedQuantity = approved, approvedPrice = price, tradeDate = day.AddDays(-1),
@@ -34,6 +35,11 @@ public sealed class ReconciliationTests(HostFixture host)
         var security = Guid.NewGuid();
         await ReconcileAsync(security, 100, 10m, 100);
         await ReconcileAsync(security, 100, 20m, 100);
+        var anonymous = await client.PostAsJsonAsync("/reconciliation/reconcile-trade", new
+        {
+            tradeId = Guid.NewGuid(), securityId = security, executedQuantity = 100, executedPrice = 30m, approvedQuantity = 100, approvedPrice = 30m,
+        });
+        Assert.Equal(System.Net.HttpStatusCode.Unauthorized, anonymous.StatusCode);
 
         var holding = (await HoldingAsync(security))!.Value;
         Assert.Equal(200, holding.GetProperty("quantity").GetInt32());

@@ -36,7 +36,8 @@ public sealed class SecurityMasterTests
         Assert.Equal(Rules.Max(r => int.Parse(r[3])), first.GetProperty("Version").GetInt32());
         Assert.Equal(Rules.Count, first.GetProperty("RulesCount").GetInt32());
 
-        var served = await host.Factory.CreateClient().GetFromJsonAsync<JsonElement>("/api/security/master/rules");
+        Assert.Equal(HttpStatusCode.Unauthorized, (await host.Factory.CreateClient().GetAsync("/api/security/master/rules")).StatusCode);
+        var served = await (await host.ClientAsync("quant@oblenor.test", "Quant")).GetFromJsonAsync<JsonElement>("/api/security/master/rules");
         var active = Rules.Where(r => r[5].Length == 0 || DateTime.Parse(r[5]).ToUniversalTime() > DateTime.UtcNow).Select(r => Guid.Parse(r[0])).Order().ToList();
         Assert.Equal(active, served.GetProperty("Rules").EnumerateArray().Select(r => r.GetProperty("RuleId").GetGuid()).Order().ToList());
         Assert.DoesNotContain(served.GetProperty("Rules").EnumerateArray(), r => r.GetProperty("ResourceName").GetString() == "trades");
@@ -44,6 +45,22 @@ public sealed class SecurityMasterTests
         var second = await (await admin.PostAsJsonAsync("/api/security/master/sync", new { fromVersion = first.GetProperty("Version").GetInt32() })).Content.ReadFromJsonAsync<JsonElement>();
         Assert.Equal(0, second.GetProperty("RulesCount").GetInt32());
         Assert.Equal(Rules.Count, await host.ScalarAsync<long>("select count(*) from security_master.rules"));
+    }
+
+    [Fact]
+    public async Task A_newer_remote_version_replaces_the_stored_rules_action_and_expiry()
+    {
+        await ResetAsync();
+        var trades = Rules.Single(r => r[1] == "trades");
+        await host.ExecAsync("""
+            insert into security_master.rules (rule_id, resource_name, action, version, effective_at, expires_at, published_at, correlation_id, revision)
+            values ($1, 'trades', 'write', 1, '2024-01-01T00:00:00Z', null, '2024-01-01T00:00:00Z', 'sm-publish-1', 1)
+            """, Guid.Parse(trades[0]));
+        var admin = await host.ClientAsync("secadmin@oblenor.test", "SecurityAdmin");
+        await admin.PostAsJsonAsync("/api/security/master/sync", new { fromVersion = 1 });
+
+        Assert.Equal(trades[2], await host.ScalarAsync<string>("select action from security_master.rules where rule_id = $1", Guid.Parse(trades[0])));
+        Assert.Equal(DateTime.Parse(trades[5]).ToUniversalTime(), await host.ScalarAsync<DateTime>("select expires_at from security_master.rules where rule_id = $1", Guid.Parse(trades[0])));
     }
 
     [Fact]
@@ -94,7 +111,7 @@ public sealed class SecurityMasterTests
             insert into security_master.sync_state (id, version, last_sync_at) values (1, 4, now() - interval '6 minutes')
             on conflict (id) do update set last_sync_at = excluded.last_sync_at
             """);
-        var answer = await host.Factory.CreateClient().GetAsync("/api/security/master/rules");
+        var answer = await (await host.ClientAsync("quant@oblenor.test", "Quant")).GetAsync("/api/security/master/rules");
         Assert.Equal(HttpStatusCode.BadRequest, answer.StatusCode);
         Assert.Contains("stale", await answer.Content.ReadAsStringAsync());
     }

@@ -15,7 +15,7 @@ public sealed class ShadowRunTests(HostFixture host)
     {
         var client = await host.ClientAsync("quant@oblenor.test", "Quant");
         var modelId = Guid.NewGuid();
-        var answer = await client.PostAsJsonAsync("/api/shadow-runs", new { modelId, windowStart = "2025-01-02", windowEnd = "2025-12-30", phaseFilter = "All" });
+        var answer = await client.PostAsJsonAsync("/api/shadow-runs", new { modelId, windowStart = "2024-07-01", windowEnd = "2025-12-30", phaseFilter = "All" });
         Assert.Equal(HttpStatusCode.Accepted, answer.StatusCode);
         var queued = await answer.Content.ReadFromJsonAsync<JsonElement>();
         Assert.Equal("Queued", queued.GetProperty("status").GetString());
@@ -26,7 +26,7 @@ public sealed class ShadowRunTests(HostFixture host)
             await Task.Delay(500);
 
         Assert.Equal("EvaluationComplete", await host.ScalarAsync<string>("select status from model_operations.shadow_run where run_id = $1", runId));
-        var sessions = StubData.Rows("krx_daily.csv").Count(r => r[1] == "005930" && r[0].StartsWith("2025") && string.CompareOrdinal(r[0], "20251230") <= 0 && string.CompareOrdinal(r[0], "20250102") >= 0);
+        var sessions = StubData.Rows("krx_daily.csv").Count(r => r[1] == "005930" && string.CompareOrdinal(r[0], "20251230") <= 0 && string.CompareOrdinal(r[0], "20240701") >= 0);
         Assert.Equal(sessions, await host.ScalarAsync<int>("select (metrics_json->>'tradingDays')::int from model_operations.shadow_run where run_id = $1", runId));
         Assert.Equal(sessions, await host.ScalarAsync<int>("select (phase_analysis_json->'sideways'->>'tradingDays')::int from model_operations.shadow_run where run_id = $1", runId));
         Assert.False(await host.ScalarAsync<bool>("select (validation_gates_json->>'AllGatesPassed')::bool from model_operations.shadow_run where run_id = $1", runId));
@@ -47,7 +47,10 @@ public sealed class ShadowRunTests(HostFixture host)
         var client = await host.ClientAsync("quant@oblenor.test", "Quant");
         var shortWindow = await client.PostAsJsonAsync("/api/shadow-runs", new { modelId = Guid.NewGuid(), windowStart = "2025-01-02", windowEnd = "2025-04-12", phaseFilter = "All" });
         Assert.Equal(HttpStatusCode.BadRequest, shortWindow.StatusCode);
-        var unknownPhase = await client.PostAsJsonAsync("/api/shadow-runs", new { modelId = Guid.NewGuid(), windowStart = "2025-01-02", windowEnd = "2025-12-30", phaseFilter = "bullmarket" });
+        // 250 calendar days hold only about 170 trading sessions.
+        var eightMonths = await client.PostAsJsonAsync("/api/shadow-runs", new { modelId = Guid.NewGuid(), windowStart = "2025-01-02", windowEnd = "2025-09-09", phaseFilter = "All" });
+        Assert.Equal(HttpStatusCode.BadRequest, eightMonths.StatusCode);
+        var unknownPhase = await client.PostAsJsonAsync("/api/shadow-runs", new { modelId = Guid.NewGuid(), windowStart = "2024-07-01", windowEnd = "2025-12-30", phaseFilter = "bullmarket" });
         Assert.Equal(HttpStatusCode.BadRequest, unknownPhase.StatusCode);
     }
 

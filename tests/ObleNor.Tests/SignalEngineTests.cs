@@ -59,6 +59,7 @@ public sealed class SignalEngineTests(HostFixture host)
         var again = await (await GenerateAsync(lot, key)).Content.ReadFromJsonAsync<JsonElement>();
         Assert.True(again.GetProperty("replayed").GetBoolean());
         Assert.Equal(first.GetProperty("decisionId").GetGuid(), again.GetProperty("decisionId").GetGuid());
+        Assert.Equal(first.GetProperty("action").GetString(), again.GetProperty("action").GetString());
         Assert.Equal(1, await host.ScalarAsync<long>("select count(*) from signal_engine.signal_decision where position_lot_id = $1", lot));
         Assert.Equal(1, await host.ScalarAsync<long>(
             "select count(*) from building_blocks.outbox_message where event_type = 'SignalDecisionCreated' and payload_json->>'positionLotId' = $1", lot.ToString()));

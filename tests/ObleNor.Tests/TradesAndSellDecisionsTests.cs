@@ -27,6 +27,8 @@ public sealed class TradesAndSellDecisionsTests(HostFixture host)
     {
         var client = await host.ClientAsync("maker@oblenor.test", "Maker");
         var decisionId = Guid.NewGuid();
+        var anonymous = await host.Factory.CreateClient().PostAsJsonAsync("/trades", new { sellDecisionId = decisionId, quantity = 10, limitPrice = 71000m });
+        Assert.Equal(System.Net.HttpStatusCode.Unauthorized, anonymous.StatusCode);
 
         var trade = await client.PostAsJsonAsync("/trades", new { sellDecisionId = decisionId, quantity = 10, limitPrice = 71000m });
         Assert.False(trade.IsSuccessStatusCode);
@@ -85,23 +87,25 @@ public sealed class TradesAndSellDecisionsTests(HostFixture host)
             return await answer.Content.ReadFromJsonAsync<JsonElement>();
         }
 
-        Assert.Equal("OosApproved", (await CreateAsync(0.65m, 0.015m)).GetProperty("status").GetString());
+        // The sample evidence has a PBO of 0.72 and a DSR of 0.018.
+        Assert.Equal("OosApproved", (await CreateAsync(0.75m, 0.015m)).GetProperty("status").GetString());
+        Assert.Equal("ReadyForApproval", (await CreateAsync(0.65m, 0.015m)).GetProperty("status").GetString());
         Assert.Equal("ReadyForApproval", (await CreateAsync(0.9m, 0.5m)).GetProperty("status").GetString());
         var refused = await client.PostAsJsonAsync("/sell-decisions", new { modelId, thresholdPbo = 1.5m, thresholdDsr = 0.1m, justification = "x" });
         Assert.False(refused.IsSuccessStatusCode);
 
         var quant = await host.ClientAsync("quant@oblenor.test", "Quant");
         var listed = await quant.GetFromJsonAsync<JsonElement>($"/sell-decisions?modelId={modelId}");
-        Assert.Equal(2, listed.GetProperty("total").GetInt32());
+        Assert.Equal(3, listed.GetProperty("total").GetInt32());
         Assert.Equal(2, await host.ScalarAsync<long>(
             "select count(*) from model_operations.sell_decision_evidence e join model_operations.sell_decisions d on d.id = e.decision_id where d.model_id = $1 and d.status = 'OosApproved'", modelId));
     }
 
     [Fact]
-    public void Validators_pass_at_the_threshold_and_fail_below_or_without_evidence()
+    public void Validators_pass_at_the_threshold_and_fail_beyond_or_without_evidence()
     {
         Assert.True(new PboValidator().ValidatePboScore(0.65m, 0.65m).isValid);
-        Assert.False(new PboValidator().ValidatePboScore(0.64m, 0.65m).isValid);
+        Assert.False(new PboValidator().ValidatePboScore(0.66m, 0.65m).isValid);
         Assert.False(new PboValidator().ValidatePboScore(null, 0.65m).isValid);
         Assert.True(new DsrValidator().ValidateDsrMetric(0.02m, 0.015m).isValid);
         Assert.False(new DsrValidator().ValidateDsrMetric(0.01m, 0.015m).isValid);

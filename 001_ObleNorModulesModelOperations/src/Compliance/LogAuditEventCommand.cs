@@ -20,6 +20,7 @@ public class LogAuditEventCommand
     public string? IpAddress { get; set; }
     public string? UserAgent { get; set; }
     public Guid CorrelationId { get; set; }
+    public Guid? CustomerId { get; set; }
 }
 
 public class LogAuditEventCommandHandler(
@@ -56,7 +57,7 @@ public class LogAuditEventCommandHandler(
                 db,
                 Guid.NewGuid(),
                 request.Id,
-                null,
+                request.CustomerId,
                 dataCategories,
                 retentionEndsAt,
                 ct);

@@ -48,7 +48,7 @@ public class QueryAuditEventsEndpoint(
     public override void Configure()
     {
         Get("/audit/events");
-        AllowAnonymous();
+        Roles("Compliance", "Administrator");
         Summary(x =>
         {
             x.Summary = "Query Audit Events";

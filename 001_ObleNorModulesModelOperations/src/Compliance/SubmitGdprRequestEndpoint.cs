@@ -28,7 +28,7 @@ public class SubmitGdprRequestEndpoint(
     public override void Configure()
     {
         Post("/compliance/gdpr-request");
-        AllowAnonymous();
+        Roles("Compliance", "Administrator");
         Summary(x =>
         {
             x.Summary = "Submit GDPR Request";
@@ -43,7 +43,8 @@ public class SubmitGdprRequestEndpoint(
             var trackingId = Guid.NewGuid();
             var now = clock.UtcNow.UtcDateTime;
             var correlationId = HttpContext.Request.Headers.TryGetValue("X-Correlation-ID", out var corr)
-                ? Guid.Parse(corr.ToString())
+                && Guid.TryParse(corr.ToString(), out var parsedCorrelationId)
+                ? parsedCorrelationId
                 : Guid.NewGuid();
 
             var command = new ProcessGdprRequestCommand

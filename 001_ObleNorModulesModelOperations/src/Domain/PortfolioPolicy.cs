@@ -227,13 +227,13 @@ public static class PortfolioPolicy
     /// </summary>
     public static string SummarizeRebalance(RebalanceAnalysis analysis)
     {
-        if (analysis.TradesRequired.Count == 0)
+        if (!analysis.NeedsRebalancing)
         {
             return "Portfolio is already balanced. No trades needed.";
         }
 
-        // Uses the count of suggested trades, not NeedsRebalancing, to decide whether rebalancing
-        // is reported.
+        // Uses NeedsRebalancing, not the count of suggested trades, to decide whether rebalancing
+        // is reported, so trades listed for a drift under the threshold are not.
         var summary = $"Rebalancing required ({analysis.TradesRequired.Count} trades):\n";
         
         foreach (var trade in analysis.TradesRequired.Take(5))

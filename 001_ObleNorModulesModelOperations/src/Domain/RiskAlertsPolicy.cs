@@ -135,6 +135,10 @@ namespace ObleNor.Modules.ModelOperations.Domain
             if (currentValue <= thresholdValue)
                 return 0;
 
+            // Any value above a zero threshold is the full deviation.
+            if (thresholdValue == 0)
+                return 10;
+
             // Deviation as percentage above threshold
             decimal percentOverThreshold = ((currentValue - thresholdValue) / thresholdValue) * 100;
 
@@ -184,7 +188,9 @@ namespace ObleNor.Modules.ModelOperations.Domain
             decimal varThreshold = 0.20m)
         {
             // This is a ratio, not a percent. For example, 25,000 / 100,000 = 0.25, which exceeds
-            // 0.20.
+            // 0.20. A portfolio worth nothing alerts only if it still carries value at risk.
+            if (portfolioValue == 0)
+                return varAmount > 0;
             decimal varPercent = varAmount / portfolioValue;
             return varPercent > varThreshold;
         }

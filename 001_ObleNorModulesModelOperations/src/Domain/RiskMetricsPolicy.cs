@@ -20,9 +20,9 @@ public static class RiskMetricsPolicy
             return new PortfolioReturns(new(), 0);
 
         var returns = new List<decimal>();
-        // Only the first lookbackDays returns after the oldest price are used, so with 400 prices
-        // and lookback 252 the series covers prices 0..252 and the rest are ignored.
-        for (int i = 1; i < prices.Count && i <= lookbackDays; i++)
+        // Prices run oldest first and only the latest lookbackDays returns are used, so with 400
+        // prices and lookback 252 the series covers prices 147..399 and the older ones are ignored.
+        for (int i = Math.Max(1, prices.Count - lookbackDays); i < prices.Count; i++)
         {
             // A zero or negative previous price is skipped to avoid dividing by zero; the sample
             // size then counts only returns actually produced.

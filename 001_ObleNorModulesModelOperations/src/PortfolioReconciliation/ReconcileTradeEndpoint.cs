@@ -17,7 +17,7 @@ public class ReconcileTradeEndpoint : Endpoint<ReconcileTradeRequest>
     public override void Configure()
     {
         Post("/reconciliation/reconcile-trade");
-        AllowAnonymous();
+        Roles("Operations", "Administrator");
     }
 
     public override async Task HandleAsync(ReconcileTradeRequest request, CancellationToken ct)

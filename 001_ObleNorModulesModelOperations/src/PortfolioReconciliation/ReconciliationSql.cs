@@ -221,8 +221,7 @@ public class ReconciliationSql : IReconciliationRepository
             new { start_date = startDate, end_date = endDate });
 
         // A NULL mismatch_reason is keyed as "Unknown"; if a stored reason is literally "Unknown"
-        // too, ToDictionary throws on the duplicate key. Example: rows (NULL, 3) and ("Unknown",
-        // 2) cannot both be added.
-        return results.ToDictionary(r => r.Reason ?? "Unknown", r => r.Count);
+        // too, the two counts are added. Example: rows (NULL, 3) and ("Unknown", 2) give 5.
+        return results.GroupBy(r => r.Reason ?? "Unknown").ToDictionary(g => g.Key, g => g.Sum(r => r.Count));
     }
 }

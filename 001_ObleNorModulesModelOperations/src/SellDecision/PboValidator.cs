@@ -13,9 +13,9 @@ public class PboValidator : IPboValidator
         if (score is null)
             return (false, "PBO score not yet available from Phase 1 evidence");
 
-        if (score >= threshold)
-            return (true, $"PBO score {score:F4} >= threshold {threshold:F4}");
+        if (score <= threshold)
+            return (true, $"PBO score {score:F4} <= threshold {threshold:F4}");
 
-        return (false, $"PBO score {score:F4} < threshold {threshold:F4}. Backtest overfit risk too high.");
+        return (false, $"PBO score {score:F4} > threshold {threshold:F4}. Backtest overfit risk too high.");
     }
 }

@@ -54,7 +54,7 @@ public class SellPriorityRanker : ISellPriorityRanker
             SellPriority.PortfolioSurvival => 500m,
             SellPriority.DynamicProfitFloor => 300m,
             SellPriority.Concentration => 200m,
-            SellPriority.Liquidity => 200m,
+            SellPriority.Liquidity => 150m,
             SellPriority.OpportunityCost => 100m,
             SellPriority.ReentryOption => 50m,
             _ => 0m

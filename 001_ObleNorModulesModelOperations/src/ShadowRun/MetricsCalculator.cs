@@ -174,10 +174,10 @@ public sealed class MetricsCalculator
 
         if (firstHalfSharpe == 0) return 0.5m;
 
-        // First half Sharpe 2.0 and second 1.0 give 0.5; a second half at least as good gives 0,
-        // and halves of opposite sign clamp to 1.
-        var ratio = secondHalfSharpe / firstHalfSharpe;
-        var pbo = Math.Max(0m, 1m - ratio);
+        // The fall from the first half's Sharpe, relative to its size: first half 2.0 and second
+        // 1.0 give 0.5; a second half at least as good gives 0, and a fall of the whole size or
+        // more clamps to 1.
+        var pbo = Math.Max(0m, (firstHalfSharpe - secondHalfSharpe) / Math.Abs(firstHalfSharpe));
 
         return Math.Min(1m, pbo);
     }

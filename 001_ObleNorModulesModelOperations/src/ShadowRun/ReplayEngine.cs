@@ -55,6 +55,9 @@ public sealed class ReplayEngine
             // result.
             cancellationToken.ThrowIfCancellationRequested();
 
+            // The fee schedule entry in force on this session; none means no fees.
+            var fee = feeSchedule.LastOrDefault(f => f.EffectiveDate <= session);
+
             // Step 1: Generate signals
             var sessionSignals = await GenerateSignalsAsync(modelId, session, ohlcvBars, cancellationToken);
             signals.AddRange(sessionSignals);
@@ -79,7 +82,7 @@ public sealed class ReplayEngine
                 if (order.FilledPrice.HasValue)
                 {
                     // Fill value is quantity times that session's close, e.g. 100 shares at 42.50
-                    // give 4,250.
+                    // give 4,250; commission is charged on every fill and tax on sells.
                     var orderValue = order.Quantity * order.FilledPrice.Value;
 
                     // Hold has no case, so Hold orders are recorded but change neither holdings
@@ -91,7 +94,7 @@ public sealed class ReplayEngine
                                 var positions = currentPortfolio.Positions;
                                 positions.TryGetValue(order.Ticker, out long bqty);
                                 positions[order.Ticker] = bqty + order.Quantity;
-                                currentPortfolio = currentPortfolio with { CashBalance = currentPortfolio.CashBalance - orderValue };
+                                currentPortfolio = currentPortfolio with { CashBalance = currentPortfolio.CashBalance - orderValue * (1 + (fee?.CommissionRate ?? 0m)) };
                                 break;
                             }
                         case SignalAction.Sell:
@@ -99,10 +102,12 @@ public sealed class ReplayEngine
                             {
                                 var positions = currentPortfolio.Positions;
                                 positions.TryGetValue(order.Ticker, out long sqty);
-                                // The position is clamped at zero and never goes negative, even
-                                // when selling more than is held.
-                                positions[order.Ticker] = Math.Max(0, sqty - order.Quantity);
-                                currentPortfolio = currentPortfolio with { CashBalance = currentPortfolio.CashBalance + orderValue };
+                                // Only the shares held are sold and credited, so the position never
+                                // goes negative when selling more than is held.
+                                var soldQuantity = Math.Min(sqty, order.Quantity);
+                                positions[order.Ticker] = sqty - soldQuantity;
+                                currentPortfolio = currentPortfolio with { CashBalance = currentPortfolio.CashBalance
+                                    + soldQuantity * order.FilledPrice.Value * (1 - (fee?.CommissionRate ?? 0m) - (fee?.TaxRate ?? 0m)) };
                                 break;
                             }
                     }
@@ -121,7 +126,8 @@ public sealed class ReplayEngine
 
             var totalPortfolioValue = currentPortfolio.CashBalance + positionValues;
             currentPortfolio = currentPortfolio with { AsOfDate = session, TotalValue = totalPortfolioValue };
-            portfolioHistory.Add(currentPortfolio);
+            // Each snapshot keeps its own copy of the holdings, which later sessions go on changing.
+            portfolioHistory.Add(currentPortfolio with { Positions = new Dictionary<string, long>(currentPortfolio.Positions) });
 
             // Step 5: Calculate daily return
             var dailyReturn = previousPortfolioValue == 0m

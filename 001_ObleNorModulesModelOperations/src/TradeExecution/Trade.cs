@@ -82,6 +82,7 @@ public class Trade
 
     public void MarkErrored(KisTradeExecutionException exception)
     {
+        Status = TradeStatus.Errored;
         ErrorMessage = exception.Message;
         KisResponse = exception.KisResponse?.ToString();
         Revision++;

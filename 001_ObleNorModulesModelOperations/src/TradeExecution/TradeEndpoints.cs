@@ -60,7 +60,7 @@ public class CreateTradeEndpoint(
     public override void Configure()
     {
         Post("/trades");
-        AllowAnonymous();
+        Roles("Maker", "Checker");
     }
 
     public override async Task HandleAsync(CreateTradeRequest req, CancellationToken ct)

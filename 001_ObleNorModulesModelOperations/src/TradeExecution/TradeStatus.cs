@@ -11,5 +11,6 @@ public enum TradeStatus
     PartiallyFilled = 3,
     FullyFilled = 4,
     Confirmed = 5,
-    Reconciled = 6
+    Reconciled = 6,
+    Errored = 7
 }

@@ -90,8 +90,8 @@ public sealed class ShadowRunJob(
     }
 
     /// <summary>
-    /// The replay charges no fees: commission on every filled order and tax on sells, as a share
-    /// of the starting cash, come off the return once in the base scenario and twice in the stress.
+    /// The replay already charges the fees: commission on every filled order and tax on sells, as a
+    /// share of the starting cash, come off the return once more in the stress at twice the costs.
     /// </summary>
     public static CostAnalysis AnalyzeCosts(ReplayResult replay, IReadOnlyList<FeeScheduleEntry> fees, decimal totalReturn)
     {
@@ -100,8 +100,8 @@ public sealed class ShadowRunJob(
             .Where(o => o.FilledPrice.HasValue)
             .Sum(o => o.Quantity * o.FilledPrice!.Value * (fee.CommissionRate
                 + (o.Action is ReplayEngine.SignalAction.Sell or ReplayEngine.SignalAction.Exit ? fee.TaxRate : 0m))) / InitialCash;
-        var twoXReturn = totalReturn - 2 * feeShare;
-        return new CostAnalysis(totalReturn - feeShare, twoXReturn, twoXReturn > 0m);
+        var twoXReturn = totalReturn - feeShare;
+        return new CostAnalysis(totalReturn, twoXReturn, twoXReturn > 0m);
     }
 
     /// <summary>

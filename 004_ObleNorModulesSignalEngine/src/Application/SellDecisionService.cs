@@ -174,14 +174,14 @@ public sealed class SellDecisionService : ISellDecisionService
             decision.PolicyTrace,
             CreatedAt = now
         }, JsonOptions));
-        // Action is stored upper-cased, for example PartialSell as PARTIALSELL, while the event
-        // payload and the fresh result keep the enum's own casing.
+        // Action is stored in the enum's own casing, as the event payload and the fresh result
+        // carry it, so a replay reports the same action.
         var inserted = await connection.ExecuteAsync(new CommandDefinition(InsertSql, new
         {
             DecisionId = decisionId,
             context.PositionLotId,
             context.CycleId,
-            Action = decision.Action.ToString().ToUpperInvariant(),
+            Action = decision.Action.ToString(),
             decision.SellRatioOfLot,
             decision.TargetSecurityPortfolioWeightAfter,
             decision.PolicyId,

@@ -91,9 +91,8 @@ public sealed class KisDataService(
                 }
             }
             
-            // An empty result only happens if the loop exits without a response.
-            // FetchOrdersFromApiAsync returns stub JSON on most failures, so those failures
-            // produce an empty list that gets cached, not this branch.
+            // An empty result only happens if the loop exits without a response;
+            // FetchOrdersFromApiAsync throws on failures, so they are neither cached nor empty.
             if (string.IsNullOrWhiteSpace(jsonResponse))
             {
                 _logger.LogWarning("No orders returned from KIS API after retries");
@@ -107,8 +106,7 @@ public sealed class KisDataService(
             {
                 AbsoluteExpirationRelativeToNow = TimeSpan.FromMinutes(CacheDurationMinutes)
             };
-            // This also caches empty lists from stub or error responses for the full 60 minutes,
-            // so a transient outage hides real orders for that long.
+            // An answer without orders is cached for the full 60 minutes too.
             _cache.Set(
                 cacheKey,
                 orders.AsReadOnly(),
@@ -119,7 +117,7 @@ public sealed class KisDataService(
         catch (Exception ex)
         {
             _logger.LogError(ex, "Error fetching trading orders for {AccountNumber}", accountNumber);
-            return [];
+            throw;
         }
     }
     public async Task<IReadOnlyList<PositionItem>> GetPortfolioHoldingsAsync(
@@ -206,32 +204,24 @@ public sealed class KisDataService(
         }
         try
         {
-            // startDate and endDate are not sent, so the date range affects only the cache key and
-            // the stub data.
-            var apiUrl = $"{KisApiBaseUrl}/uapi/domestic-stock/v1/trading/inquire-order?cano={accountNumber}";
-            var request = new HttpRequestMessage(HttpMethod.Get, apiUrl);
+            var apiUrl = $"{KisApiBaseUrl}/uapi/domestic-stock/v1/trading/inquire-order?cano={accountNumber}&INQR_STRT_DT={startDate:yyyyMMdd}&INQR_END_DT={endDate:yyyyMMdd}";
+            using var request = new HttpRequestMessage(HttpMethod.Get, apiUrl);
             request.Headers.Add("Authorization", $"Bearer {apiKey}");
             request.Headers.Add("appKey", apiKey);
-            var response = await _httpClient.SendAsync(request, cancellationToken);
-            // Non-success statuses return empty stub JSON instead of throwing, so IsTransientError
-            // never sees status-coded errors from here and such responses are not retried.
+            using var response = await _httpClient.SendAsync(request, cancellationToken);
+            // Non-success statuses throw with their status code, so IsTransientError decides
+            // whether they are retried.
             if (!response.IsSuccessStatusCode)
             {
-                _logger.LogWarning("KIS API returned {StatusCode}; using stub data", response.StatusCode);
-                await Task.Delay(100, cancellationToken);
-                return @"{
-  ""orders"": []
-}";
+                _logger.LogWarning("KIS API returned {StatusCode}", response.StatusCode);
+                response.EnsureSuccessStatusCode();
             }
             return await response.Content.ReadAsStringAsync(cancellationToken);
         }
         catch (HttpRequestException ex)
         {
-            _logger.LogWarning(ex, "KIS API request failed; using stub data");
-            await Task.Delay(100, cancellationToken);
-            return @"{
-  ""orders"": []
-}";
+            _logger.LogWarning(ex, "KIS API request failed");
+            throw;
         }
     }
     private List<OrderItem> ParseOrdersResponse(string jsonResponse)

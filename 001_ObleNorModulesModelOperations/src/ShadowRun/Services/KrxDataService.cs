@@ -102,8 +102,8 @@ public sealed class KrxDataService : IKrxDataService
         {
             AbsoluteExpirationRelativeToNow = TimeSpan.FromMinutes(CacheDurationMinutes)
         };
-        // Whatever result the loop produced is cached, including an empty list or stub bars, so a
-        // fallback answer is served for 24 hours under this key.
+        // Whatever result the loop produced is cached, including an empty list or the keyless stub
+        // bars; a failed fetch throws before this and caches nothing.
         _cache.Set(cacheKey, result, cacheOptions);
 
         LogFetchedOhlcv(_logger, result.Count, ticker, null);
@@ -204,20 +204,15 @@ public sealed class KrxDataService : IKrxDataService
                     await Task.Delay(5000, cancellationToken); // Delay if rate limit low
                 }
 
-                // A failing day discards the days already fetched and returns stub data for the
-                // whole range, so results are never partly real.
+                // A failing day fails the whole range with its status code, so the caller's retry
+                // sees it and results are never partly real.
                 if (!response.IsSuccessStatusCode)
                 {
                     _logger.LogWarning(
-                        "KRX API returned {StatusCode} for {Date}; using stub data",
+                        "KRX API returned {StatusCode} for {Date}",
                         response.StatusCode,
                         date);
-
-                    await Task.Delay(InitialBackoffMs, cancellationToken);
-                    // Because this returns normally, error status codes never raise
-                    // HttpRequestException here and the caller's retry only sees exceptions thrown
-                    // by SendAsync.
-                    return $"[\n  {{\"BasDt\":\"{startDate:yyyyMMdd}\",\"Mkp\":100.00,\"Hipr\":105.00,\"Lopr\":99.50,\"Clpr\":103.50,\"Trqu\":1000000}},\n  {{\"BasDt\":\"{startDate.AddDays(1):yyyyMMdd}\",\"Mkp\":103.50,\"Hipr\":107.00,\"Lopr\":103.00,\"Clpr\":106.00,\"Trqu\":1100000}}\n]";
+                    response.EnsureSuccessStatusCode();
                 }
 
                 var json = await response.Content.ReadAsStringAsync(cancellationToken);
@@ -227,14 +222,11 @@ public sealed class KrxDataService : IKrxDataService
             {
                 _logger.LogWarning(
                     ex,
-                    "KRX API request failed for {Date}; using stub data",
+                    "KRX API request failed for {Date}",
                     date);
 
-                // Fallback to stub
-                await Task.Delay(InitialBackoffMs, cancellationToken);
-                // A transport failure on any day also replaces the whole range with the stub
-                // rather than being rethrown to the retry loop.
-                return $"[\n  {{\"BasDt\":\"{startDate:yyyyMMdd}\",\"Mkp\":100.00,\"Hipr\":105.00,\"Lopr\":99.50,\"Clpr\":103.50,\"Trqu\":1000000}},\n  {{\"BasDt\":\"{startDate.AddDays(1):yyyyMMdd}\",\"Mkp\":103.50,\"Hipr\":107.00,\"Lopr\":103.00,\"Clpr\":106.00,\"Trqu\":1100000}}\n]";
+                // A transport failure on any day is rethrown to the retry loop.
+                throw;
             }
         }
 

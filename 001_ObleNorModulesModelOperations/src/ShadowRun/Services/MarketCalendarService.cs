@@ -116,9 +116,10 @@ public sealed class MarketCalendarService : IMarketCalendarService
             new(2025, 5, 15),   // Election Day
             new(2025, 6, 6),    // Memorial Day
             new(2025, 8, 15),   // Liberation Day
-            new(2025, 9, 5),    // Chuseok
-            new(2025, 9, 6),    // Chuseok
-            new(2025, 9, 7),    // Chuseok
+            new(2025, 10, 5),   // Chuseok
+            new(2025, 10, 6),   // Chuseok
+            new(2025, 10, 7),   // Chuseok
+            new(2025, 10, 8),   // Chuseok (substitute holiday)
             new(2025, 10, 3),   // National Foundation Day
             new(2025, 10, 9),   // Hangeul Day
             new(2025, 12, 25),  // Christmas Day

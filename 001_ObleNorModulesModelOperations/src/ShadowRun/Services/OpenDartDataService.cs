@@ -58,8 +58,8 @@ public sealed class OpenDartDataService : IOpenDartDataService
         {
             try
             {
-                // Sample data from a missing key or failed request returns normally and is cached
-                // for the full 24 hours like real data.
+                // Sample data from a missing key returns normally and is cached for the full 24
+                // hours like real data; a failed request throws and caches nothing.
                 var response = await FetchDisclosuresFromApiAsync(corpCode, startDate, endDate, cancellationToken);
                 var disclosures = ParseDisclosureResponse(response);
 
@@ -158,9 +158,8 @@ public sealed class OpenDartDataService : IOpenDartDataService
         DateOnly endDate,
         CancellationToken cancellationToken)
     {
-        // Any HttpRequestException or non-success status is turned into sample JSON here, so the
-        // transient-retry path in GetDisclosuresAsync only runs for exceptions that escape this
-        // method.
+        // A non-success status or HttpRequestException is thrown to the transient-retry path in
+        // GetDisclosuresAsync; only a missing key gives sample JSON.
         var apiKey = Environment.GetEnvironmentVariable("OPENDART_API") ?? "";
 
         if (string.IsNullOrEmpty(apiKey))
@@ -188,25 +187,23 @@ public sealed class OpenDartDataService : IOpenDartDataService
                 System.Web.HttpUtility.UrlEncode(p.Value)));
             uriBuilder.Query = query;
 
-            var response = await _httpClient.GetAsync(uriBuilder.Uri, cancellationToken);
+            using var response = await _httpClient.GetAsync(uriBuilder.Uri, cancellationToken);
 
             if (!response.IsSuccessStatusCode)
             {
                 _logger.LogWarning(
-                    "OpenDart API returned {StatusCode} for {CorpCode}; using stub data",
+                    "OpenDart API returned {StatusCode} for {CorpCode}",
                     response.StatusCode,
                     corpCode);
-                await Task.Delay(100, cancellationToken);
-                return $"{{\r\n  \"list\": [\r\n    {{\"corp_code\": \"{corpCode}\", \"corp_name\": \"Sample Corp\", \"report_nm\": \"분기보고서\", \"rcept_dt\": \"{startDate:yyyyMMdd}\"}}\r\n  ]\r\n}}";
+                response.EnsureSuccessStatusCode();
             }
 
             return await response.Content.ReadAsStringAsync(cancellationToken);
         }
         catch (HttpRequestException ex)
         {
-            _logger.LogWarning(ex, "OpenDart API request failed; using stub data");
-            await Task.Delay(100, cancellationToken);
-            return $"{{\r\n  \"list\": [\r\n    {{\"corp_code\": \"{corpCode}\", \"corp_name\": \"Sample Corp\", \"report_nm\": \"분기보고서\", \"rcept_dt\": \"{startDate:yyyyMMdd}\"}}\r\n  ]\r\n}}";
+            _logger.LogWarning(ex, "OpenDart API request failed");
+            throw;
         }
     }
 

@@ -19,7 +19,7 @@ public sealed class GetRiskDashboardEndpoint : EndpointWithoutRequest<DashboardR
     public override void Configure()
     {
         Get("/api/dashboard/risk");
-        AllowAnonymous();
+        Roles("RiskAnalyst");
     }
 
     public override async Task HandleAsync(CancellationToken ct)

@@ -73,7 +73,8 @@ public class RiskCalculationJobHandler : IRiskCalculationJob
         catch (Exception ex)
         {
             // Update job status to "Failed" with error message
-            await UpdateJobStatusAsync(portfolioId, calculationDate, "Failed", ct, errorMessage: ex.Message);
+            // Not the job's token, so a cancelled job is still marked Failed.
+            await UpdateJobStatusAsync(portfolioId, calculationDate, "Failed", CancellationToken.None, errorMessage: ex.Message);
             throw;
         }
     }

@@ -38,9 +38,8 @@ public sealed class GetSecurityMasterRulesEndpoint : EndpointWithoutRequest<GetS
     public override void Configure()
     {
         Get("/api/security/master/rules");
-        // The rules listing is open to unauthenticated callers, unlike the sync endpoint which
+        // The rules listing needs only a signed-in caller, unlike the sync endpoint which
         // needs SecurityAdmin.
-        AllowAnonymous();
     }
 
     public override async Task HandleAsync(CancellationToken ct)

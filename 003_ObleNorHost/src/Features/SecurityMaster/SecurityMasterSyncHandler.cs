@@ -117,11 +117,15 @@ public class SecurityMasterSyncHandler : ISecurityMasterSyncHandler
     {
         await using var cmd = connection.CreateCommand();
         // An existing row is updated only when the incoming published_at is strictly newer; an
-        // equal or older copy leaves it untouched and revision unchanged. Only version,
-        // published_at and revision change on update.
+        // equal or older copy leaves it untouched and revision unchanged. The update takes the
+        // newer copy's resource, action, effective time and expiry with its version.
         cmd.CommandText = @"INSERT INTO security_master.rules (rule_id, resource_name, action, version, effective_at, expires_at, published_at, correlation_id, revision)
 VALUES (@ruleId, @resourceName, @action, @version, @effectiveAt, @expiresAt, @publishedAt, @correlationId, 1)
 ON CONFLICT(rule_id) DO UPDATE SET
+  resource_name = EXCLUDED.resource_name,
+  action = EXCLUDED.action,
+  effective_at = EXCLUDED.effective_at,
+  expires_at = EXCLUDED.expires_at,
   version = EXCLUDED.version,
   published_at = EXCLUDED.published_at,
   revision = security_master.rules.revision + 1

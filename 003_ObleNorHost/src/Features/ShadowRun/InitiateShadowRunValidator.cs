@@ -1,12 +1,13 @@
 using FluentValidation;
 using ObleNor.Modules.ModelOperations.Domain;
 using ObleNor.Modules.ModelOperations.Application.Services;
+using ObleNor.Modules.ModelOperations.ShadowRun;
 
 namespace ObleNor.Host.Features.ShadowRun;
 
 public sealed class InitiateShadowRunValidator : AbstractValidator<InitiateShadowRunRequest>
 {
-    public InitiateShadowRunValidator()
+    public InitiateShadowRunValidator(IMarketCalendarService calendar)
     {
         RuleFor(x => x.ModelId)
             .NotEmpty()
@@ -22,12 +23,12 @@ public sealed class InitiateShadowRunValidator : AbstractValidator<InitiateShado
             .GreaterThanOrEqualTo(x => x.WindowStart)
             .WithMessage("WindowEnd must be >= WindowStart");
 
-        // The span is counted in calendar days between the two dates, so 2024-01-01 to 2024-09-07
-        // is 250 days and passes; the rule is attached to WindowEnd so the error shows under that
-        // field.
+        // The span is counted in KRX trading sessions between the two dates, so 2024-01-01 to
+        // 2024-09-07, 250 calendar days, fails; the rule is attached to WindowEnd so the error
+        // shows under that field.
         RuleFor(x => x)
-            .Must(req => (req.WindowEnd.ToDateTime(TimeOnly.MinValue) - req.WindowStart.ToDateTime(TimeOnly.MinValue)).TotalDays >= 250)
-            .WithMessage("Window must span at least 250 days (252 trading sessions)")
+            .MustAsync(async (req, ct) => (await calendar.GetTradingSessionsAsync(req.WindowStart, req.WindowEnd, ct)).Count >= 252)
+            .WithMessage("Window must span at least 252 trading sessions")
             .OverridePropertyName("WindowEnd");
 
         RuleFor(x => x.PhaseFilter)

@@ -247,7 +247,7 @@ public sealed class ImportMarketDataHandler
             new
             {
                 Id = Guid.NewGuid(),
-                ImportAt = _clock.UtcNow.UtcDateTime,
+                ImportAt = command.ImportDate,
                 RowCount = rowCount,
                 Checksum = checksum,
                 Status = status,
