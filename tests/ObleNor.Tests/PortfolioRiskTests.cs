@@ -39,7 +39,8 @@ public sealed class PortfolioRiskTests(HostFixture host)
         var portfolio = Guid.NewGuid();
         var active = await AlertAsync(portfolio, "Warning", TimeSpan.FromMinutes(1));
         var resolved = await AlertAsync(portfolio, "Resolved", TimeSpan.FromHours(1), removed: true);
-        var client = host.Factory.CreateClient();
+        Assert.Equal(HttpStatusCode.Unauthorized, (await host.Factory.CreateClient().GetAsync($"/api/portfolio/{portfolio}/alerts")).StatusCode);
+        var client = await host.ClientAsync("risk@oblenor.test", "RiskAnalyst");
 
         var alerts = await client.GetFromJsonAsync<JsonElement>($"/api/portfolio/{portfolio}/alerts");
         Assert.Equal([active], alerts.GetProperty("ActiveAlerts").EnumerateArray().Select(a => a.GetProperty("AlertId").GetGuid()).ToList());

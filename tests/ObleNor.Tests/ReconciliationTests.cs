@@ -7,13 +7,12 @@ namespace ObleNor.Tests;
 [Collection(HostCollection.Name)]
 public sealed class ReconciliationTests(HostFixture host)
 {
-    private readonly HttpClient client = host.Factory.CreateClient();
+    private Task<HttpClient> OperationsAsync() => host.ClientAsync("ops@oblenor.test", "Operations");
 
     private async Task ReconcileAsync(Guid securityId, int executed, decimal price, int approved)
     {
         var day = DateTime.UtcNow.Date;
-        var operations = await host.ClientAsync("ops@oblenor.test", "Operations");
-        var answer = await operations.PostAsJsonAsync("/reconciliation/reconcile-trade", new
+        var answer = await (await OperationsAsync()).PostAsJsonAsync("/reconciliation/reconcile-trade", new
         {
             tradeId = Guid.NewGuid(), securityId, executedQuantity = executed, executedPrice = price,
             approvedQuantity = approved, approvedPrice = price, tradeDate = day.AddDays(-1),
@@ -24,7 +23,7 @@ public sealed class ReconciliationTests(HostFixture host)
 
     private async Task<JsonElement?> HoldingAsync(Guid securityId)
     {
-        var holdings = await client.GetFromJsonAsync<JsonElement>("/reconciliation/holdings");
+        var holdings = await (await OperationsAsync()).GetFromJsonAsync<JsonElement>("/reconciliation/holdings");
         return holdings.GetProperty("items").EnumerateArray().Cast<JsonElement?>()
             .FirstOrDefault(h => h!.Value.GetProperty("securityId").GetGuid() == securityId);
     }
@@ -35,7 +34,7 @@ public sealed class ReconciliationTests(HostFixture host)
         var security = Guid.NewGuid();
         await ReconcileAsync(security, 100, 10m, 100);
         await ReconcileAsync(security, 100, 20m, 100);
-        var anonymous = await client.PostAsJsonAsync("/reconciliation/reconcile-trade", new
+        var anonymous = await host.Factory.CreateClient().PostAsJsonAsync("/reconciliation/reconcile-trade", new
         {
             tradeId = Guid.NewGuid(), securityId = security, executedQuantity = 100, executedPrice = 30m, approvedQuantity = 100, approvedPrice = 30m,
         });
@@ -56,6 +55,8 @@ public sealed class ReconciliationTests(HostFixture host)
     [Fact]
     public async Task Short_fill_is_a_quantity_mismatch_listed_and_counted_in_the_daily_report()
     {
+        Assert.Equal(System.Net.HttpStatusCode.Unauthorized, (await host.Factory.CreateClient().GetAsync("/reconciliation/mismatches")).StatusCode);
+        var client = await OperationsAsync();
         var before = await client.GetFromJsonAsync<JsonElement>("/reconciliation/report/daily");
         var security = Guid.NewGuid();
         await ReconcileAsync(security, 90, 50m, 100);

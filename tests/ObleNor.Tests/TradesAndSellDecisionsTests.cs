@@ -48,7 +48,8 @@ public sealed class TradesAndSellDecisionsTests(HostFixture host)
         var decisionId = Guid.NewGuid();
         var pending = await InsertTradeAsync(decisionId, "Pending", null);
         var confirmed = await InsertTradeAsync(decisionId, "Confirmed", "ORD-1");
-        var client = host.Factory.CreateClient();
+        Assert.Equal(System.Net.HttpStatusCode.Unauthorized, (await host.Factory.CreateClient().GetAsync($"/trades?sellDecisionId={decisionId}")).StatusCode);
+        var client = await host.ClientAsync("checker@oblenor.test", "Checker");
 
         var byDecision = await client.GetFromJsonAsync<JsonElement>($"/trades?sellDecisionId={decisionId}");
         Assert.Equal(2, byDecision.GetProperty("total").GetInt32());

@@ -20,7 +20,7 @@ public class GetDailyReportEndpoint : EndpointWithoutRequest<ReconciliationRepor
     public override void Configure()
     {
         Get("/reconciliation/report/daily");
-        AllowAnonymous();
+        Roles("Operations", "Administrator");
     }
 
     public override async Task HandleAsync(CancellationToken ct)

@@ -38,7 +38,7 @@ public class GetHoldingsEndpoint : EndpointWithoutRequest<GetHoldingsResponse>
     public override void Configure()
     {
         Get("/reconciliation/holdings");
-        AllowAnonymous();
+        Roles("Operations", "Administrator");
     }
 
     public override async Task HandleAsync(CancellationToken ct)

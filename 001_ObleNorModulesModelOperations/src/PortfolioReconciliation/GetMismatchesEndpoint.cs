@@ -40,7 +40,7 @@ public class GetMismatchesEndpoint : EndpointWithoutRequest<GetMismatchesRespons
     public override void Configure()
     {
         Get("/reconciliation/mismatches");
-        AllowAnonymous();
+        Roles("Operations", "Administrator");
     }
 
     public override async Task HandleAsync(CancellationToken ct)

@@ -103,7 +103,7 @@ public class ListTradesEndpoint(ITradeSql sql, ILogger<ListTradesEndpoint> logge
     public override void Configure()
     {
         Get("/trades");
-        AllowAnonymous();
+        Roles("Maker", "Checker");
     }
 
     public override async Task HandleAsync(EmptyRequest req, CancellationToken ct)

@@ -189,11 +189,11 @@ public sealed class KrxDataService : IKrxDataService
                     Encoding.UTF8,
                     "application/json");
 
-                var request = new HttpRequestMessage(HttpMethod.Post, url);
+                using var request = new HttpRequestMessage(HttpMethod.Post, url);
                 request.Headers.Add("AUTH_KEY", apiKey);
                 request.Content = content;
 
-                var response = await _httpClient.SendAsync(request, cancellationToken);
+                using var response = await _httpClient.SendAsync(request, cancellationToken);
 
                 // Handle rate limit headers
                 if (response.Headers.TryGetValues("X-RateLimit-Remaining", out var remaining) &&

@@ -35,7 +35,7 @@ public sealed class GetAlertsEndpoint : EndpointWithoutRequest<GetAlertsResponse
     public override void Configure()
     {
         Get("/api/portfolio/{portfolioId}/alerts");
-        AllowAnonymous();
+        Roles("RiskAnalyst");
     }
 
     public override async Task HandleAsync(CancellationToken ct)
