@@ -3,7 +3,6 @@ using System.Text.Json;
 using Dapper;
 using ObleNor.BuildingBlocks.Data;
 using Microsoft.Extensions.DependencyInjection;
-using ObleNor.Modules.ModelOperations;
 
 namespace ObleNor.Modules.ModelOperations.ShadowRun;
 

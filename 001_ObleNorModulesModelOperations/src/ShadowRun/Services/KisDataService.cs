@@ -211,11 +211,7 @@ public sealed class KisDataService(
             using var response = await _httpClient.SendAsync(request, cancellationToken);
             // Non-success statuses throw with their status code, so IsTransientError decides
             // whether they are retried.
-            if (!response.IsSuccessStatusCode)
-            {
-                _logger.LogWarning("KIS API returned {StatusCode}", response.StatusCode);
-                response.EnsureSuccessStatusCode();
-            }
+            response.EnsureSuccessStatusCode();
             return await response.Content.ReadAsStringAsync(cancellationToken);
         }
         catch (HttpRequestException ex)

@@ -206,14 +206,7 @@ public sealed class KrxDataService : IKrxDataService
 
                 // A failing day fails the whole range with its status code, so the caller's retry
                 // sees it and results are never partly real.
-                if (!response.IsSuccessStatusCode)
-                {
-                    _logger.LogWarning(
-                        "KRX API returned {StatusCode} for {Date}",
-                        response.StatusCode,
-                        date);
-                    response.EnsureSuccessStatusCode();
-                }
+                response.EnsureSuccessStatusCode();
 
                 var json = await response.Content.ReadAsStringAsync(cancellationToken);
                 results.Add(json);

@@ -189,14 +189,7 @@ public sealed class OpenDartDataService : IOpenDartDataService
 
             using var response = await _httpClient.GetAsync(uriBuilder.Uri, cancellationToken);
 
-            if (!response.IsSuccessStatusCode)
-            {
-                _logger.LogWarning(
-                    "OpenDart API returned {StatusCode} for {CorpCode}",
-                    response.StatusCode,
-                    corpCode);
-                response.EnsureSuccessStatusCode();
-            }
+            response.EnsureSuccessStatusCode();
 
             return await response.Content.ReadAsStringAsync(cancellationToken);
         }
