@@ -2,8 +2,8 @@ namespace ObleNor.Modules.SignalEngine.Domain.Policies;
 
 public sealed class ConcentrationLiquidityPolicy : ISellPolicy
 {
-    public int Priority => 600;
-    public string PolicyId => "ALG-SELL-004";
+    public int Priority => SellPolicyContract.ConcentrationLiquidityPriority;
+    public string PolicyId => SellPolicyContract.ConcentrationLiquidityPolicyId;
 
     public SellPolicyResult Evaluate(SellDecisionInput input)
     {

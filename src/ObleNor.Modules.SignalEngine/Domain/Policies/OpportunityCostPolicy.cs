@@ -2,8 +2,8 @@ namespace ObleNor.Modules.SignalEngine.Domain.Policies;
 
 public sealed class OpportunityCostPolicy : ISellPolicy
 {
-    public int Priority => 500;
-    public string PolicyId => "ALG-SELL-005";
+    public int Priority => SellPolicyContract.OpportunityCostPriority;
+    public string PolicyId => SellPolicyContract.OpportunityCostPolicyId;
 
     public SellPolicyResult Evaluate(SellDecisionInput input)
     {
@@ -21,7 +21,7 @@ public sealed class OpportunityCostPolicy : ISellPolicy
 
         // The ratio is forced into 10%..25% of the lot. A request of 0.05 becomes 0.10 and 0.40
         // becomes 0.25.
-        var requested = decimal.Clamp(input.OpportunitySellRatioOfLot, 0.10m, 0.25m);
+        var requested = decimal.Clamp(input.OpportunitySellRatioOfLot, SellPolicyContract.OpportunityMinimumSellRatioOfLot, SellPolicyContract.OpportunityMaximumSellRatioOfLot);
         if (!input.CooldownSatisfied)
         {
             return SellPolicyResult.Blocked(PolicyId, Priority, "COOLDOWN_NOT_SATISFIED", requested);

@@ -2,29 +2,29 @@ namespace ObleNor.Modules.SignalEngine.Domain.Policies;
 
 public sealed class TwoCloseFloorBreachPolicy : ISellPolicy
 {
-    public int Priority => 700;
-    public string PolicyId => "ALG-SELL-003";
+    public int Priority => SellPolicyContract.TwoCloseFloorBreachPriority;
+    public string PolicyId => SellPolicyContract.TwoCloseFloorBreachPolicyId;
 
     public SellPolicyResult Evaluate(SellDecisionInput input)
     {
         // Two or more consecutive closes below the floor are needed; one close is not enough.
-        if (input.ConsecutiveCloseBreaches < 2)
+        if (input.ConsecutiveCloseBreaches < SellPolicyContract.TwoCloseBreachCount)
         {
             return SellPolicyResult.NotApplicable(PolicyId, Priority, "TWO_CLOSE_NOT_CONFIRMED");
         }
 
         if (!input.CooldownSatisfied)
         {
-            return SellPolicyResult.Blocked(PolicyId, Priority, "COOLDOWN_NOT_SATISFIED", 0.20m);
+            return SellPolicyResult.Blocked(PolicyId, Priority, "COOLDOWN_NOT_SATISFIED", SellPolicyContract.TwoCloseSellRatioOfLot);
         }
 
         var strategicMax = input.MaxSellRatioPreservingStrategicCore();
         // The same lot-share rule as the gap policy but at 20%. A cap of 0.15 gives 0.15 and
         // clampApplied is true.
-        var ratio = Math.Min(0.20m, strategicMax);
+        var ratio = Math.Min(SellPolicyContract.TwoCloseSellRatioOfLot, strategicMax);
         if (ratio <= 0m)
         {
-            return SellPolicyResult.Blocked(PolicyId, Priority, "STRATEGIC_CORE_BLOCKED", 0.20m);
+            return SellPolicyResult.Blocked(PolicyId, Priority, "STRATEGIC_CORE_BLOCKED", SellPolicyContract.TwoCloseSellRatioOfLot);
         }
 
         var decision = new SellDecision(
@@ -43,6 +43,6 @@ public sealed class TwoCloseFloorBreachPolicy : ISellPolicy
             Array.Empty<PolicyTraceEntry>());
 
         // The requested ratio is always 0.20 in the trace, even when a smaller amount is sold.
-        return SellPolicyResult.Applied(decision, 0.20m, ratio < 0.20m);
+        return SellPolicyResult.Applied(decision, SellPolicyContract.TwoCloseSellRatioOfLot, ratio < SellPolicyContract.TwoCloseSellRatioOfLot);
     }
 }

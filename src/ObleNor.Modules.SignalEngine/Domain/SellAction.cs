@@ -1,7 +1,7 @@
 namespace ObleNor.Modules.SignalEngine.Domain;
 
 /// <summary>
-/// Member names are persisted as text, upper-cased in storage.
+/// Member names are persisted as text.
 /// </summary>
 public enum SellAction
 {

@@ -98,8 +98,8 @@ public sealed class Endpoint : Endpoint<Request, Response>
             result.TargetSecurityPortfolioWeightAfter,
             result.PolicyId,
             result.ReasonCode,
-            "sell-decision.v2",
-            2,
+            SellPolicyContract.DecisionContractVersion,
+            SellPolicyContract.PolicyTraceSchemaVersion,
             result.ReentryEligible,
             result.PolicyTrace,
             "RESEARCH_CANDIDATE_NOT_PRODUCTION"), ct);

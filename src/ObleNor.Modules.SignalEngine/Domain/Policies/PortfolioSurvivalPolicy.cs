@@ -2,8 +2,8 @@ namespace ObleNor.Modules.SignalEngine.Domain.Policies;
 
 public sealed class PortfolioSurvivalPolicy : ISellPolicy
 {
-    public int Priority => 900;
-    public string PolicyId => "ALG-SELL-PORT-001";
+    public int Priority => SellPolicyContract.PortfolioSurvivalPriority;
+    public string PolicyId => SellPolicyContract.PortfolioSurvivalPolicyId;
 
     public SellPolicyResult Evaluate(SellDecisionInput input)
     {

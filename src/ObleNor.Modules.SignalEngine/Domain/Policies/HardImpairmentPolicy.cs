@@ -6,8 +6,8 @@ public sealed class HardImpairmentPolicy : ISellPolicy
     /// Highest priority shown; an approved impairment always sells the whole lot, with no cooldown
     /// or strategic core check.
     /// </summary>
-    public int Priority => 1000;
-    public string PolicyId => "ALG-SELL-001";
+    public int Priority => SellPolicyContract.HardImpairmentPriority;
+    public string PolicyId => SellPolicyContract.HardImpairmentPolicyId;
 
     public SellPolicyResult Evaluate(SellDecisionInput input)
     {
@@ -17,8 +17,8 @@ public sealed class HardImpairmentPolicy : ISellPolicy
         }
 
         // Reentry is not allowed after an impairment sale, unlike the other policies.
-        var decision = Create(input, 1.00m, SellAction.FullSell, "HARD_IMPAIRMENT", false);
-        return SellPolicyResult.Applied(decision, 1.00m, false);
+        var decision = Create(input, SellPolicyContract.HardImpairmentSellRatioOfLot, SellAction.FullSell, "HARD_IMPAIRMENT", false);
+        return SellPolicyResult.Applied(decision, SellPolicyContract.HardImpairmentSellRatioOfLot, false);
     }
 
     private SellDecision Create(SellDecisionInput input, decimal ratio, SellAction action, string reason, bool reentryEligible)
