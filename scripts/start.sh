@@ -8,4 +8,4 @@ bash scripts/db.sh
 dotnet build ObleNor.sln -v q -nologo
 dotnet run --no-build --project stubs/ObleNor.Stubs -- --urls "$OBLENOR_STUBS_URL" > stubs.log 2>&1 &
 trap 'kill $! 2>/dev/null' EXIT
-dotnet run --no-build --project 003_ObleNorHost -- --urls http://127.0.0.1:5080
+dotnet run --no-build --project src/ObleNor.Host -- --urls http://127.0.0.1:5080

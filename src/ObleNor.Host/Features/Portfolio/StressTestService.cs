@@ -5,7 +5,7 @@ using ObleNor.Modules.ModelOperations.Domain;
 
 namespace ObleNor.Host.Features.Portfolio;
 
-// Service: Queue stress test to Hangfire (Feature 06.02)
+// Service: Queue stress test to Hangfire
 public class StressTestService : IStressTestService
 {
     private readonly NpgsqlDataSource _dataSource;
@@ -50,7 +50,7 @@ public class StressTestService : IStressTestService
     }
 }
 
-// Job Handler: Execute stress test (Feature 06.03)
+// Job Handler: Execute stress test
 public class StressTestJobHandler : IStressTestJob
 {
     private readonly NpgsqlDataSource _dataSource;

@@ -3,7 +3,7 @@ namespace ObleNor.Host.Features.Portfolio;
 /// <summary>
 /// Risk alert for a metric measured against a threshold.
 /// </summary>
-public record AlertDto08(
+public record DashboardAlertDto(
     Guid AlertId,
     string Threshold,
     decimal CurrentValue,

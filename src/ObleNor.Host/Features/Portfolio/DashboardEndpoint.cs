@@ -4,15 +4,15 @@ using Npgsql;
 
 namespace ObleNor.Host.Features.Portfolio;
 
-// Response DTO for Feature 04.04 — Portfolio Dashboard
+// Response DTO: Portfolio Dashboard
 public sealed class DashboardResponse
 {
     public Guid PortfolioId { get; set; }
     public DateOnly SnapshotDate { get; set; }
     public PortfolioDto Portfolio { get; set; } = new();
-    public RiskMetricsDto08 RiskMetrics { get; set; } = new(0, 0, 0, 0, 0, 0);
-    public List<StressResultDto08> StressResults { get; set; } = new();
-    public List<AlertDto08> ActiveAlerts { get; set; } = new();
+    public RiskMetricsDto RiskMetrics { get; set; } = new(0, 0, 0, 0, 0, 0);
+    public List<StressResultDto> StressResults { get; set; } = new();
+    public List<DashboardAlertDto> ActiveAlerts { get; set; } = new();
     public int HealthScore { get; set; }
     public List<string> RiskInsights { get; set; } = new();
     public DateTime LastUpdate { get; set; }

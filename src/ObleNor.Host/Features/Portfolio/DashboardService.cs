@@ -5,7 +5,7 @@ using ObleNor.Modules.ModelOperations.Domain;
 
 namespace ObleNor.Host.Features.Portfolio;
 
-// Service: Portfolio risk dashboard (Feature 04.04)
+// Service: Portfolio risk dashboard
 public class DashboardService : IDashboardService
 {
     private readonly NpgsqlDataSource _dataSource;
@@ -80,9 +80,9 @@ public class DashboardService : IDashboardService
                     WeightPercent = p.WeightPercent
                 }).ToList()
             },
-            RiskMetrics = new RiskMetricsDto08(metrics.VAR95, metrics.SharpeRatio, metrics.SortinoRatio, metrics.VolatilityPercent, metrics.TopFivePercent, metrics.MaxPositionPercent),
-            StressResults = stress.Select(s => new StressResultDto08(s.Scenario, s.PortfolioLossPercent, s.StressedVAR)).ToList(),
-            ActiveAlerts = DashboardPolicy.RankAlertsBySeverity(alerts).Select(a => new AlertDto08(a.AlertId, a.Threshold, a.CurrentValue, a.Severity, a.Message)).ToList(),
+            RiskMetrics = new RiskMetricsDto(metrics.VAR95, metrics.SharpeRatio, metrics.SortinoRatio, metrics.VolatilityPercent, metrics.TopFivePercent, metrics.MaxPositionPercent),
+            StressResults = stress.Select(s => new StressResultDto(s.Scenario, s.PortfolioLossPercent, s.StressedVAR)).ToList(),
+            ActiveAlerts = DashboardPolicy.RankAlertsBySeverity(alerts).Select(a => new DashboardAlertDto(a.AlertId, a.Threshold, a.CurrentValue, a.Severity, a.Message)).ToList(),
             HealthScore = DashboardPolicy.CalculateHealthScore(metrics, alerts),
             RiskInsights = DashboardPolicy.SummarizeRiskInsights(metrics, stress, alerts),
             LastUpdate = now

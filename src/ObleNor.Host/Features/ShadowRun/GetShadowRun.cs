@@ -11,7 +11,7 @@ using ObleNor.Host.Features;
 namespace ObleNor.Host.Features.ShadowRun;
 
 /// <summary>
-/// US-27.1: Get shadow run status and metrics.
+/// Shadow run status and metrics.
 /// </summary>
 
 public sealed record ShadowRunMetricsDto(

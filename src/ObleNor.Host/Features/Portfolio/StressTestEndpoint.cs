@@ -4,7 +4,7 @@ using System.Text.Json;
 
 namespace ObleNor.Host.Features.Portfolio;
 
-// Request DTO for Feature 06.02 — Schedule Stress Test
+// Request DTO: Schedule Stress Test
 public sealed class TriggerStressTestRequest
 {
     public string ScenarioId { get; set; } = "bear"; // Scenario ID: bear, bull, crash
@@ -20,7 +20,7 @@ public sealed class StressTestResponse
     public DateTime QueuedAt { get; set; }
 }
 
-// Response DTO for Feature 06.04 — Get Stress Result
+// Response DTO: Get Stress Result
 public sealed class GetStressResultResponse
 {
     public Guid StressTestId { get; set; }
@@ -32,7 +32,7 @@ public sealed class GetStressResultResponse
     public DateTime CompletedAt { get; set; }
 }
 
-// Feature 06.02 — Endpoint: Schedule Stress Test
+// Endpoint: Schedule Stress Test
 public sealed class TriggerStressTestEndpoint : Endpoint<TriggerStressTestRequest, StressTestResponse>
 {
     private readonly IStressTestService _stressService;
@@ -59,7 +59,7 @@ public sealed class TriggerStressTestEndpoint : Endpoint<TriggerStressTestReques
 
         var correlationId = HttpContext.TraceIdentifier;
 
-        // Queue stress test to Hangfire (Feature 06.02 — Queued)
+        // Queue stress test to Hangfire
         var stressTest = await _stressService.ScheduleStressTestAsync(
             portfolioId,
             req.ScenarioId,
@@ -82,7 +82,7 @@ public sealed class TriggerStressTestEndpoint : Endpoint<TriggerStressTestReques
     }
 }
 
-// Feature 06.04 — Endpoint: Get Stress Result
+// Endpoint: Get Stress Result
 public sealed class GetStressResultEndpoint : EndpointWithoutRequest<GetStressResultResponse>
 {
     private readonly Npgsql.NpgsqlDataSource _dataSource;

@@ -13,7 +13,7 @@ using ObleNor.Host.Jobs;
 namespace ObleNor.Host.Features.ShadowRun;
 
 /// <summary>
-/// US-27.1: Initiate shadow run backtesting.
+/// Initiates a shadow run backtest.
 /// Delegates to Hangfire background job for async shadow run execution.
 /// Returns run reference with estimated completion time (~1 hour).
 /// </summary>

@@ -3,7 +3,7 @@ namespace ObleNor.Host.Features.Portfolio;
 /// <summary>
 /// Stress test result for a scenario.
 /// </summary>
-public record StressResultDto08(
+public record StressResultDto(
     string Scenario,
     decimal PortfolioLossPercent,
     decimal StressedVAR);

@@ -4,7 +4,7 @@ using Npgsql;
 
 namespace ObleNor.Host.Features.Portfolio;
 
-// Response DTO for Feature 08.03 — Get Portfolio Alerts
+// Response DTO: Get Portfolio Alerts
 public sealed class GetAlertsResponse
 {
     public List<AlertDto> ActiveAlerts { get; set; } = new();
@@ -22,7 +22,7 @@ public sealed class AlertDto
     public string Message { get; set; } = "";
 }
 
-// Feature 08.03 — Endpoint: Get Portfolio Alerts
+// Endpoint: Get Portfolio Alerts
 public sealed class GetAlertsEndpoint : EndpointWithoutRequest<GetAlertsResponse>
 {
     private readonly IAlertService _alertService;
@@ -56,7 +56,7 @@ public sealed class GetAlertsEndpoint : EndpointWithoutRequest<GetAlertsResponse
     }
 }
 
-// Service: Get portfolio alerts (Feature 08.03)
+// Service: Get portfolio alerts
 public class AlertService : IAlertService
 {
     private readonly NpgsqlDataSource _dataSource;
@@ -71,55 +71,55 @@ public class AlertService : IAlertService
         var response = new GetAlertsResponse();
 
         await using var connection = await _dataSource.OpenConnectionAsync(ct);
-        await using var cmd1 = connection.CreateCommand();
+        await using var activeCmd = connection.CreateCommand();
 
         // Get active alerts (not removed)
-        cmd1.CommandText = """
+        activeCmd.CommandText = """
             SELECT alert_id, threshold_type, status, current_value, threshold_value, triggered_at, message
             FROM risk_management.risk_alerts
             WHERE portfolio_id = @portfolioId AND removed_at IS NULL AND status IN ('Initial', 'Warning', 'Critical')
             ORDER BY critical_at DESC NULLS LAST;
             """;
-        cmd1.Parameters.AddWithValue("@portfolioId", portfolioId);
+        activeCmd.Parameters.AddWithValue("@portfolioId", portfolioId);
 
-        await using var reader1 = await cmd1.ExecuteReaderAsync(ct);
-        while (await reader1.ReadAsync(ct))
+        await using var activeReader = await activeCmd.ExecuteReaderAsync(ct);
+        while (await activeReader.ReadAsync(ct))
         {
             response.ActiveAlerts.Add(new AlertDto
             {
-                AlertId = reader1.GetGuid(0),
-                ThresholdType = reader1.GetString(1),
-                Severity = reader1.GetString(2),
-                CurrentValue = reader1.GetDecimal(3),
-                Threshold = reader1.GetDecimal(4),
-                TriggeredAt = reader1.GetDateTime(5),
-                Message = reader1.GetString(6)
+                AlertId = activeReader.GetGuid(0),
+                ThresholdType = activeReader.GetString(1),
+                Severity = activeReader.GetString(2),
+                CurrentValue = activeReader.GetDecimal(3),
+                Threshold = activeReader.GetDecimal(4),
+                TriggeredAt = activeReader.GetDateTime(5),
+                Message = activeReader.GetString(6)
             });
         }
-        await reader1.CloseAsync();
+        await activeReader.CloseAsync();
 
         // Get recently resolved alerts
-        await using var cmd2 = connection.CreateCommand();
-        cmd2.CommandText = """
+        await using var resolvedCmd = connection.CreateCommand();
+        resolvedCmd.CommandText = """
             SELECT alert_id, threshold_type, status, current_value, threshold_value, triggered_at, message
             FROM risk_management.risk_alerts
             WHERE portfolio_id = @portfolioId AND removed_at IS NOT NULL AND status = 'Resolved'
             ORDER BY resolved_at DESC LIMIT 10;
             """;
-        cmd2.Parameters.AddWithValue("@portfolioId", portfolioId);
+        resolvedCmd.Parameters.AddWithValue("@portfolioId", portfolioId);
 
-        await using var reader2 = await cmd2.ExecuteReaderAsync(ct);
-        while (await reader2.ReadAsync(ct))
+        await using var resolvedReader = await resolvedCmd.ExecuteReaderAsync(ct);
+        while (await resolvedReader.ReadAsync(ct))
         {
             response.ResolvedAlerts.Add(new AlertDto
             {
-                AlertId = reader2.GetGuid(0),
-                ThresholdType = reader2.GetString(1),
-                Severity = reader2.GetString(2),
-                CurrentValue = reader2.GetDecimal(3),
-                Threshold = reader2.GetDecimal(4),
-                TriggeredAt = reader2.GetDateTime(5),
-                Message = reader2.GetString(6)
+                AlertId = resolvedReader.GetGuid(0),
+                ThresholdType = resolvedReader.GetString(1),
+                Severity = resolvedReader.GetString(2),
+                CurrentValue = resolvedReader.GetDecimal(3),
+                Threshold = resolvedReader.GetDecimal(4),
+                TriggeredAt = resolvedReader.GetDateTime(5),
+                Message = resolvedReader.GetString(6)
             });
         }
 
@@ -127,7 +127,7 @@ public class AlertService : IAlertService
     }
 }
 
-// Job Handler: Alert Escalation (Feature 08.03)
+// Job Handler: Alert Escalation
 public class AlertEscalationJobHandler : IAlertEscalationJob
 {
     private readonly NpgsqlDataSource _dataSource;

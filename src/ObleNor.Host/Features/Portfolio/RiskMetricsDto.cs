@@ -3,7 +3,7 @@ namespace ObleNor.Host.Features.Portfolio;
 /// <summary>
 /// Risk metrics of a portfolio.
 /// </summary>
-public record RiskMetricsDto08(
+public record RiskMetricsDto(
     decimal VAR95,
     decimal SharpeRatio,
     decimal SortinoRatio,
