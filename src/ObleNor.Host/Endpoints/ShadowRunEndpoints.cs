@@ -54,7 +54,7 @@ public sealed class GetLatestShadowRunEndpoint(ShadowRunQueries queries, IClock 
             run.Status.ToString(),
             run.CreatedAt,
             run.CompletedAt,
-            complete ? new ShadowRunMetricsDto(m.TotalReturn, m.SharpeRatio, m.CalmurRatio, m.MaximumDrawdown, m.WinRate, m.ProbOfBacktestOverfit, m.DailySharePercentile, m.TradingDays) : null,
+            complete ? new ShadowRunMetricsDto(m.TotalReturn, m.SharpeRatio, m.CalmarRatio, m.MaximumDrawdown, m.WinRate, m.ProbOfBacktestOverfit, m.DailySharePercentile, m.TradingDays) : null,
             complete ? new ValidationGatesDto(g.PboUnder20, g.DsrAbove95, g.CostTwoXPositive, g.AllGatesPassed) : null,
             run.ErrorMessage), ct);
     }

@@ -17,7 +17,7 @@ namespace ObleNor.Host.Features.ShadowRun;
 public sealed record ShadowRunMetricsDto(
     decimal TotalReturn,
     decimal SharpeRatio,
-    decimal CalmurRatio,
+    [property: JsonPropertyName("calmurRatio")] decimal CalmarRatio,
     decimal MaximumDrawdown,
     decimal WinRate,
     decimal ProbOfBacktestOverfit,

@@ -87,7 +87,7 @@ public class ReconcileTradeHandler
                     TradeId = command.TradeId,
                     HoldingId = result.Holding.Id,
                     MismatchCount = result.Mismatches.Count,
-                    HighSeverityCount = CountBysSeverity(result.Mismatches, MismatchSeverity.High),
+                    HighSeverityCount = CountBySeverity(result.Mismatches, MismatchSeverity.High),
                     MismatchDetails = FormatMismatchDetails(result.Mismatches),
                     AlertedAt = _clock.UtcNow.UtcDateTime,
                     CorrelationId = command.CorrelationId
@@ -136,7 +136,7 @@ public class ReconcileTradeHandler
             ct);
     }
 
-    private int CountBysSeverity(List<Mismatch> mismatches, MismatchSeverity severity)
+    private int CountBySeverity(List<Mismatch> mismatches, MismatchSeverity severity)
     {
         return mismatches.Count(m => m.Severity == severity);
     }

@@ -7,7 +7,7 @@ using ObleNor.Modules.ModelOperations.ShadowRun.Services;
 namespace ObleNor.Modules.ModelOperations.ShadowRun.Features.ImportMarketData;
 
 /// <summary>
-/// R5.EHV: Import market data (KRX, OpenDart, KIS).
+/// Import market data (KRX, OpenDart, KIS).
 /// Called from Hangfire ScheduleDailyImportsJob; idempotent via correlation_id + import_at.
 /// </summary>
 public sealed class ImportMarketDataHandler
@@ -162,7 +162,7 @@ public sealed class ImportMarketDataHandler
             // The range is a single day, so the row count is the number of daily bars returned for
             // that date.
             var bars = await _krxService.GetDailyOhlcvAsync("005930", command.ImportDate, command.ImportDate, cancellationToken);
-            return (true, (int)bars.Count, null);
+            return (true, bars.Count, null);
         }
         catch (Exception ex)
         {
@@ -188,7 +188,7 @@ public sealed class ImportMarketDataHandler
                 command.ImportDate.AddMonths(-1),
                 command.ImportDate,
                 cancellationToken);
-            return (true, (int)disclosures.Count, null);
+            return (true, disclosures.Count, null);
         }
         catch (Exception ex)
         {
@@ -214,7 +214,7 @@ public sealed class ImportMarketDataHandler
                 command.ImportDate.AddDays(-30),
                 command.ImportDate,
                 cancellationToken);
-            return (true, (int)orders.Count, null);
+            return (true, orders.Count, null);
         }
         catch (Exception ex)
         {

@@ -5,7 +5,7 @@ using ObleNor.BuildingBlocks.Time;
 namespace ObleNor.Modules.ModelOperations.ShadowRun.Features.ImportMarketData;
 
 /// <summary>
-/// R5.EHV: Hangfire daily job for market data imports.
+/// Hangfire daily job for market data imports.
 /// </summary>
 public sealed class ScheduleDailyImportsJob
 {

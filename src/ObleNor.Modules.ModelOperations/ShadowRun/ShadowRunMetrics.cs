@@ -8,7 +8,7 @@ namespace ObleNor.Modules.ModelOperations.ShadowRun;
 public sealed record ShadowRunMetrics(
     [property: JsonPropertyName("totalReturn")] decimal TotalReturn,
     [property: JsonPropertyName("sharpeRatio")] decimal SharpeRatio,
-    [property: JsonPropertyName("calmurRatio")] decimal CalmurRatio,
+    [property: JsonPropertyName("calmurRatio")] decimal CalmarRatio,
     [property: JsonPropertyName("maximumDrawdown")] decimal MaximumDrawdown,
     [property: JsonPropertyName("winRate")] decimal WinRate,
     [property: JsonPropertyName("probOfBacktestOverfit")] decimal ProbOfBacktestOverfit,

@@ -52,7 +52,7 @@ public sealed class MetricsCalculator
         var metrics = new ShadowRunMetrics(
             TotalReturn: totalReturn,
             SharpeRatio: sharpeRatio,
-            CalmurRatio: calmarRatio,
+            CalmarRatio: calmarRatio,
             MaximumDrawdown: maxDrawdown,
             WinRate: winRate,
             ProbOfBacktestOverfit: pbo,

@@ -2,11 +2,11 @@ namespace ObleNor.Modules.ModelOperations.SellDecision;
 
 /// <summary>
 /// Represents a sell decision with lifecycle tracking.
-/// Created in modelops.sell_decisions table (R5.EHV migration).
+/// Created in modelops.sell_decisions table.
 /// </summary>
 public class SellDecisionEntity
 {
-    // R3.K.1: causal retention.revision + correlation_id on every aggregate.
+    // Causal retention: revision + correlation_id on every aggregate.
     public Guid Id { get; set; }
     public Guid ModelId { get; set; }
     /// <summary>

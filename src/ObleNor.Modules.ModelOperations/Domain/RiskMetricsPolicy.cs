@@ -99,15 +99,15 @@ public static class RiskMetricsPolicy
 
         // Squares only negative returns but divides by the full count, so days without a loss
         // count as zero downside deviation.
-        var downside_variance = downside.Sum(r => r * r) / returns.DailyReturns.Count;
-        var downside_stdDev = (decimal)Math.Sqrt((double)downside_variance);
+        var downsideVariance = downside.Sum(r => r * r) / returns.DailyReturns.Count;
+        var downsideStdDev = (decimal)Math.Sqrt((double)downsideVariance);
 
         // With no losing days the downside deviation is zero and the ratio is reported as 0.
-        if (downside_stdDev == 0)
+        if (downsideStdDev == 0)
             return 0;
 
         var annualReturn = (1 + mean) * (decimal)Math.Pow(1 + (double)mean, 251) - 1;
-        var annualDownsideStdDev = downside_stdDev * (decimal)Math.Sqrt(252);
+        var annualDownsideStdDev = downsideStdDev * (decimal)Math.Sqrt(252);
 
         return Math.Round((annualReturn - riskFreeRate) / annualDownsideStdDev, 3);
     }
